@@ -1,0 +1,74 @@
+using HarmonyLib;
+using TemporalStormWeather.TemporalStormManagers;
+using TemporalStormWeather.TemporalStormManagers.Helpers;
+
+namespace TemporalStormWeather.Patches;
+
+[HarmonyPatch(typeof(TimeOfDay))]
+internal static class TimeOfDayPatches
+{
+    [HarmonyPatch(nameof(TimeOfDay.Update))]
+    [HarmonyPrefix]
+    private static void UpdatePrefix(TimeOfDay __instance, out float __state)
+    {
+        // Records the meteor time because a time rush can reset it to a negative value during
+        // Update.
+        __state = __instance.meteorShowerAtTime;
+        ThunderlordRoarHelpers.StartTimeRush(__instance);
+    }
+
+    [HarmonyPatch(nameof(TimeOfDay.Update))]
+    [HarmonyPostfix]
+    private static void UpdatePostfix(TimeOfDay __instance, float __state)
+    {
+        var rushActive = ThunderlordRoarHelpers.timeRushActive;
+        // If a shower was scheduled (positive) before Update and the rush cleared it (negative),
+        // it is put back so the shower is delayed rather than lost.
+        if (rushActive && __state > 0 && __instance.meteorShowerAtTime < 0)
+        {
+            __instance.meteorShowerAtTime = __state;
+        }
+
+        // The rush is stopped after Update, so the last rushed frame runs to completion first.
+        if (!ThunderlordRoarHelpers.timeRushFinishing)
+        {
+            return;
+        }
+
+        ThunderlordRoarHelpers.StopTimeRush();
+    }
+
+    [HarmonyPatch(nameof(TimeOfDay.TimeOfDayEvents))]
+    [HarmonyPatch(nameof(TimeOfDay.OnHourChanged))]
+    [HarmonyPrefix]
+    private static bool HourEventsPrefix()
+    {
+        // Hourly events and hour changes are skipped while time is being rushed.
+        return !ThunderlordRoarHelpers.timeRushActive;
+    }
+
+    [HarmonyPatch(nameof(TimeOfDay.playSoundDelayed))]
+    [HarmonyPatch(nameof(TimeOfDay.PlayTimeMusicDelayed))]
+    [HarmonyPrefix]
+    private static bool StopVanillaTimeMusic()
+    {
+        if (!TemporalStorm.active)
+        {
+            return true;
+        }
+
+        var ambienceWasPlaying = SoundManager.Instance.musicSource.isPlaying;
+        if (ambienceWasPlaying)
+        {
+            HatLib.Tools.AudioTools.Stop(SoundManager.Instance.musicSource, false);
+        }
+
+        var timeMusicWasPlaying = TimeOfDay.Instance.TimeOfDayMusic.isPlaying;
+        if (timeMusicWasPlaying)
+        {
+            HatLib.Tools.AudioTools.Stop(TimeOfDay.Instance.TimeOfDayMusic, false);
+        }
+
+        return false;
+    }
+}

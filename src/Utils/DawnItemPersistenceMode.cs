@@ -1,0 +1,11 @@
+namespace TemporalStormWeather.Utils
+{
+    internal enum DawnItemPersistenceMode
+    {
+        /// <summary>
+        /// PersistShip is 0, so an unset persistence mode reads as PersistShip.
+        /// </summary>
+        PersistShip,
+        Restore
+    }
+}
