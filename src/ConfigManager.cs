@@ -1,10 +1,6 @@
-using HatLib.Attributes;
 using HatLib.Tools;
-using TemporalStormWeather.Sound;
-using TemporalStormWeather.TimeWeather;
 using BepInEx.Configuration;
 using UnityEngine;
-using TemporalStormWeather.Visual;
 
 namespace TemporalStormWeather
 {

@@ -3,6 +3,8 @@ using Coroner;
 
 namespace TemporalStormWeather.Compat
 {
+    using API = Coroner.API;
+
     internal static class CoronerCompat
     {
         /// <summary>

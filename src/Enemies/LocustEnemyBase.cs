@@ -5,7 +5,6 @@ using GameNetcodeStuff;
 using HatLib.Tools;
 using PathfindingLib.API.SmartPathfinding;
 using PathfindingLib.Utilities;
-using TemporalStormWeather.Networking;
 using TemporalStormWeather.Utils;
 using TemporalStormWeather.ScriptableObjects;
 using Unity.Netcode;

@@ -101,7 +101,7 @@ namespace TemporalStormWeather.Enemies
                 {
                     agent.isStopped = true;
                     moveTowardsDestination = false;
-                    StartBaseAnimation(LocustState.Chase, "idle", idleAnimationSeconds, AnimationPlayback.Loop, allowStateRetrigger: true);
+                    StartBaseAnimation(LocustState.Chase, "idle", idleAnimationSeconds, AnimationPlayback.Loop, restart: true, 0f);
                 }
                 else
                 {

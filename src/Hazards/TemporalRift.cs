@@ -7,7 +7,6 @@ using HatLib.Tools;
 using TemporalStormWeather.API;
 using TemporalStormWeather.Utils;
 using TemporalStormWeather.TemporalStormManagers.Helpers;
-using Unity.Collections;
 using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.AI;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using Dawn.Utils;
 using GameNetcodeStuff;
 using HatLib.Tools;
 using TemporalStormWeather.API;
@@ -205,7 +204,7 @@ namespace TemporalStormWeather.Items
             // The server registers as the leader feed and everyone else as a client feed, so the
             // API can tell which source is authoritative.
             TemporalInstabilityFeed source = NetworkManager.Singleton != null && NetworkManager.Singleton.IsServer
-                ? TemporalInstabilityFeed.Leader
+                ? TemporalInstabilityFeed.Server
                 : TemporalInstabilityFeed.Client;
             TemporalInstabilityAPI.Register(this, source);
         }

@@ -1,5 +1,4 @@
 using GameNetcodeStuff;
-using HatLib.Network;
 using HatLib.Tools;
 using System;
 using System.Collections;

@@ -3,6 +3,7 @@ using TemporalStormWeather.TemporalStormManagers.Helpers;
 
 namespace TemporalStormWeather.Patches;
 
+[HarmonyPatch]
 internal static class ManualCameraRendererPatches
 {
     [HarmonyPatch(typeof(ManualCameraRenderer), "MeetsCameraEnabledConditions")]

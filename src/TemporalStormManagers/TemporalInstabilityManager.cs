@@ -5,7 +5,7 @@ using HatLib.Tools;
 using TemporalStormWeather.API;
 using TemporalStormWeather.Hazards;
 using TemporalStormWeather.Items;
-using TemporalStormWeather.Nodes;
+using TemporalStormWeather.TemporalStormManagers.Runtime;
 using TemporalStormWeather.TemporalStormManagers.Helpers;
 using TemporalStormWeather.ScriptableObjects;
 using TemporalStormWeather.Utils;
@@ -265,7 +265,7 @@ namespace TemporalStormWeather.TemporalStormManagers
             {
                 if (ItemEffect.Attach(item, out ItemEffect? effect))
                 {
-                    effect.SetMode(mode);
+                    effect.SetMode(mode, true);
                 }
             }
         }

@@ -451,14 +451,14 @@ class TemporalStorm : MonoBehaviour {
             extremeInstability: extremeInstability
         );
         Helpers.AudioHelpers.ConfigurePitch(
-            pitchBlacklist: pitchBlacklist
+            blacklist: pitchBlacklist
         );
         
         Helpers.ScreenEffectsHelpers.InitialiseVisual(
             owner: this,
-            constraint: visuals.PositionConstraint,
+            positionConstraint: visuals.PositionConstraint,
             volume: visuals.Volume,
-            airborneRustParticles: visuals.AirborneRustParticles
+            airborneRustParticlesAnchor: visuals.AirborneRustParticles
         );
 
         Helpers.ScreenEffectsHelpers.InitialiseEntity(
@@ -466,21 +466,21 @@ class TemporalStorm : MonoBehaviour {
             transparentMaterial: entityGlitch.TransparentMaterial,
             owner: this
         );
-        Helpers.ScreenEffectsHelpers.InitialiseRustDecals(constraint: rustDecals.PositionConstraint);
+        Helpers.ScreenEffectsHelpers.InitialiseRustDecals(positionConstraint: rustDecals.PositionConstraint);
         Helpers.WarningHelpers.Initialise(
             owner: this,
             sources: warnings.Sources,
-            volume: warnings.Volume,
-            approachingClip: warnings.ApproachingClip,
-            imminentClip: warnings.ImminentClip,
-            lowStabilityClip: warnings.LowStabilityClip,
+            warningVolume: warnings.Volume,
+            approachingWarningClip: warnings.ApproachingClip,
+            imminentWarningClip: warnings.ImminentClip,
+            lowStabilityWarningClip: warnings.LowStabilityClip,
             waningBellClip: warnings.WaningBellClip,
-            bellClip: warnings.BellClip,
-            bassClipA: warnings.BassClipA,
-            bassClipB: warnings.BassClipB
+            warningBellClip: warnings.BellClip,
+            warningBassClipA: warnings.BassClipA,
+            warningBassClipB: warnings.BassClipB
         );
         Helpers.ScreenEffectsHelpers.InitialiseSkyGears(
-            constraint: skyGear.PositionConstraint,
+            positionConstraint: skyGear.PositionConstraint,
             transforms: skyGear.Transforms,
             startingXRotationRange: skyGear.StartingXRotationRange,
             startingYRotationRange: skyGear.StartingYRotationRange,
@@ -712,8 +712,8 @@ class TemporalStorm : MonoBehaviour {
 
         // The clip list is kept so that StopWeather unloads exactly what was loaded here.
         loadedStormAudioClips = Helpers.AudioHelpers.GetStormAudioClips(
-            state: Helpers.AudioHelpers.state,
-            warningState: WarningHelpers.state,
+            manager: Helpers.AudioHelpers.state,
+            warningManager: WarningHelpers.state,
             landingStingerClip: loadedLandingStingerClip,
             spatialTearOpenClip: loadedSpatialTearOpenClip
         );
@@ -737,17 +737,17 @@ class TemporalStorm : MonoBehaviour {
 
         if (WarningHelpers.state.warningReady)
             WarningHelpers.SetConfiguredVolumes(
-                approachingWarningVolume: ConfigManager.MaxApproachingWarningAudioVolume.Value,
-                imminentWarningVolume: ConfigManager.MaxImminentWarningAudioVolume.Value,
-                lowStabilityWarningVolume: ConfigManager.MaxLowStabilityAudioVolume.Value,
-                waningVolume: ConfigManager.MaxWaningAudioVolume.Value,
-                bellVolume: ConfigManager.MaxWarningBellAudioVolume.Value
+                approaching: ConfigManager.MaxApproachingWarningAudioVolume.Value,
+                imminent: ConfigManager.MaxImminentWarningAudioVolume.Value,
+                lowStability: ConfigManager.MaxLowStabilityAudioVolume.Value,
+                waning: ConfigManager.MaxWaningAudioVolume.Value,
+                bell: ConfigManager.MaxWarningBellAudioVolume.Value
             );
 
         Helpers.ScreenEffectsHelpers.StartVisuals(StartOfRound.Instance);
         Helpers.ScreenEffectsHelpers.StartRustDecals(StartOfRound.Instance);
         if (ConfigManager.AudioPitchingEnabled.Value)
-            Helpers.AudioHelpers.PitchStateLoopState.StartAudioPitching(attachedOutdoorItems: outdoorItems);
+            Helpers.AudioHelpers.PitchStateLoopState.StartAudioPitching(activeItems: outdoorItems);
         Helpers.ScreenEffectsHelpers.StartSkyGears();
         // The sky gears, rust lightning and Thunderlord follow the active camera, so each rebinds
         // on every camera switch. StopWeather removes all three listeners.
@@ -781,9 +781,8 @@ class TemporalStorm : MonoBehaviour {
             TemporalInstabilityAPI.Register(rustLightningManager,
                 TemporalInstabilityFeed.Server);
             rustLightningManager.ShowBolts();
-            // Bolts are built at once, without the generation animation, so lightning is already
-            // in place when the round starts.
-            rustLightningManager.BuildLightning(animateGeneration: false);
+            // Not forced: bolts already generated this round are kept.
+            rustLightningManager.BuildLightning(force: false);
         }
         if (clientInstabilityReceiver != null)
             TemporalInstabilityAPI.Register(clientInstabilityReceiver, TemporalInstabilityFeed.Client);
@@ -891,14 +890,14 @@ class TemporalStorm : MonoBehaviour {
                                random
                            ) + Vector3.up * 2f;
                 if (!RoundManager.Instance.GotNavMeshPositionResult || !HazardHelpers.FindClosestRaycastHit(
-                        start: candidate,
+                        origin: candidate,
                         direction: Vector3.down,
                         hits: raycastHits,
                         maxDistance: 100f,
-                        mask: StartOfRound.Instance.collidersAndRoomMaskAndDefault,
-                        triggerInteraction: QueryTriggerInteraction.Ignore,
-                        hit: out var groundHit,
-                        acceptsHit: IsSpatialTearIgnoredTreeCollider) || groundHit.collider.gameObject.layer == railingLayer)
+                        layerMask: StartOfRound.Instance.collidersAndRoomMaskAndDefault,
+                        queryTriggerInteraction: QueryTriggerInteraction.Ignore,
+                        closestHit: out var groundHit,
+                        skipCollider: IsSpatialTearIgnoredTreeCollider) || groundHit.collider.gameObject.layer == railingLayer)
                 {
                     // Failed attempts yield once every 8 tries (attempt 7, 15, 23, ...). This
                     // spreads up to 400 raycasts per tear over several frames instead of stalling
@@ -1151,7 +1150,7 @@ class TemporalStorm : MonoBehaviour {
     private void OnDestroy()
     {
         StopWeather();
-        Helpers.ScreenEffectsHelpers.Destroy(state: Helpers.ScreenEffectsHelpers.rustDecalState);
+        Helpers.ScreenEffectsHelpers.Destroy(manager: Helpers.ScreenEffectsHelpers.rustDecalState);
         if (thunderlord.RoarShockwave != null && thunderlord.RoarShockwave.localPlayerTrigger != null)
             thunderlord.RoarShockwave.localPlayerTrigger.Entered -=
                 thunderlord.RoarShockwave.ShoveLocalPlayer;

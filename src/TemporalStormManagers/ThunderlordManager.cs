@@ -98,9 +98,9 @@ namespace TemporalStormWeather.TemporalStormManagers
         /// </summary>
         public void SetTemporalInstabilityLevel(float value)
         {
-            temporalInstabilityLevel = value.ClampInstability();
+            temporalInstabilityLevel = Utility.ClampInstability(value);
 
-            targetThunderlordRaisedAmount = temporalInstabilityLevel.InstabilityProgress(
+            targetThunderlordRaisedAmount = Utility.InstabilityProgress(temporalInstabilityLevel,
                 thunderlordRiseStartInstability,
                 thunderlordRiseEndInstability
             );

@@ -1,5 +1,4 @@
 using System.Collections;
-using Coroner.Config;
 using Dawn;
 using Dawn.Internal;
 using GameNetcodeStuff;

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using Dawn;
 using Dawn.Internal;
 using GameNetcodeStuff;
-using HatLib.Extensions;
 using HatLib.Tools;
 using Newtonsoft.Json.Linq;
 using TemporalStormWeather.Compat;

@@ -6,6 +6,7 @@ namespace TemporalStormWeather.Utils
         /// PersistShip is 0, so an unset persistence mode reads as PersistShip.
         /// </summary>
         PersistShip,
-        Restore
+        Restore,
+        StormShipSnapshot
     }
 }

@@ -400,32 +400,3 @@ internal static class MaterialUtils
         }
     }
 }
-
-public struct EffectMaterialPropertyIds
-{
-    public int BaseTexture;
-    public int BaseColorTint;
-    public int NormalTexture;
-    public int NormalScale;
-    public int Smoothness;
-    public int Metallic;
-    public int AlphaClipThreshold;
-}
-
-public struct OriginalMaterialPropertyIds
-{
-    public int Texture;
-    public int Color;
-    public int NormalTexture;
-    public int NormalScale;
-    public int Smoothness;
-    public int Metallic;
-    public int AlphaClipThreshold;
-}
-
-public enum MaterialPropertyCopyKind
-{
-    Float,
-    Color,
-    Texture
-}

@@ -122,7 +122,7 @@ internal static void ConfigurePitch(TemporalStorm.PitchBlacklist blacklist)
 internal static void ResetPitch()
 {
   // Return tracked sources to their original tuning before the next round or lobby.
-  PitchStateLoopState.RestoreTrackedSources(immediate: true);
+  PitchStateLoopState.RestoreTrackedSources(clearSources: true);
   PitchStateLoopState.instabilityLevel = 0.0f;
   PitchStateLoopState.glitchStrength = 0.0f;
   // Clearing this flag makes the next round rescan its audio sources from scratch.
@@ -318,9 +318,9 @@ private static float InstabilityVolume(TemporalStormWeather.TemporalStormManager
     a: 0.1f,
     b: 1.0f,
     t: InstabilityProgress(
-      value: manager.temporalInstabilityLevel,
-      startInstability: manager.volumeIncreaseStartInstability,
-      endInstability: endInstability));
+      temporalInstabilityLevel: manager.temporalInstabilityLevel,
+      startLevel: manager.volumeIncreaseStartInstability,
+      fullLevel: endInstability));
 
   // Combine loop, configured, and announcement roar attenuation into the final value.
   return scaledVolume * manager.maximumAudioVolume * manager.roarVolumeMultiplier;
@@ -455,7 +455,7 @@ internal static bool Configure2DAudioSource(AudioSource audioSource, bool loop, 
 #endregion
 
 #region Internal Methods
-internal static void PlayOneShot(AudioSource audioSource, AudioClip audioClip, float volume)
+internal static void PlayOneShot(AudioSource audioSource, AudioClip audioClip, float volume = 1f)
 {
   if (audioSource == null || audioClip == null)
   {

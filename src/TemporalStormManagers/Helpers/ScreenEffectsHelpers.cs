@@ -1,7 +1,6 @@
 using HatLib.Tools;
 using System.Collections;
 using System.Collections.Generic;
-using TemporalStormWeather.Bundle;
 using UnityEngine;
 using UnityEngine.Animations;
 using UnityEngine.Events;

@@ -3,7 +3,6 @@ using System.Linq;
 using GameNetcodeStuff;
 using HarmonyLib;
 using ModelReplacement;
-using TemporalStormWeather.TemporalStormManagers.Content;
 using TemporalStormWeather.Utils;
 using UnityEngine;
 using UnityEngine.Rendering;

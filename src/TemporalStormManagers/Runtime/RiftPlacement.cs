@@ -1,4 +1,3 @@
-using DunGen;
 using TemporalStormWeather.Hazards;
 using Unity.Netcode;
 using UnityEngine;

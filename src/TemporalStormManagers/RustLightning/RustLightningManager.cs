@@ -1,11 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using Unity.Collections;
-using Unity.Jobs;
 using UnityEngine;
 using UnityEngine.Animations;
-using UnityEngine.Jobs;
 using TemporalStormWeather.API;
 using TemporalStormWeather.Utils;
 using TemporalStormWeather.TemporalStormManagers.Runtime;

@@ -1,0 +1,5 @@
+namespace CullFactory.Extenders;
+
+public partial class TeleportExtender
+{
+}

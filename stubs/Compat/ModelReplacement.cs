@@ -1,0 +1,7 @@
+namespace ModelReplacement;
+
+public partial class BodyReplacementBase
+{
+    public GameObject replacementModel;
+    public PlayerControllerB controller;
+}

@@ -1,0 +1,47 @@
+namespace GameNetcodeStuff;
+
+public class PlayerControllerB : NetworkBehaviour
+{
+    public Animator playerBodyAnimator;
+    public AudioSource currentVoiceChatAudioSource;
+    public bool equippedUsableItemQE;
+    public bool HasLineOfSightToPosition(Vector3 pos, float width = 45, int range = 60, float proximityAwareness = -1, int layerMask = -1) { return default; }
+    public bool holdingWalkieTalkie;
+    public bool inVehicleAnimation;
+    public bool isCrouching;
+    public bool isGrabbingObjectAnimation;
+    public bool isHoldingObject;
+    public bool isInHangarShipRoom;
+    public bool isInsideFactory;
+    public bool isPlayerControlled;
+    public bool isPlayerDead;
+    public bool speakingToWalkieTalkie;
+    public Camera gameplayCamera;
+    public float insanityLevel;
+    public float movementSpeed;
+    public float sinkingValue;
+    public GrabbableObject currentlyHeldObjectServer;
+    public GrabbableObject pocketedFlashlight;
+    public GrabbableObject[] ItemSlots;
+    public Image cursorIcon;
+    public int currentItemSlot;
+    public int shipTeleporterId;
+    public InteractTrigger hoveringOverTrigger;
+    public InteractTrigger previousHoveringOverTrigger;
+    public Light helmetLight;
+    public Light[] allHelmetLights;
+    public PlayerControllerB spectatedPlayerScript;
+    public TextMeshProUGUI cursorTip;
+    public Transform overridePhysicsParent;
+    public Transform playerGlobalHead;
+    public ulong playerClientId;
+    public Vector3 externalForceAutoFade;
+    public void ChangeHelmetLight(int lightNumber, bool enable = true) { }
+    public void DamagePlayer(int damageNumber, bool hasDamageSFX = true, bool callRPC = true, CauseOfDeath causeOfDeath = CauseOfDeath.Unknown, int deathAnimation = 0, bool fallDamage = false, Vector3 force = default(Vector3)) { }
+    public void DespawnHeldObject() { }
+    public void DiscardHeldObject(bool placeObject = false, NetworkObject parentObjectTo = null, Vector3 placePosition = default(Vector3), bool matchRotationOfParent = true) { }
+    public void JumpToFearLevel(float targetFearLevel, bool onlyGoUp = true) { }
+    public void SetHoverTipAndCurrentInteractTrigger() { }
+    public void SetItemInElevator(bool droppedInShipRoom, bool droppedInElevator, GrabbableObject gObject) { }
+    public void SetSpectatedPlayerEffects(bool allowDeath = false) { }
+}

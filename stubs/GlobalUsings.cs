@@ -1,0 +1,26 @@
+// Usings shared by every stand-in file in this project.
+global using System;
+global using System.Runtime.CompilerServices;
+global using System.Collections;
+global using System.Collections.Generic;
+global using UnityEngine;
+global using UnityEngine.AI;
+global using UnityEngine.Audio;
+global using UnityEngine.Events;
+global using UnityEngine.Rendering;
+global using UnityEngine.Rendering.HighDefinition;
+global using UnityEngine.Experimental.Rendering;
+global using UnityEngine.SceneManagement;
+global using UnityEngine.UI;
+global using UnityEngine.VFX;
+global using UnityEngine.Animations;
+global using Unity.Netcode;
+global using GameNetcodeStuff;
+global using TMPro;
+global using Dawn;
+global using BepInEx.Configuration;
+global using BepInEx;
+global using Newtonsoft.Json.Linq;
+global using DigitalRuby.ThunderAndLightning;
+global using Object = UnityEngine.Object;
+global using Random = UnityEngine.Random;
