@@ -36,12 +36,12 @@ public class PlayerControllerB : NetworkBehaviour
     public Transform playerGlobalHead;
     public ulong playerClientId;
     public Vector3 externalForceAutoFade;
-    public void ChangeHelmetLight(int lightNumber, bool enable = true) { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void ChangeHelmetLight(int lightNumber, bool enable = true) { }
     public void DamagePlayer(int damageNumber, bool hasDamageSFX = true, bool callRPC = true, CauseOfDeath causeOfDeath = CauseOfDeath.Unknown, int deathAnimation = 0, bool fallDamage = false, Vector3 force = default(Vector3)) { }
     public void DespawnHeldObject() { }
     public void DiscardHeldObject(bool placeObject = false, NetworkObject parentObjectTo = null, Vector3 placePosition = default(Vector3), bool matchRotationOfParent = true) { }
     public void JumpToFearLevel(float targetFearLevel, bool onlyGoUp = true) { }
-    public void SetHoverTipAndCurrentInteractTrigger() { }
-    public void SetItemInElevator(bool droppedInShipRoom, bool droppedInElevator, GrabbableObject gObject) { }
-    public void SetSpectatedPlayerEffects(bool allowDeath = false) { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void SetHoverTipAndCurrentInteractTrigger() { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void SetItemInElevator(bool droppedInShipRoom, bool droppedInElevator, GrabbableObject gObject) { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void SetSpectatedPlayerEffects(bool allowDeath = false) { }
 }

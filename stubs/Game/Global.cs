@@ -3,6 +3,7 @@ public class animatedSun : MonoBehaviour
 }
 public class AutoParentToShip : NetworkBehaviour
 {
+    [MethodImpl(MethodImplOptions.NoInlining)] public void Awake() { }
     public int unlockableID;
 }
 public enum CauseOfDeath
@@ -23,6 +24,7 @@ public class EndOfGameStats
 }
 public class EnemyAI : NetworkBehaviour
 {
+    [MethodImpl(MethodImplOptions.NoInlining)] public void SetItemInElevatorNonPlayer(bool droppedInShipRoom, bool droppedInElevator, GrabbableObject gObject) { }
     public Animator creatureAnimator;
     public AudioSource creatureSFX;
     public AudioSource creatureVoice;
@@ -47,7 +49,7 @@ public class EnemyAI : NetworkBehaviour
     public int stunnedIndefinitely;
     public int thisEnemyIndex;
     public NavMeshAgent agent;
-    public override void OnDestroy() { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public override void OnDestroy() { }
     public PlayerControllerB MeetsStandardPlayerCollisionConditions(Collider other, bool inKillAnimation = false, bool overrideIsInsideFactoryCheck = false) { return default; }
     public PlayerControllerB stunnedByPlayer;
     public PlayerControllerB targetPlayer;
@@ -59,11 +61,11 @@ public class EnemyAI : NetworkBehaviour
     public virtual void DetectNoise(Vector3 noisePosition, float noiseLoudness, int timesPlayedInOneSpot = 0, int noiseID = 0) { }
     public virtual void DoAIInterval() { }
     public virtual void HitEnemy(int force = 1, PlayerControllerB playerWhoHit = null, bool playHitSFX = false, int hitID = -1) { }
-    public virtual void KillEnemy(bool destroy = false) { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public virtual void KillEnemy(bool destroy = false) { }
     public virtual void OnCollideWithPlayer(Collider other) { }
     public virtual void OnCollideWithEnemy(Collider other, EnemyAI collidedEnemy = null) { }
     public virtual void SetEnemyStunned(bool setToStunned, float setToStunTime = 1, PlayerControllerB setStunnedByPlayer = null) { }
-    public virtual void Start() { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public virtual void Start() { }
     public virtual void Update() { }
     public void KillEnemyOnOwnerClient(bool overrideDestroy = false) { }
     public void SetClientCalculatingAI(bool enable) { }
@@ -90,7 +92,7 @@ public class FlashlightItem : GrabbableObject
     public int flashlightTypeID;
     public Light flashlightBulb;
     public static int globalFlashlightInterferenceLevel;
-    public void SwitchFlashlight(bool on) { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void SwitchFlashlight(bool on) { }
 }
 public class ForceScanColorOnItem : MonoBehaviour
 {
@@ -100,6 +102,7 @@ public class ForceScanColorOnItem : MonoBehaviour
 }
 public class GameNetworkManager : MonoBehaviour
 {
+    [MethodImpl(MethodImplOptions.NoInlining)] public void Start() { }
     public PlayerControllerB localPlayerController;
     public static GameNetworkManager Instance;
 
@@ -109,6 +112,7 @@ public class GameNetworkManager : MonoBehaviour
 }
 public class GrabbableObject : NetworkBehaviour
 {
+    [MethodImpl(MethodImplOptions.NoInlining)] public virtual void OnBroughtToShip() { }
     public bool hasBeenHeld;
     public bool isBeingUsed;
     public bool isHeld;
@@ -127,20 +131,21 @@ public class GrabbableObject : NetworkBehaviour
     public virtual void ItemActivate(bool used, bool buttonDown = true) { }
     public virtual void PocketItem() { }
     public virtual void SetControlTipsForItem() { }
-    public virtual void SetScrapValue(int setValueTo) { }
-    public virtual void Start() { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public virtual void SetScrapValue(int setValueTo) { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public virtual void Start() { }
     public virtual void Update() { }
     public void PlayDropSFX() { }
 }
 public class HUDManager : NetworkBehaviour
 {
+    public int nextBoxIndex;
     public List<GrabbableObject> itemsToBeDisplayed;
     public ScrapItemBox[] ScrapItemBoxes;
     public static HUDManager Instance;
     public TextMeshProUGUI[] controlTipLines;
-    public void AddTextToChatOnServer(string chatMessage, int playerId = -1) { }
-    public void ChangeControlTipMultiple(string allLines, bool holdingItem = false, Item itemProperties = null) { }
-    public void DisplayNewScrapFound() { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void AddTextToChatOnServer(string chatMessage, int playerId = -1) { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void ChangeControlTipMultiple(string allLines, bool holdingItem = false, Item itemProperties = null) { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void DisplayNewScrapFound() { }
     public void DisplayTip(string headerText, string bodyText, bool isWarning = false, bool useSave = false, string prefsKey = "LC_Tip1") { }
     public void ShakeCamera(ScreenShakeType shakeType) { }
 }
@@ -177,24 +182,30 @@ public class LungProp : GrabbableObject
 {
     public bool isLungDocked;
     public IEnumerator DisconnectFromMachinery() { yield break; }
-    public override void EquipItem() { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public override void EquipItem() { }
 }
 public class ManualCameraRenderer : NetworkBehaviour
 {
+    [MethodImpl(MethodImplOptions.NoInlining)] public bool MeetsCameraEnabledConditions(PlayerControllerB player) { return true; }
     public bool playerIsInCaves;
     public GameObject LostSignalUI;
 }
 public class MaskedPlayerEnemy : EnemyAI
 {
+    [MethodImpl(MethodImplOptions.NoInlining)] public override void Start() { base.Start(); }
 }
 public class MeteorShowers : NetworkBehaviour
 {
-    public void SetStartMeteorShower() { }
+    /// <summary>Schedules tonight's meteor shower at a normalized time of day.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)] public void SetStartMeteorShower()
+    {
+        if (TimeOfDay.Instance != null) TimeOfDay.Instance.meteorShowerAtTime = Random.Range(0.25f, 0.75f);
+    }
 }
 public class MouthDogAI : EnemyAI
 {
-    public override void DetectNoise(Vector3 noisePosition, float noiseLoudness, int timesPlayedInOneSpot = 0, int noiseID = 0) { }
-    public override void OnCollideWithEnemy(Collider other, EnemyAI collidedEnemy = null) { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public override void DetectNoise(Vector3 noisePosition, float noiseLoudness, int timesPlayedInOneSpot = 0, int noiseID = 0) { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public override void OnCollideWithEnemy(Collider other, EnemyAI collidedEnemy = null) { }
 }
 public class PlaceableObjectsSurface : NetworkBehaviour
 {
@@ -211,16 +222,16 @@ public class PlayAudioAnimationEvent : MonoBehaviour
 {
     public AudioSource audioToPlay;
     public AudioSource audioToPlayB;
-    public void Start() { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void Start() { }
 }
 public class RadMechAI : EnemyAI
 {
     public GameObject spotlight;
-    public IEnumerator FlickerFace() { yield break; }
+    [MethodImpl(MethodImplOptions.NoInlining)] public IEnumerator FlickerFace() { yield break; }
     public Material defaultMat;
     public Material spotlightMat;
-    public void DisableSpotlight() { }
-    public void EnableSpotlight() { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void DisableSpotlight() { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void EnableSpotlight() { }
 }
 [Serializable]
 public class RandomAudioClip
@@ -248,7 +259,7 @@ public class RoundManager : NetworkBehaviour
     public Vector3 GetNavMeshPosition(Vector3 pos, NavMeshHit navMeshHit = default(NavMeshHit), float sampleRadius = 5, int areaMask = -1) { return default; }
     public Vector3 GetRandomNavMeshPositionInBoxPredictable(Vector3 pos, float radius = 10, NavMeshHit navHit = default(NavMeshHit), System.Random randomSeed = null, int layerMask = -1, float verticalScale = 1) { return default; }
     public Vector3 PositionEdgeCheck(Vector3 navMeshPos, float objectWidth) { return default; }
-    public void SyncScrapValuesClientRpc(NetworkObjectReference spawnedScrap, int allScrapValue) { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void SyncScrapValuesClientRpc(NetworkObjectReference spawnedScrap, int allScrapValue) { }
 }
 public class SandWormAI : EnemyAI
 {
@@ -281,8 +292,8 @@ public class SelectableLevel : ScriptableObject
 }
 public class ShipBuildModeManager : NetworkBehaviour
 {
-    public void StoreObjectServerRpc(NetworkObjectReference objectRef, int playerWhoStored) { }
-    public void StoreShipObjectClientRpc(NetworkObjectReference objectRef, int unlockableID, int playerWhoStored) { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void StoreObjectServerRpc(NetworkObjectReference objectRef, int playerWhoStored) { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void StoreShipObjectClientRpc(NetworkObjectReference objectRef, int unlockableID, int playerWhoStored) { }
 }
 public class ShipLights : NetworkBehaviour
 {
@@ -298,10 +309,10 @@ public class SoundManager : NetworkBehaviour
     public PlayerControllerB localPlayer;
     public static SoundManager Instance;
     public string[] pitchFilterNames;
-    public void PlayAmbientSound(bool syncedForAllPlayers = false, bool playInsanitySounds = false) { }
-    public void PlayRandomOutsideMusic(bool eveningMusic = false) { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void PlayAmbientSound(bool syncedForAllPlayers = false, bool playInsanitySounds = false) { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void PlayRandomOutsideMusic(bool eveningMusic = false) { }
     public void PlaySoundAroundLocalPlayer(AudioClip clip, float volume) { }
-    public void SetOutsideMusicValues() { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void SetOutsideMusicValues() { }
     public void SetPlayerPitch(float pitch, int playerObjNum) { }
 }
 [Serializable]
@@ -331,9 +342,9 @@ public class StartOfRound : NetworkBehaviour
     public UnityEvent CameraSwitchEvent;
     public UnityEvent<PlayerControllerB> playerTeleportedEvent;
     public UnlockablesList unlockablesList;
-    public void EndGameServerRpc(int playerClientId) { }
-    public void ReturnUnlockableFromStorageClientRpc(int unlockableID) { }
-    public void ReturnUnlockableFromStorageServerRpc(int unlockableID) { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void EndGameServerRpc(int playerClientId) { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void ReturnUnlockableFromStorageClientRpc(int unlockableID) { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void ReturnUnlockableFromStorageServerRpc(int unlockableID) { }
 
     void Awake() => Instance = this;
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -373,15 +384,15 @@ public class TimeOfDay : NetworkBehaviour
     public float meteorShowerAtTime;
     public float normalizedTimeOfDay;
     public float totalTime;
-    public IEnumerator playSoundDelayed(AudioClip clip, float delay, bool playRandomDaytimeMusic = false) { yield break; }
-    public IEnumerator PlayTimeMusicDelayed(AudioClip clip, float delay, bool playRandomDaytimeMusic = false) { yield break; }
+    [MethodImpl(MethodImplOptions.NoInlining)] public IEnumerator playSoundDelayed(AudioClip clip, float delay, bool playRandomDaytimeMusic = false) { yield break; }
+    [MethodImpl(MethodImplOptions.NoInlining)] public IEnumerator PlayTimeMusicDelayed(AudioClip clip, float delay, bool playRandomDaytimeMusic = false) { yield break; }
     public int numberOfHours;
     public SelectableLevel currentLevel;
     public static TimeOfDay Instance;
-    public void OnHourChanged(int amount = 1) { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void OnHourChanged(int amount = 1) { }
     public void SetInsideLightingDimness(bool doNotLerp = false, bool setDimnessToZero = false) { }
-    public void TimeOfDayEvents() { }
-    public void Update() { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void TimeOfDayEvents() { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void Update() { }
 }
 public class Turret : NetworkBehaviour
 {
@@ -401,9 +412,9 @@ public class VehicleController : NetworkBehaviour
 {
     public bool magnetedToShip;
     public Rigidbody mainRigidbody;
-    public void Awake() { }
-    public void OnDisable() { }
-    public void Start() { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void Awake() { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void OnDisable() { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void Start() { }
 }
 public class WalkieTalkie : GrabbableObject
 {

@@ -1,5 +1,7 @@
 // Stand-in for UnityEngine's AudioModule: state holders. Nothing is heard; a source keeps clip, volume, pitch,
 // loop, time and isPlaying (a clip that isn't looping stops at its end), and records its one-shots.
+using System.Runtime.CompilerServices;
+
 namespace UnityEngine;
 
 public class AudioClip : Object
@@ -31,12 +33,13 @@ public class AudioSource : Behaviour
     /// <summary>Stand-in only: the one-shots played on this source (clip, volume scale), in order.</summary>
     public readonly List<(AudioClip clip, float volumeScale)> oneShots = new List<(AudioClip, float)>();
 
-    public void Play() { if (isActiveAndEnabled) { playing = true; time = 0f; } }
-    public void PlayDelayed(float delay) => Play();
-    public void PlayScheduled(double time) => Play();
-    public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);
-    public void PlayOneShot(AudioClip clip, float volumeScale) { if (clip != null && isActiveAndEnabled) oneShots.Add((clip, volumeScale)); }
-    public void Stop() => playing = false;
+    [MethodImpl(MethodImplOptions.NoInlining)] public void Play() { if (isActiveAndEnabled) { playing = true; time = 0f; } }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void Play(ulong delay) => Play();
+    [MethodImpl(MethodImplOptions.NoInlining)] public void PlayDelayed(float delay) => Play();
+    [MethodImpl(MethodImplOptions.NoInlining)] public void PlayScheduled(double time) => Play();
+    [MethodImpl(MethodImplOptions.NoInlining)] public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);
+    [MethodImpl(MethodImplOptions.NoInlining)] public void PlayOneShot(AudioClip clip, float volumeScale) { if (clip != null && isActiveAndEnabled) oneShots.Add((clip, volumeScale)); }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void Stop() => playing = false;
     public void Pause() => playing = false;
     public void GetOutputData(float[] s, int c) => Array.Clear(s, 0, s.Length);
 

@@ -512,8 +512,10 @@ internal static class Engine
         if (obj is GameObject go)
         {
             foreach (var child in go.transform.children.ToArray()) DestroyNow(child.gameObject);
-            foreach (var c in go.components.ToArray()) DestroyNow(c);
+            foreach (var c in go.components.ToArray()) if (!(c is Transform)) DestroyNow(c);
             go.transform.parentRef?.children.Remove(go.transform);
+            go.transform.destroyed = true;
+            Object.Live.Remove(go.transform);
         }
         else if (obj is Transform t) { DestroyNow(t.gameObject); return; }
         else if (obj is Behaviour b)

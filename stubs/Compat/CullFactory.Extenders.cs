@@ -1,5 +1,0 @@
-namespace CullFactory.Extenders;
-
-public partial class TeleportExtender
-{
-}
