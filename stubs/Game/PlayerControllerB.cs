@@ -1,3 +1,4 @@
+// Stand-in for the game's PlayerControllerB: the members the plug-in uses, with plain bodies doing what their names say.
 namespace GameNetcodeStuff;
 
 public class PlayerControllerB : NetworkBehaviour

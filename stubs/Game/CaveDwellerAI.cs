@@ -1,0 +1,7 @@
+// Stand-in for the game's CaveDwellerAI: the members the plug-in uses, with plain bodies doing what their names say.
+public class CaveDwellerAI : EnemyAI
+{
+    public bool inTransformingAnimation;
+    public GameObject adultContainer;
+    public void TransformIntoAdult() { }
+}

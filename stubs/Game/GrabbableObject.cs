@@ -1,0 +1,27 @@
+// Stand-in for the game's GrabbableObject: the members the plug-in uses, with plain bodies doing what their names say.
+public class GrabbableObject : NetworkBehaviour
+{
+    [MethodImpl(MethodImplOptions.NoInlining)] public virtual void OnBroughtToShip() { }
+    public bool hasBeenHeld;
+    public bool isBeingUsed;
+    public bool isHeld;
+    public bool isHeldByEnemy;
+    public bool isInFactory;
+    public bool isInShipRoom;
+    public bool isPocketed;
+    public bool itemUsedUp;
+    public int scrapValue;
+    public Item itemProperties;
+    public PlayerControllerB playerHeldBy;
+    public Transform radarIcon;
+    public virtual void DiscardItem() { }
+    public virtual void EquipItem() { }
+    public virtual void GrabItem() { }
+    public virtual void ItemActivate(bool used, bool buttonDown = true) { }
+    public virtual void PocketItem() { }
+    public virtual void SetControlTipsForItem() { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public virtual void SetScrapValue(int setValueTo) { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public virtual void Start() { }
+    public virtual void Update() { }
+    public void PlayDropSFX() { }
+}

@@ -1,0 +1,7 @@
+// Stand-in for the game's SandWormAI: the members the plug-in uses, with plain bodies doing what their names say.
+public class SandWormAI : EnemyAI
+{
+    public bool emerged;
+    public bool inEmergingState;
+    public void StartEmergeAnimation() { }
+}
