@@ -1,11 +1,14 @@
-// Stand-in for the game's GameNetworkManager: the members the plug-in uses, with plain bodies doing what their names say.
+// Stand-in for the game's GameNetworkManager: the session object holding the local player.
 public class GameNetworkManager : MonoBehaviour
 {
-    [MethodImpl(MethodImplOptions.NoInlining)] public void Start() { }
-    public PlayerControllerB localPlayerController;
     public static GameNetworkManager Instance;
+    public PlayerControllerB localPlayerController;
 
     void Awake() => Instance = this;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Start() { }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Disconnect() { }
 }

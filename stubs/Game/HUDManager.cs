@@ -1,14 +1,46 @@
-// Stand-in for the game's HUDManager: the members the plug-in uses, with plain bodies doing what their names say.
+// Stand-in for the game's HUDManager: chat, control tips, tips, the scrap-collected boxes and camera shake. The
+// texts are kept as the HUD would show them.
 public class HUDManager : NetworkBehaviour
 {
-    public int nextBoxIndex;
-    public List<GrabbableObject> itemsToBeDisplayed;
-    public ScrapItemBox[] ScrapItemBoxes;
     public static HUDManager Instance;
-    public TextMeshProUGUI[] controlTipLines;
-    [MethodImpl(MethodImplOptions.NoInlining)] public void AddTextToChatOnServer(string chatMessage, int playerId = -1) { }
-    [MethodImpl(MethodImplOptions.NoInlining)] public void ChangeControlTipMultiple(string allLines, bool holdingItem = false, Item itemProperties = null) { }
-    [MethodImpl(MethodImplOptions.NoInlining)] public void DisplayNewScrapFound() { }
-    public void DisplayTip(string headerText, string bodyText, bool isWarning = false, bool useSave = false, string prefsKey = "LC_Tip1") { }
-    public void ShakeCamera(ScreenShakeType shakeType) { }
+    public int nextBoxIndex;
+    public List<GrabbableObject> itemsToBeDisplayed = new List<GrabbableObject>();
+    public ScrapItemBox[] ScrapItemBoxes = new ScrapItemBox[0];
+    public TextMeshProUGUI[] controlTipLines = new TextMeshProUGUI[0];
+    public List<string> ChatMessageHistory = new List<string>();
+    public TextMeshProUGUI tipsPanelHeader;
+    public TextMeshProUGUI tipsPanelBody;
+    public List<ScreenShakeType> cameraShakes = new List<ScreenShakeType>();
+
+    void Awake() => Instance = this;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void AddTextToChatOnServer(string chatMessage, int playerId = -1) => ChatMessageHistory.Add(chatMessage);
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void ChangeControlTipMultiple(string[] allLines, bool holdingItem = false, Item itemProperties = null)
+    {
+        for (int i = 0; i < controlTipLines.Length; i++)
+            controlTipLines[i].text = allLines != null && i < allLines.Length ? allLines[i] : "";
+    }
+
+    /// <summary>Shows the next queued item in the next scrap box.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void DisplayNewScrapFound()
+    {
+        if (itemsToBeDisplayed.Count == 0 || ScrapItemBoxes.Length == 0) return;
+        var item = itemsToBeDisplayed[0];
+        itemsToBeDisplayed.RemoveAt(0);
+        var box = ScrapItemBoxes[nextBoxIndex];
+        if (box.headerText != null && item != null) box.headerText.text = item.itemProperties.itemName + " collected!";
+        nextBoxIndex = (nextBoxIndex + 1) % ScrapItemBoxes.Length;
+    }
+
+    public void DisplayTip(string headerText, string bodyText, bool isWarning = false, bool useSave = false, string prefsKey = "LC_Tip1")
+    {
+        if (tipsPanelHeader != null) tipsPanelHeader.text = headerText;
+        if (tipsPanelBody != null) tipsPanelBody.text = bodyText;
+    }
+
+    public void ShakeCamera(ScreenShakeType shakeType) => cameraShakes.Add(shakeType);
 }

@@ -38,10 +38,26 @@ public class PlayerControllerB : NetworkBehaviour
     public ulong playerClientId;
     public Vector3 externalForceAutoFade;
     [MethodImpl(MethodImplOptions.NoInlining)] public void ChangeHelmetLight(int lightNumber, bool enable = true) { }
-    public void DamagePlayer(int damageNumber, bool hasDamageSFX = true, bool callRPC = true, CauseOfDeath causeOfDeath = CauseOfDeath.Unknown, int deathAnimation = 0, bool fallDamage = false, Vector3 force = default(Vector3)) { }
+    public int health = 100;
+    public CauseOfDeath causeOfDeath;
+
+    /// <summary>Takes health; at 0 the player dies with that cause.</summary>
+    public void DamagePlayer(int damageNumber, bool hasDamageSFX = true, bool callRPC = true, CauseOfDeath causeOfDeath = CauseOfDeath.Unknown, int deathAnimation = 0, bool fallDamage = false, Vector3 force = default(Vector3))
+    {
+        if (isPlayerDead || !isPlayerControlled) return;
+        health = Mathf.Max(0, health - damageNumber);
+        if (health > 0) return;
+        isPlayerDead = true;
+        isPlayerControlled = false;
+        this.causeOfDeath = causeOfDeath;
+    }
     public void DespawnHeldObject() { }
     public void DiscardHeldObject(bool placeObject = false, NetworkObject parentObjectTo = null, Vector3 placePosition = default(Vector3), bool matchRotationOfParent = true) { }
-    public void JumpToFearLevel(float targetFearLevel, bool onlyGoUp = true) { }
+    public void JumpToFearLevel(float targetFearLevel, bool onlyGoUp = true)
+    {
+        var round = StartOfRound.Instance;
+        if (round != null && (!onlyGoUp || targetFearLevel > round.fearLevel)) round.fearLevel = targetFearLevel;
+    }
     [MethodImpl(MethodImplOptions.NoInlining)] public void SetHoverTipAndCurrentInteractTrigger() { }
     [MethodImpl(MethodImplOptions.NoInlining)] public void SetItemInElevator(bool droppedInShipRoom, bool droppedInElevator, GrabbableObject gObject) { }
     [MethodImpl(MethodImplOptions.NoInlining)] public void SetSpectatedPlayerEffects(bool allowDeath = false) { }

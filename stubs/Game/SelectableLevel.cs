@@ -1,10 +1,11 @@
-// Stand-in for the game's SelectableLevel: the members the plug-in uses, with plain bodies doing what their names say.
+// Stand-in for the game's SelectableLevel: a moon, with its day speed and spawnable enemies.
 public class SelectableLevel : ScriptableObject
 {
-    public float DaySpeedMultiplier;
+    public string PlanetName = "";
+    public string sceneName = "";
+    public float DaySpeedMultiplier = 1f;
     public float OffsetFromGlobalTime;
-    public List<SpawnableEnemyWithRarity> DaytimeEnemies;
-    public List<SpawnableEnemyWithRarity> Enemies;
-    public List<SpawnableEnemyWithRarity> OutsideEnemies;
-    public string sceneName;
+    public List<SpawnableEnemyWithRarity> Enemies = new List<SpawnableEnemyWithRarity>();
+    public List<SpawnableEnemyWithRarity> OutsideEnemies = new List<SpawnableEnemyWithRarity>();
+    public List<SpawnableEnemyWithRarity> DaytimeEnemies = new List<SpawnableEnemyWithRarity>();
 }

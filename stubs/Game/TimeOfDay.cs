@@ -1,23 +1,72 @@
-// Stand-in for the game's TimeOfDay: the members the plug-in uses, with plain bodies doing what their names say.
+// Stand-in for the game's TimeOfDay: the day's clock. Update moves global time at the moon's speed, works out the
+// planet time and the normalized time of day, and raises the hour events.
 public class TimeOfDay : NetworkBehaviour
 {
+    public static TimeOfDay Instance;
     public Animator sunAnimator;
     public AudioSource TimeOfDayMusic;
     public bool timeHasStarted;
-    public float CalculatePlanetTime(SelectableLevel level) { return default; }
     public float currentDayTime;
     public float globalTime;
-    public float globalTimeSpeedMultiplier;
-    public float meteorShowerAtTime;
+    public float globalTimeSpeedMultiplier = 1f;
+    public float meteorShowerAtTime = -1f;
     public float normalizedTimeOfDay;
+    public float lengthOfHours = 60f;
+    public int numberOfHours = 18;
+    public int hour;
     public float totalTime;
-    [MethodImpl(MethodImplOptions.NoInlining)] public IEnumerator playSoundDelayed(AudioClip clip, float delay, bool playRandomDaytimeMusic = false) { yield break; }
-    [MethodImpl(MethodImplOptions.NoInlining)] public IEnumerator PlayTimeMusicDelayed(AudioClip clip, float delay, bool playRandomDaytimeMusic = false) { yield break; }
-    public int numberOfHours;
     public SelectableLevel currentLevel;
-    public static TimeOfDay Instance;
-    [MethodImpl(MethodImplOptions.NoInlining)] public void OnHourChanged(int amount = 1) { }
+
+    void Awake()
+    {
+        Instance = this;
+        totalTime = lengthOfHours * numberOfHours;
+    }
+
+    public float CalculatePlanetTime(SelectableLevel level) =>
+        Mathf.Clamp((globalTime + level.OffsetFromGlobalTime) * level.DaySpeedMultiplier, 0f, totalTime);
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Update()
+    {
+        if (!timeHasStarted || currentLevel == null) return;
+        globalTime += Time.deltaTime * globalTimeSpeedMultiplier;
+        currentDayTime = CalculatePlanetTime(currentLevel);
+        normalizedTimeOfDay = totalTime > 0f ? currentDayTime / totalTime : 0f;
+        TimeOfDayEvents();
+    }
+
+    /// <summary>The day's events: the hour turns.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void TimeOfDayEvents()
+    {
+        int now = Mathf.FloorToInt(normalizedTimeOfDay * numberOfHours);
+        if (now > hour) OnHourChanged(now - hour);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void OnHourChanged(int amount = 1) => hour += amount;
+
+    internal void ResetClock()
+    {
+        timeHasStarted = false;
+        globalTime = currentDayTime = normalizedTimeOfDay = 0f;
+        hour = 0;
+    }
+
     public void SetInsideLightingDimness(bool doNotLerp = false, bool setDimnessToZero = false) { }
-    [MethodImpl(MethodImplOptions.NoInlining)] public void TimeOfDayEvents() { }
-    [MethodImpl(MethodImplOptions.NoInlining)] public void Update() { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public IEnumerator playSoundDelayed(AudioClip clip, float delay, bool playRandomDaytimeMusic = false)
+    {
+        yield return new WaitForSeconds(delay);
+        if (TimeOfDayMusic != null) { TimeOfDayMusic.clip = clip; TimeOfDayMusic.Play(); }
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public IEnumerator PlayTimeMusicDelayed(AudioClip clip, float delay, bool playRandomDaytimeMusic = false)
+    {
+        yield return new WaitForSeconds(delay);
+        if (TimeOfDayMusic != null) { TimeOfDayMusic.clip = clip; TimeOfDayMusic.Play(); }
+    }
 }

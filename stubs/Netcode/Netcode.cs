@@ -86,11 +86,11 @@ public struct NetworkTime
 
 public class NetworkObject : MonoBehaviour
 {
-    public bool IsSpawned { get; private set; }
-    public ulong NetworkObjectId { get; private set; }
-    public ulong OwnerClientId { get; private set; }
+    [field: NonSerialized] public bool IsSpawned { get; private set; }
+    [field: NonSerialized] public ulong NetworkObjectId { get; private set; }
+    [field: NonSerialized] public ulong OwnerClientId { get; private set; }
     public bool IsOwner => OwnerClientId == NetworkManager.Singleton?.LocalClientId;
-    bool destroyWithScene;
+    [NonSerialized] bool destroyWithScene;
 
     IEnumerable<NetworkBehaviour> Behaviours() =>
         GetComponentsInChildren<NetworkBehaviour>(true).Where(b => b.GetComponentInParent<NetworkObject>(true) == this);
@@ -138,7 +138,7 @@ public class SpawnStateException : Exception { public SpawnStateException(string
 
 public abstract class NetworkBehaviour : MonoBehaviour
 {
-    bool spawned;
+    [NonSerialized] bool spawned;
     public NetworkManager NetworkManager => NetworkManager.Singleton;
     public NetworkObject NetworkObject => GetComponentInParent<NetworkObject>(true);
     public bool IsServer => NetworkManager != null && NetworkManager.IsServer;

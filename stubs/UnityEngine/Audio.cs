@@ -18,7 +18,7 @@ public class AudioClip : Object
 
 public class AudioSource : Behaviour
 {
-    bool playing;
+    [NonSerialized] bool playing;
     public AudioClip clip { get; set; }
     public bool isPlaying => playing && isActiveAndEnabled;
     public bool loop { get; set; }

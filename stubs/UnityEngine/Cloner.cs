@@ -13,6 +13,7 @@ internal static class Cloner
         if (original == null) throw new ArgumentException("The Object you want to instantiate is null.");
         var map = new Dictionary<Object, Object>();
         GameObject root = original switch { GameObject g => g, Component c => c.gameObject, _ => null };
+        if (original is Material material) return (T)(Object)new Material(material) { name = material.name + "(Clone)" };
         if (root == null)
         {
             var copy = (Object)Activator.CreateInstance(original.GetType(), true);
@@ -80,11 +81,16 @@ internal static class Cloner
     static IEnumerable<FieldInfo> SerializedFields(Type type)
     {
         for (var t = type; t != null && t != typeof(Object) && t != typeof(object); t = t.BaseType)
+        {
+            // The stand-ins' own components keep their state in fields and auto-properties, which
+            // Unity's native serializer would save: all of them are copied.
+            bool standIn = t.Assembly == typeof(Object).Assembly;
             foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
             {
-                if (f.IsInitOnly || f.IsDefined(typeof(NonSerializedAttribute)) || f.Name.Contains("k__BackingField") && !f.IsDefined(typeof(SerializeField))) continue;
-                if (f.IsPublic || f.IsDefined(typeof(SerializeField))) yield return f;
+                if (f.IsInitOnly || f.IsDefined(typeof(NonSerializedAttribute))) continue;
+                if (standIn || f.IsPublic || f.IsDefined(typeof(SerializeField))) yield return f;
             }
+        }
     }
 
     static void CopyFields(object src, object dst, Dictionary<Object, Object> map)
@@ -118,7 +124,8 @@ internal static class Cloner
         var type = v.GetType();
         if (type.IsPrimitive || type.IsEnum) return v;
         if (type.IsValueType && type.Namespace != null && type.Namespace.StartsWith("UnityEngine") && !HasObjectFields(type)) return v;
-        var copy = type.IsValueType ? v : Activator.CreateInstance(type, true);
+        var copy = type.IsValueType ? v : type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null
+            ? Activator.CreateInstance(type, true) : System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(type);
         if (type.IsValueType) copy = RuntimeHelpers(v);
         CopyFields(v, copy, map);
         return copy;

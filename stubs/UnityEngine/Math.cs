@@ -437,6 +437,7 @@ public class Keyframe
 public class AnimationCurve
 {
     public List<Keyframe> keys = new List<Keyframe>();
+    public AnimationCurve() { }
     public AnimationCurve(params Keyframe[] keys) { this.keys.AddRange(keys); }
 
     public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd)

@@ -160,7 +160,7 @@ public class GameObject : Object
 
 public class Component : Object
 {
-    internal GameObject gameObjectRef;
+    [NonSerialized] internal GameObject gameObjectRef;
     public GameObject gameObject => gameObjectRef;
     public Transform transform => gameObjectRef?.transform;
     public string tag { get => gameObject.tag; set => gameObject.tag = value; }
@@ -209,7 +209,7 @@ public class Component : Object
 
 public class Transform : Component, IEnumerable
 {
-    internal Transform parentRef;
+    [NonSerialized] internal Transform parentRef;
     internal readonly List<Transform> children = new List<Transform>();
     Vector3 localPos;
     Quaternion localRot = Quaternion.identity;
@@ -302,7 +302,7 @@ public class Transform : Component, IEnumerable
 public class Behaviour : Component
 {
     internal bool isEnabled = true;
-    internal bool awoken, started, enabledCalled;
+    [NonSerialized] internal bool awoken, started, enabledCalled;
     public bool enabled
     {
         get => isEnabled;

@@ -180,7 +180,7 @@ namespace UnityEngine
 
     public class ParticleSystem : Component
     {
-        bool playing;
+        [NonSerialized] bool playing;
         public bool isPlaying => playing;
         public bool IsAlive(bool withChildren) => playing;
         public EmissionModule emission => new EmissionModule { owner = this };
@@ -381,8 +381,8 @@ namespace UnityEngine.VFX
         readonly Dictionary<string, float> floats = new Dictionary<string, float>();
         public VisualEffectAsset visualEffectAsset { get; set; }
         /// <summary>Stand-in only: whether Play was called more recently than Stop.</summary>
-        public bool playing { get; private set; }
-        public int playCount { get; private set; }
+        [field: NonSerialized] public bool playing { get; private set; }
+        [field: NonSerialized] public int playCount { get; private set; }
         public void Play() { playing = true; playCount++; }
         public void Stop() => playing = false;
         public void Reinit() => playing = false;
