@@ -1,0 +1,37 @@
+using System;
+using System.Collections.Generic;
+using BepInEx.Configuration;
+using Example;
+using TemporalStormWeather.API;
+
+namespace TemporalStormWeather.Tests;
+
+/// <summary>Helper: a test that plays a host round the way the example does, and ends the session after it.
+/// Config values a test changes are put back.</summary>
+public abstract class RoundTest : IDisposable
+{
+    readonly List<Action> restore = new();
+    protected Round round;
+
+    protected Round StartShip(int daysSpent = 0) => round = GameHost.StartShip(daysSpent);
+
+    protected void Configure<T>(ConfigEntry<T> entry, T value)
+    {
+        var old = entry.Value;
+        restore.Add(() => entry.Value = old);
+        entry.Value = value;
+    }
+
+    protected static float Server() { TemporalInstabilityAPI.GetServerInstabilityLevel(out var v); return v; }
+    protected static float Client() { TemporalInstabilityAPI.GetClientInstabilityLevel(out var v); return v; }
+
+    public void Dispose()
+    {
+        if (round != null)
+        {
+            if (round.Weather != null) GameHost.Leave(round);
+            GameHost.Quit(round);
+        }
+        foreach (var undo in restore) undo();
+    }
+}
