@@ -1,7 +1,0 @@
-using ScandalLib.Scripts;
-namespace ScandalLib.Interfaces;
-
-public partial interface IPlayerManager
-{
-    PlayerZone CurrentPlayerZone { get; }
-}

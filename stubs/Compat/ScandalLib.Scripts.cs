@@ -1,9 +1,0 @@
-namespace ScandalLib.Scripts;
-
-public partial class VehicleManager
-{
-}
-public class PlayerZone : MonoBehaviour
-{
-    public bool playerInZone;
-}
