@@ -3,5 +3,13 @@ public class LungProp : GrabbableObject
 {
     public bool isLungDocked;
     public IEnumerator DisconnectFromMachinery() { yield break; }
-    [MethodImpl(MethodImplOptions.NoInlining)] public override void EquipItem() { }
+    /// <summary>Taken by a player: a docked apparatus is pulled from the machinery.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public override void EquipItem()
+    {
+        base.EquipItem();
+        if (!isLungDocked) return;
+        isLungDocked = false;
+        StartCoroutine(DisconnectFromMachinery());
+    }
 }
