@@ -92,7 +92,7 @@ namespace Example
             round.RoundManager.mapPropsContainer = new GameObject("Environment");
 
             // The local player, with its camera.
-            var playerObject = new GameObject("Player") { layer = LayerMask.NameToLayer("Player") };
+            var playerObject = new GameObject("Player") { layer = LayerMask.NameToLayer("Player"), tag = "Player" };
             playerObject.AddComponent<NetworkObject>();
             var player = playerObject.AddComponent<PlayerControllerB>();
             var body = playerObject.AddComponent<CapsuleCollider>();

@@ -6,7 +6,17 @@ public class PlayerControllerB : NetworkBehaviour
     public Animator playerBodyAnimator;
     public AudioSource currentVoiceChatAudioSource;
     public bool equippedUsableItemQE;
-    public bool HasLineOfSightToPosition(Vector3 pos, float width = 45, int range = 60, float proximityAwareness = -1, int layerMask = -1) { return default; }
+    /// <summary>Whether the point lies within range and within width degrees of the player's view (or within
+    /// proximityAwareness), with nothing on the layer mask (the room and colliders by default) in between.</summary>
+    public bool HasLineOfSightToPosition(Vector3 pos, float width = 45, int range = 60, float proximityAwareness = -1, int layerMask = -1)
+    {
+        if (layerMask == -1) layerMask = StartOfRound.Instance.collidersAndRoomMaskAndDefault;
+        var view = gameplayCamera.transform;
+        float distance = Vector3.Distance(transform.position, pos);
+        float angle = Mathf.Acos(Mathf.Clamp(Vector3.Dot(view.forward, (pos - view.position).normalized), -1f, 1f)) * Mathf.Rad2Deg;
+        return distance < range && (angle < width || distance < proximityAwareness)
+            && !Physics.Raycast(view.position, pos - view.position, out _, Vector3.Distance(view.position, pos), layerMask, QueryTriggerInteraction.Ignore);
+    }
     public bool holdingWalkieTalkie;
     public bool inVehicleAnimation;
     public bool isCrouching;

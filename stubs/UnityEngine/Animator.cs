@@ -1,6 +1,7 @@
 // Stand-in for UnityEngine's AnimationModule: the Animator keeps parameters, triggers and the current state of
 // each layer. No clip runs; where a clip would fire an animation event, the host registers it on a state or a
-// trigger (AddEvent) and the Animator calls that method on its GameObject's behaviours as the frames pass.
+// trigger (AddEvent) and the Animator calls that method on its GameObject's behaviours as the frames pass. The
+// events belong to the clips, which live in the controller: every copy of the Animator shares them.
 using System.Linq;
 
 namespace UnityEngine;
@@ -8,15 +9,16 @@ namespace UnityEngine;
 public class Animator : Behaviour
 {
     class Timeline { public string key; public float time; }
-    class AnimEvent { public float time; public string function; public object parameter; }
+    internal class AnimEvent { public float time; public string function; public object parameter; }
 
     readonly Dictionary<int, object> parameters = new Dictionary<int, object>();
     readonly HashSet<int> triggers = new HashSet<int>();
-    readonly Dictionary<string, List<AnimEvent>> events = new Dictionary<string, List<AnimEvent>>();
+    Dictionary<string, List<AnimEvent>> events => (runtimeAnimatorController ??= new RuntimeAnimatorController()).events;
     readonly List<Timeline> running = new List<Timeline>();
     /// <summary>Stand-in only: layer names, and the states each layer holds.</summary>
     public readonly List<string> layers = new List<string> { "Base Layer" };
-    public readonly Dictionary<int, HashSet<int>> states = new Dictionary<int, HashSet<int>>();
+    /// <summary>Stand-in only: the declared states as "layer:hash" (a list, which copies of the Animator keep).</summary>
+    public List<string> states = new List<string>();
     /// <summary>Stand-in only: the state each layer last entered.</summary>
     public readonly Dictionary<int, int> currentState = new Dictionary<int, int>();
     /// <summary>Stand-in only: every trigger set, in order.</summary>
@@ -31,8 +33,8 @@ public class Animator : Behaviour
     /// <summary>Stand-in only: declares a state on a layer.</summary>
     public void AddState(string name, int layer = 0)
     {
-        if (!states.TryGetValue(layer, out var set)) states[layer] = set = new HashSet<int>();
-        set.Add(StringToHash(name));
+        string state = layer + ":" + StringToHash(name);
+        if (!states.Contains(state)) states.Add(state);
     }
 
     /// <summary>Stand-in only: an animation event at a time (seconds) into a state or after a trigger.</summary>
@@ -43,7 +45,7 @@ public class Animator : Behaviour
         list.Add(new AnimEvent { time = time, function = function, parameter = parameter });
     }
 
-    public bool HasState(int layer, int hash) => states.TryGetValue(layer, out var set) && set.Contains(hash);
+    public bool HasState(int layer, int hash) => states.Contains(layer + ":" + hash);
     public bool GetBool(string n) => GetBool(StringToHash(n));
     public bool GetBool(int id) => parameters.TryGetValue(id, out var v) && v is bool b && b;
     public float GetFloat(int id) => parameters.TryGetValue(id, out var v) && v is float f ? f : 0f;
@@ -101,4 +103,8 @@ public class Animator : Behaviour
     void Update() { if (isActiveAndEnabled) Update(Time.deltaTime); }
 }
 
-public class RuntimeAnimatorController : Object { }
+public class RuntimeAnimatorController : Object
+{
+    /// <summary>Stand-in only: the clips' animation events, by state or trigger.</summary>
+    internal readonly Dictionary<string, List<Animator.AnimEvent>> events = new Dictionary<string, List<Animator.AnimEvent>>();
+}

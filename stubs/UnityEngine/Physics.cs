@@ -1,6 +1,7 @@
 // Stand-in for UnityEngine's PhysicsModule: queries answer from the enabled colliders in the scene (box, sphere,
 // capsule; a mesh or terrain collider by its bounds), honouring layer masks and trigger rules; trigger colliders
-// send OnTriggerEnter/Exit when they start and stop overlapping another collider. No simulation runs.
+// send OnTriggerEnter/Exit when they start and stop overlapping another collider, and OnTriggerStay each frame while
+// they overlap. No simulation runs.
 using System.Linq;
 
 namespace UnityEngine;
@@ -280,6 +281,7 @@ public static class Physics
                 if (o != t && !o.transform.IsChildOf(t.transform) && t.bounds.Intersects(o.bounds)) now.Add((t, o));
         foreach (var pair in now.Where(p => !touching.Contains(p)).ToList()) Notify(pair, "OnTriggerEnter");
         foreach (var pair in touching.Where(p => !now.Contains(p)).ToList()) Notify(pair, "OnTriggerExit");
+        foreach (var pair in now) Notify(pair, "OnTriggerStay");
         touching.Clear();
         touching.UnionWith(now);
     }
