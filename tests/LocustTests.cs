@@ -163,8 +163,6 @@ public class LocustTests : RoundTest
 
         // An Eyeless Dog doesn't bite a locust it runs into, nor hunt a noise at one; it does both to other enemies.
         var dog = new GameObject("MouthDog").AddComponent<MouthDogAI>();
-        dog.enemyType = ScriptableObject.CreateInstance<EnemyType>();
-        dog.enemyType.stunTimeMultiplier = 1f;
         dog.OnCollideWithEnemy(null, locust);
         Assert.Equal(2, locust.enemyHP);
         dog.DetectNoise(locust.transform.position + Vector3.forward, 1f);

@@ -48,7 +48,6 @@ namespace Bundles
             type.PowerLevel = power;
             type.MaxCount = maxCount;
             type.canBeStunned = true;
-            type.stunTimeMultiplier = 1f;
             var root = GameObject.CreateAsset(type.name);
             root.AddComponent<NetworkObject>();
             root.AddComponent<NavMeshAgent>();

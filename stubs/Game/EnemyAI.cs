@@ -118,7 +118,7 @@ public class EnemyAI : NetworkBehaviour
     {
         if (stunnedIndefinitely <= 0)
         {
-            if (stunNormalizedTimer >= 0f) stunNormalizedTimer -= Time.deltaTime / enemyType.stunTimeMultiplier;
+            if (stunNormalizedTimer >= 0f) stunNormalizedTimer -= Time.deltaTime / (enemyType != null ? enemyType.stunTimeMultiplier : 1f);
             else
             {
                 stunnedByPlayer = null;

@@ -4,7 +4,7 @@ public class EnemyType : ScriptableObject
     public bool canBeStunned;
     public bool spawningDisabled;
     public float PowerLevel;
-    public float stunTimeMultiplier;
+    public float stunTimeMultiplier = 1f;
     public GameObject enemyPrefab;
     public int MaxCount;
     public int numberSpawned;
