@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using BepInEx;
 using BepInEx.Bootstrap;
+using DigitalRuby.ThunderAndLightning;
 using GameNetcodeStuff;
 using TemporalStormWeather;
 using Unity.Netcode;
@@ -90,6 +91,23 @@ namespace Example
             round.StartOfRound.shipLandingPosition = ship.transform;
             round.StartOfRound.elevatorTransform = ship.transform;
             round.RoundManager.mapPropsContainer = new GameObject("Environment");
+
+            // The ship's lights, its map screen with the Lost Signal screen, and the stormy weather's targeted
+            // lightning (inactive until a moon is stormy).
+            round.StartOfRound.shipRoomLights = System<ShipLights>(ship);
+            round.StartOfRound.mapScreen = System<ManualCameraRenderer>(ship);
+            round.StartOfRound.mapScreen.LostSignalUI = new GameObject("LostSignalUI");
+            round.StartOfRound.mapScreen.LostSignalUI.transform.SetParent(round.StartOfRound.mapScreen.transform, false);
+            round.StartOfRound.mapScreen.LostSignalUI.SetActive(false);
+            var stormy = System<StormyWeather>(round.TimeOfDay.gameObject);
+            var thunder = stormy.targetedThunder = System<LightningBoltPrefabScript>(stormy.gameObject);
+            thunder.Source = new GameObject("Source");
+            thunder.Source.transform.SetParent(thunder.transform, false);
+            thunder.Destination = new GameObject("Destination");
+            thunder.Destination.transform.SetParent(thunder.transform, false);
+            stormy.targetedStrikeAudio = System<AudioSource>(stormy.gameObject);
+            stormy.explosionEffectParticle = System<ParticleSystem>(stormy.gameObject);
+            stormy.gameObject.SetActive(false);
 
             // The local player, with its camera.
             var playerObject = new GameObject("Player") { layer = LayerMask.NameToLayer("Player") };

@@ -1,14 +1,15 @@
 // The example: BepInEx loads the plug-in, then the game plays one Temporal Storm day as host, with the player
 // inside the facility for part of it, and leaves. The plug-in's log lines print as they come, and the server
-// and client instability once every in-game hour.
+// and client instability once every in-game hour; the Thunderlord roars when the level reaches 100.
 using System;
 using Example;
 using TemporalStormWeather.API;
 
-var round = GameHost.StartShip(daysSpent: 3);
+var round = GameHost.StartShip(daysSpent: 25);
 Console.WriteLine($"Landing on {round.Moon.PlanetName} (day {round.StartOfRound.gameStats.daysSpent}) under a Temporal Storm");
 GameHost.Land(round);
 int lastHour = -1;
+bool roared = false;
 float dayLength = round.TimeOfDay.totalTime / round.Moon.DaySpeedMultiplier;
 GameHost.Run(dayLength, t =>
 {
@@ -18,6 +19,12 @@ GameHost.Run(dayLength, t =>
     {
         GameHost.SetPlayerInside(round, inside);
         Console.WriteLine(inside ? "-- The player enters the facility" : "-- The player leaves the facility");
+    }
+    // The Thunderlord's roar puts the player's fear to full.
+    if (!roared && round.StartOfRound.fearLevel >= 1f)
+    {
+        roared = true;
+        Console.WriteLine("-- The Thunderlord roars");
     }
     if (round.TimeOfDay.hour == lastHour) return;
     lastHour = round.TimeOfDay.hour;

@@ -3,5 +3,6 @@ public class CaveDwellerAI : EnemyAI
 {
     public bool inTransformingAnimation;
     public GameObject adultContainer;
-    public void TransformIntoAdult() { }
+    /// <summary>The baby Maneater grows into the adult.</summary>
+    public void TransformIntoAdult() { if (adultContainer != null) adultContainer.SetActive(true); }
 }

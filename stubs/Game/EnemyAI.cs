@@ -41,7 +41,16 @@ public class EnemyAI : NetworkBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)] public virtual void KillEnemy(bool destroy = false) { }
     public virtual void OnCollideWithPlayer(Collider other) { }
     public virtual void OnCollideWithEnemy(Collider other, EnemyAI collidedEnemy = null) { }
-    public virtual void SetEnemyStunned(bool setToStunned, float setToStunTime = 1, PlayerControllerB setStunnedByPlayer = null) { }
+    /// <summary>Stuns the enemy for that time (not again within half a second of a stun), or ends the stun.</summary>
+    public virtual void SetEnemyStunned(bool setToStunned, float setToStunTime = 1, PlayerControllerB setStunnedByPlayer = null)
+    {
+        if (isEnemyDead || enemyType == null || !enemyType.canBeStunned) return;
+        if (!setToStunned) { stunNormalizedTimer = 0f; stunnedByPlayer = null; return; }
+        if (postStunInvincibilityTimer > 0f) return;
+        stunnedByPlayer = setStunnedByPlayer;
+        postStunInvincibilityTimer = 0.5f;
+        stunNormalizedTimer = setToStunTime;
+    }
     [MethodImpl(MethodImplOptions.NoInlining)] public virtual void Start() { }
     public virtual void Update() { }
     public void KillEnemyOnOwnerClient(bool overrideDestroy = false) { }

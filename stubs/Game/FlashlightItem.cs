@@ -7,5 +7,19 @@ public class FlashlightItem : GrabbableObject
     public int flashlightTypeID;
     public Light flashlightBulb;
     public static int globalFlashlightInterferenceLevel;
-    [MethodImpl(MethodImplOptions.NoInlining)] public void SwitchFlashlight(bool on) { }
+    float initialIntensity = -1f;
+    [MethodImpl(MethodImplOptions.NoInlining)] public void SwitchFlashlight(bool on)
+    {
+        isBeingUsed = on;
+        if (flashlightBulb != null) flashlightBulb.enabled = on;
+    }
+
+    /// <summary>Interference (its own or the global level) makes the bulb flicker at 1 and go dark from 2.</summary>
+    public override void Update()
+    {
+        if (flashlightBulb == null) return;
+        if (initialIntensity < 0f) initialIntensity = flashlightBulb.intensity;
+        int interference = Mathf.Max(flashlightInterferenceLevel, globalFlashlightInterferenceLevel);
+        flashlightBulb.intensity = interference >= 2 ? 0f : interference == 1 ? Random.Range(0f, initialIntensity) : initialIntensity;
+    }
 }

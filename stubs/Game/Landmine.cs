@@ -2,5 +2,5 @@
 public class Landmine : NetworkBehaviour
 {
     public bool hasExploded;
-    public void ExplodeMineServerRpc() { }
+    public void ExplodeMineServerRpc() => hasExploded = true;
 }

@@ -2,6 +2,7 @@
 public class LungProp : GrabbableObject
 {
     public bool isLungDocked;
-    public IEnumerator DisconnectFromMachinery() { yield break; }
+    /// <summary>The apparatus is pulled out of the machinery: it is no longer docked.</summary>
+    public IEnumerator DisconnectFromMachinery() { isLungDocked = false; yield break; }
     [MethodImpl(MethodImplOptions.NoInlining)] public override void EquipItem() { }
 }

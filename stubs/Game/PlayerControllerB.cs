@@ -37,7 +37,13 @@ public class PlayerControllerB : NetworkBehaviour
     public Transform playerGlobalHead;
     public ulong playerClientId;
     public Vector3 externalForceAutoFade;
-    [MethodImpl(MethodImplOptions.NoInlining)] public void ChangeHelmetLight(int lightNumber, bool enable = true) { }
+    /// <summary>Switches to that helmet light (the others go off).</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)] public void ChangeHelmetLight(int lightNumber, bool enable = true)
+    {
+        foreach (var light in allHelmetLights) light.enabled = false;
+        helmetLight = allHelmetLights[lightNumber];
+        helmetLight.enabled = enable;
+    }
     public int health = 100;
     public CauseOfDeath causeOfDeath;
 

@@ -3,5 +3,6 @@ public class SandWormAI : EnemyAI
 {
     public bool emerged;
     public bool inEmergingState;
-    public void StartEmergeAnimation() { }
+    /// <summary>The Earth Leviathan starts to emerge from the ground.</summary>
+    public void StartEmergeAnimation() => inEmergingState = true;
 }

@@ -2,5 +2,5 @@
 public class SteamValveHazard : NetworkBehaviour
 {
     public bool valveHasCracked;
-    public void CrackValve() { }
+    public void CrackValve() => valveHasCracked = true;
 }

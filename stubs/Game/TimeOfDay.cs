@@ -1,5 +1,5 @@
 // Stand-in for the game's TimeOfDay: the day's clock. Update moves global time at the moon's speed, works out the
-// planet time and the normalized time of day, and raises the hour events.
+// planet time and the normalized time of day, turns the sun to it and raises the hour events.
 public class TimeOfDay : NetworkBehaviour
 {
     public static TimeOfDay Instance;
@@ -33,6 +33,7 @@ public class TimeOfDay : NetworkBehaviour
         globalTime += Time.deltaTime * globalTimeSpeedMultiplier;
         currentDayTime = CalculatePlanetTime(currentLevel);
         normalizedTimeOfDay = totalTime > 0f ? currentDayTime / totalTime : 0f;
+        if (sunAnimator != null) sunAnimator.SetFloat("timeOfDay", normalizedTimeOfDay);
         TimeOfDayEvents();
     }
 

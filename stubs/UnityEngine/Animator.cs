@@ -1,6 +1,7 @@
 // Stand-in for UnityEngine's AnimationModule: the Animator keeps parameters, triggers and the current state of
 // each layer. No clip runs; where a clip would fire an animation event, the host registers it on a state or a
-// trigger (AddEvent) and the Animator calls that method on its GameObject's behaviours as the frames pass.
+// trigger (AddEvent) and the Animator calls that method on its GameObject's behaviours as the frames pass. The
+// events belong to the clips, which live in the controller: every copy of the Animator shares them.
 using System.Linq;
 
 namespace UnityEngine;
@@ -8,11 +9,11 @@ namespace UnityEngine;
 public class Animator : Behaviour
 {
     class Timeline { public string key; public float time; }
-    class AnimEvent { public float time; public string function; public object parameter; }
+    internal class AnimEvent { public float time; public string function; public object parameter; }
 
     readonly Dictionary<int, object> parameters = new Dictionary<int, object>();
     readonly HashSet<int> triggers = new HashSet<int>();
-    readonly Dictionary<string, List<AnimEvent>> events = new Dictionary<string, List<AnimEvent>>();
+    Dictionary<string, List<AnimEvent>> events => (runtimeAnimatorController ??= new RuntimeAnimatorController()).events;
     readonly List<Timeline> running = new List<Timeline>();
     /// <summary>Stand-in only: layer names, and the states each layer holds.</summary>
     public readonly List<string> layers = new List<string> { "Base Layer" };
@@ -101,4 +102,8 @@ public class Animator : Behaviour
     void Update() { if (isActiveAndEnabled) Update(Time.deltaTime); }
 }
 
-public class RuntimeAnimatorController : Object { }
+public class RuntimeAnimatorController : Object
+{
+    /// <summary>Stand-in only: the clips' animation events, by state or trigger.</summary>
+    internal readonly Dictionary<string, List<Animator.AnimEvent>> events = new Dictionary<string, List<Animator.AnimEvent>>();
+}
