@@ -9,6 +9,7 @@ using GameNetcodeStuff;
 using TemporalStormWeather;
 using Unity.Netcode;
 using UnityEngine;
+using TMPro;
 using Object = UnityEngine.Object;
 
 namespace Example
@@ -79,6 +80,8 @@ namespace Example
             round.SoundManager.ambienceAudio = System<AudioSource>(round.SoundManager.gameObject);
             round.SoundManager.localAmbienceAudio = System<AudioSource>(round.SoundManager.gameObject);
             round.TimeOfDay.TimeOfDayMusic = System<AudioSource>(round.TimeOfDay.gameObject);
+            round.HUDManager.controlTipLines = Enumerable.Range(0, 4).Select(i => System<TextMeshProUGUI>(round.HUDManager.gameObject)).ToArray();
+            round.StartOfRound.unlockablesList = Bundles.Furniture.ShipUnlockables;
 
             // The ship: its room bounds and landing spot.
             var ship = new GameObject("HangarShip");
@@ -100,6 +103,8 @@ namespace Example
             var camera = System<Camera>(playerObject);
             camera.transform.localPosition = new Vector3(0f, 1.6f, 0f);
             player.gameplayCamera = camera;
+            player.cursorTip = System<TextMeshProUGUI>(round.HUDManager.gameObject);
+            player.cursorIcon = System<UnityEngine.UI.Image>(round.HUDManager.gameObject);
             player.isPlayerControlled = true;
             player.ItemSlots = new GrabbableObject[4];
             playerObject.GetComponent<NetworkObject>().Spawn();

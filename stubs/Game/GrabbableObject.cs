@@ -18,8 +18,10 @@ public class GrabbableObject : NetworkBehaviour
     public virtual void EquipItem() { }
     public virtual void GrabItem() { }
     public virtual void ItemActivate(bool used, bool buttonDown = true) { }
-    public virtual void PocketItem() { }
-    public virtual void SetControlTipsForItem() { }
+    /// <summary>Put away into the holder's inventory.</summary>
+    public virtual void PocketItem() { isPocketed = true; }
+    /// <summary>Shows the item's tool tips on the HUD's control tip lines.</summary>
+    public virtual void SetControlTipsForItem() => HUDManager.Instance.ChangeControlTipMultiple(itemProperties.toolTips, true, itemProperties);
     [MethodImpl(MethodImplOptions.NoInlining)] public virtual void SetScrapValue(int setValueTo) { }
     [MethodImpl(MethodImplOptions.NoInlining)] public virtual void Start() { }
     public virtual void Update() { }

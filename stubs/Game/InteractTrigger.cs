@@ -8,4 +8,12 @@ public class InteractTrigger : NetworkBehaviour
     public InteractEvent onInteract;
     public Sprite disabledHoverIcon;
     public string disabledHoverTip;
+    public string hoverTip;
+
+    /// <summary>The player uses the trigger: its onInteract event runs with that player, if it can be used.</summary>
+    public void Interact(Transform playerTransform)
+    {
+        if (!interactable) return;
+        onInteract?.Invoke(playerTransform.GetComponent<PlayerControllerB>());
+    }
 }

@@ -51,14 +51,80 @@ public class PlayerControllerB : NetworkBehaviour
         isPlayerControlled = false;
         this.causeOfDeath = causeOfDeath;
     }
-    public void DespawnHeldObject() { }
-    public void DiscardHeldObject(bool placeObject = false, NetworkObject parentObjectTo = null, Vector3 placePosition = default(Vector3), bool matchRotationOfParent = true) { }
+    /// <summary>The held item is destroyed (used up): its slot empties and its network object despawns.</summary>
+    public void DespawnHeldObject()
+    {
+        var item = currentlyHeldObjectServer;
+        if (item == null) return;
+        SetObjectAsNoLongerHeld(item);
+        item.NetworkObject.Despawn();
+    }
+    /// <summary>Drops the held item at the player's feet, or places it under a parent at a local position.</summary>
+    public void DiscardHeldObject(bool placeObject = false, NetworkObject parentObjectTo = null, Vector3 placePosition = default(Vector3), bool matchRotationOfParent = true)
+    {
+        var item = currentlyHeldObjectServer;
+        if (item == null) return;
+        item.DiscardItem();
+        SetObjectAsNoLongerHeld(item);
+        if (placeObject && parentObjectTo != null)
+        {
+            item.transform.SetParent(parentObjectTo.transform, false);
+            item.transform.localPosition = placePosition;
+            if (matchRotationOfParent) item.transform.localRotation = Quaternion.identity;
+        }
+        else item.transform.position = transform.position;
+    }
+    void SetObjectAsNoLongerHeld(GrabbableObject item)
+    {
+        item.isHeld = false;
+        item.isPocketed = false;
+        item.playerHeldBy = null;
+        ItemSlots[currentItemSlot] = null;
+        currentlyHeldObjectServer = null;
+        isHoldingObject = false;
+    }
+    /// <summary>A grab the server has allowed: the item goes into the first free slot, which becomes the held one.</summary>
+    public void GrabObjectClientRpc(bool grabValidated, NetworkObjectReference grabbedObject)
+    {
+        if (!grabValidated || !grabbedObject.TryGet(out var networkObject) || !networkObject.TryGetComponent(out GrabbableObject item)) return;
+        int slot = Array.IndexOf(ItemSlots, null);
+        if (slot < 0) return;
+        item.playerHeldBy = this;
+        item.isHeld = true;
+        item.hasBeenHeld = true;
+        item.GrabItem();
+        SwitchToItemSlot(slot, item);
+    }
+    /// <summary>Changes the held slot: the item held before is pocketed, the slot's item is equipped.</summary>
+    public void SwitchToItemSlot(int slot, GrabbableObject fillSlotWithItem = null)
+    {
+        if (fillSlotWithItem != null) ItemSlots[slot] = fillSlotWithItem;
+        if (currentlyHeldObjectServer != null && currentlyHeldObjectServer != ItemSlots[slot]) currentlyHeldObjectServer.PocketItem();
+        currentItemSlot = slot;
+        currentlyHeldObjectServer = ItemSlots[slot];
+        isHoldingObject = currentlyHeldObjectServer != null;
+        if (currentlyHeldObjectServer == null) return;
+        currentlyHeldObjectServer.isPocketed = false;
+        currentlyHeldObjectServer.EquipItem();
+    }
     public void JumpToFearLevel(float targetFearLevel, bool onlyGoUp = true)
     {
         var round = StartOfRound.Instance;
         if (round != null && (!onlyGoUp || targetFearLevel > round.fearLevel)) round.fearLevel = targetFearLevel;
     }
-    [MethodImpl(MethodImplOptions.NoInlining)] public void SetHoverTipAndCurrentInteractTrigger() { }
+    public float grabDistance = 3f;
+    /// <summary>The look ray from the camera: an InteractTrigger within reach becomes the hovered one and the cursor
+    /// shows its hover tip, or its disabled tip where it can't be used.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SetHoverTipAndCurrentInteractTrigger()
+    {
+        previousHoveringOverTrigger = hoveringOverTrigger;
+        hoveringOverTrigger = null;
+        var view = gameplayCamera.transform;
+        if (Physics.Raycast(view.position, view.forward, out var hit, grabDistance, LayerMask.GetMask("InteractableObject"), QueryTriggerInteraction.Collide))
+            hoveringOverTrigger = hit.collider.GetComponent<InteractTrigger>();
+        if (cursorTip != null) cursorTip.text = hoveringOverTrigger == null ? "" : hoveringOverTrigger.interactable ? hoveringOverTrigger.hoverTip : hoveringOverTrigger.disabledHoverTip;
+    }
     [MethodImpl(MethodImplOptions.NoInlining)] public void SetItemInElevator(bool droppedInShipRoom, bool droppedInElevator, GrabbableObject gObject) { }
     [MethodImpl(MethodImplOptions.NoInlining)] public void SetSpectatedPlayerEffects(bool allowDeath = false) { }
 }

@@ -75,6 +75,14 @@ public class StartOfRound : NetworkBehaviour
             unlockablesList.unlockables[unlockableID].inStorage = false;
     }
 
+    /// <summary>Places an unlocked piece of ship furniture: its prefab at the ship, spawned.</summary>
+    public void SpawnUnlockable(int unlockableIndex)
+    {
+        var go = Object.Instantiate(unlockablesList.unlockables[unlockableIndex].prefabObject, elevatorTransform.position, elevatorTransform.rotation);
+        go.GetComponent<NetworkObject>().Spawn();
+        SpawnedShipUnlockables[unlockableIndex] = go;
+    }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override void OnDestroy() { if (Instance == this) Instance = null; }
 }

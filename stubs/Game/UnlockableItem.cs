@@ -3,4 +3,6 @@
 public class UnlockableItem
 {
     public bool inStorage;
+    public GameObject prefabObject;
+    public string unlockableName;
 }
