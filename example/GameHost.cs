@@ -7,9 +7,9 @@ using BepInEx;
 using BepInEx.Bootstrap;
 using GameNetcodeStuff;
 using TemporalStormWeather;
+using TMPro;
 using Unity.Netcode;
 using UnityEngine;
-using TMPro;
 using Object = UnityEngine.Object;
 
 namespace Example

@@ -52,7 +52,7 @@ public class ResonatorTests : RoundTest
         Assert.Equal("Start Resonator : [E]", ShipHands.Hover(round, StartButton));
         ShipHands.Interact(round);
         Assert.Equal("[Resonator already active]", StartButton.disabledHoverTip);
-        // The start clip (2 s) plays first, then the song fades in, and the horn pulses with it.
+        // The start clip (2 s) plays first, then the song fades in (the horn pulses with its output: blank art is silent).
         GameHost.Run(3f);
         var song = cylinder.SongAudioSource;
         Assert.True(song.isPlaying);
