@@ -9,6 +9,9 @@ using GameNetcodeStuff;
 using TemporalStormWeather;
 using Unity.Netcode;
 using UnityEngine;
+using UnityEngine.Rendering;
+using UnityEngine.Rendering.HighDefinition;
+using UnityEngine.SceneManagement;
 using Object = UnityEngine.Object;
 
 namespace Example
@@ -26,6 +29,8 @@ namespace Example
         public SelectableLevel Moon;
         /// <summary>The Temporal Storm's effect object in the level, inactive until the weather runs.</summary>
         public GameObject Weather;
+        /// <summary>The root of the moon's own scene (its sun and its sky and fog volume), loaded while landed.</summary>
+        public GameObject Level;
         /// <summary>Where the facility's interior lies (the player is inside the factory there).</summary>
         public Vector3 FacilityPosition = new Vector3(0f, -200f, 0f);
     }
@@ -140,6 +145,19 @@ namespace Example
                 .Select(i => Node("OutsideAINode" + i, Quaternion.Euler(0f, i * 15f, 0f) * new Vector3(0f, 0f, 40f + 8f * (i % 6)))).ToArray();
             round.RoundManager.insideAINodes = Enumerable.Range(0, 16)
                 .Select(i => Node("InsideAINode" + i, round.FacilityPosition + new Vector3(-60f + 8f * i, 0f, 10f * (i % 4)))).ToArray();
+
+            // The moon's scene: the game's sun (its texture and eclipse parts) and the level's sky and fog volume.
+            round.Level = new GameObject(round.Moon.sceneName);
+            SceneManager.MoveGameObjectToScene(round.Level, SceneManager.CreateScene(round.Moon.sceneName));
+            var sun = new GameObject("SunAnimContainer");
+            sun.transform.SetParent(round.Level.transform, false);
+            sun.AddComponent<animatedSun>();
+            foreach (var part in new[] { "SunTexture", "EclipseObject" }) new GameObject(part).transform.SetParent(sun.transform, false);
+            var fog = new GameObject("Sky and Fog Global Volume");
+            fog.transform.SetParent(round.Level.transform, false);
+            var profile = ScriptableObject.CreateInstance<VolumeProfile>();
+            profile.components.Add(ScriptableObject.CreateInstance<Fog>());
+            fog.AddComponent<Volume>().profile = profile;
         }
 
         /// <summary>The lever is pulled, the level loads and the ship lands: the weather's effect object is enabled.</summary>
@@ -178,6 +196,7 @@ namespace Example
             if (round.Weather != null) round.Weather.SetActive(false);
             round.StartOfRound.ShipHasLeft();
             foreach (Transform child in round.RoundManager.mapPropsContainer.transform) Object.Destroy(child.gameObject);
+            if (round.Level != null) Object.Destroy(round.Level);
             round.Weather = null;
             Time.Step(FrameSeconds);
         }

@@ -13,6 +13,9 @@ public abstract class RoundTest : IDisposable
     readonly List<Action> restore = new();
     protected Round round;
 
+    // The plug-in is loaded first, so config entries exist when a test configures them.
+    protected RoundTest() => GameHost.LoadPlugin();
+
     protected Round StartShip(int daysSpent = 0) => round = GameHost.StartShip(daysSpent);
 
     protected void Configure<T>(ConfigEntry<T> entry, T value)

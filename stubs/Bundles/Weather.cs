@@ -66,6 +66,7 @@ namespace Bundles
             storm.Set("skyGear", new TemporalStorm.SkyGearSettings { PositionConstraint = sky, Transforms = gears });
             storm.Set("itemEffects", new TemporalStorm.ItemEffectSettings { OpaqueMaterial = Material("ItemEffectOpaque"), TransparentMaterial = Material("ItemEffectTransparent"), StatusClip = Clip("ItemStatus", 1f) });
             storm.Set("screenWarp", new TemporalStorm.ScreenWarpSettings { Shader = new Shader { name = "TemporalStorm/ScreenWarp" } });
+            Sky.Build(root, storm);
             return root;
         }
 

@@ -38,7 +38,13 @@ public class EnemyAI : NetworkBehaviour
     public virtual void DetectNoise(Vector3 noisePosition, float noiseLoudness, int timesPlayedInOneSpot = 0, int noiseID = 0) { }
     public virtual void DoAIInterval() { }
     public virtual void HitEnemy(int force = 1, PlayerControllerB playerWhoHit = null, bool playHitSFX = false, int hitID = -1) { }
-    [MethodImpl(MethodImplOptions.NoInlining)] public virtual void KillEnemy(bool destroy = false) { }
+    /// <summary>The enemy dies (and its object goes when told to destroy it).</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public virtual void KillEnemy(bool destroy = false)
+    {
+        isEnemyDead = true;
+        if (destroy) Object.Destroy(gameObject);
+    }
     public virtual void OnCollideWithPlayer(Collider other) { }
     public virtual void OnCollideWithEnemy(Collider other, EnemyAI collidedEnemy = null) { }
     public virtual void SetEnemyStunned(bool setToStunned, float setToStunTime = 1, PlayerControllerB setStunnedByPlayer = null) { }

@@ -1,6 +1,6 @@
-// Stand-in for smaller UnityEngine modules: scenes, UnityEvents, navigation (every point is walkable; an agent
-// moves straight toward its destination at its speed each frame), constraints, audio mixer, UI and TextMeshPro,
-// and the editor's serialization attributes.
+// Stand-in for smaller UnityEngine modules: scenes (the active one and those the host creates), UnityEvents,
+// navigation (every point is walkable; an agent moves straight toward its destination at its speed each frame),
+// constraints, audio mixer, UI and TextMeshPro, and the editor's serialization attributes.
 using System.Linq;
 using System.Reflection;
 
@@ -9,9 +9,17 @@ namespace UnityEngine.SceneManagement
     public struct Scene
     {
         internal static Scene Active = new Scene { name = "SampleSceneRelay", valid = true };
-        bool valid;
+        internal bool valid;
         public string name { get; internal set; }
         public bool IsValid() => valid;
+    }
+
+    /// <summary>Scenes the host loads beside the active one (a moon's level scene): roots moved there report it.</summary>
+    public static class SceneManager
+    {
+        public static Scene GetActiveScene() => Scene.Active;
+        public static Scene CreateScene(string sceneName) => new Scene { name = sceneName, valid = true };
+        public static void MoveGameObjectToScene(GameObject go, Scene scene) => go.sceneRef = scene;
     }
 }
 

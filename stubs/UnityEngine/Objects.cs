@@ -3,6 +3,7 @@
 // with the stand-in-only call Time.Step.
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using UnityEngine.SceneManagement;
 
 namespace UnityEngine;
@@ -20,7 +21,7 @@ public class Object
 
     public Object() { Live.Add(this); }
 
-    public string name { get; set; } = "";
+    public virtual string name { get; set; } = "";
     public HideFlags hideFlags { get; set; }
     public int GetInstanceID() => instanceId;
 
@@ -119,7 +120,9 @@ public class GameObject : Object
     public bool CompareTag(string tag) => this.tag == tag;
     public bool activeSelf => active;
     public bool activeInHierarchy => !destroyed && active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
-    public Scene scene => IsAsset ? default : Scene.Active;
+    // Roots moved into a scene (SceneManager.MoveGameObjectToScene) hold it; the rest are in the active scene.
+    internal Scene? sceneRef;
+    public Scene scene => IsAsset ? default : transform.Root.gameObject.sceneRef ?? Scene.Active;
     public GameObject gameObject => this;
 
     public void SetActive(bool value)
@@ -163,6 +166,12 @@ public class Component : Object
     [NonSerialized] internal GameObject gameObjectRef;
     public GameObject gameObject => gameObjectRef;
     public Transform transform => gameObjectRef?.transform;
+    /// <summary>A component's name is its GameObject's.</summary>
+    public override string name
+    {
+        get => gameObjectRef != null ? gameObjectRef.name : base.name;
+        set { if (gameObjectRef != null) gameObjectRef.name = value; else base.name = value; }
+    }
     public string tag { get => gameObject.tag; set => gameObject.tag = value; }
     public bool CompareTag(string tag) => gameObject.tag == tag;
 
@@ -453,7 +462,7 @@ internal static class Engine
         }
     }
 
-    static void Report(Exception e)
+    internal static void Report(Exception e)
     {
         Errors.Add(e);
         Console.Error.WriteLine($"[Exception] {e}");
@@ -534,6 +543,7 @@ internal static class Engine
 
     internal static void Frame(float dt)
     {
+        MainThreadContext.Install();
         Time.deltaTime = dt;
         Time.time += dt;
         Time.frameCount++;
@@ -544,6 +554,7 @@ internal static class Engine
             Send(b, "Start");
         }
         foreach (var b in SceneBehaviours().ToArray()) if (b.isActiveAndEnabled && b.started) Send(b, "Update");
+        MainThreadContext.RunPosted();
         RunCoroutines(false);
         foreach (var b in SceneBehaviours().ToArray()) if (b.isActiveAndEnabled && b.started) Send(b, "LateUpdate");
         Physics.UpdateTriggers();
@@ -594,5 +605,50 @@ internal static class Engine
         }
         co.done = true;
         co.owner.coroutines.Remove(co);
+    }
+}
+
+/// <summary>Unity's UnitySynchronizationContext: code awaited on the main thread resumes there, in the frame loop
+/// after Update. Stand-in only: a frame waits (up to a few seconds) for async methods started on this context to
+/// post their continuations, so background work started in one frame resumes in that frame.</summary>
+internal sealed class MainThreadContext : SynchronizationContext
+{
+    static readonly MainThreadContext instance = new MainThreadContext();
+    readonly Queue<(SendOrPostCallback callback, object state)> posted = new Queue<(SendOrPostCallback, object)>();
+    int outstanding;
+
+    internal static void Install()
+    {
+        if (Current != instance) SetSynchronizationContext(instance);
+    }
+
+    public override void Post(SendOrPostCallback d, object state)
+    {
+        lock (posted) { posted.Enqueue((d, state)); Monitor.PulseAll(posted); }
+    }
+
+    public override void Send(SendOrPostCallback d, object state) => d(state);
+    public override void OperationStarted() => Interlocked.Increment(ref outstanding);
+    public override void OperationCompleted() { Interlocked.Decrement(ref outstanding); lock (posted) Monitor.PulseAll(posted); }
+
+    internal static void RunPosted()
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(5);
+        while (true)
+        {
+            (SendOrPostCallback callback, object state) next;
+            lock (instance.posted)
+            {
+                while (instance.posted.Count == 0)
+                {
+                    var left = deadline - DateTime.UtcNow;
+                    if (Volatile.Read(ref instance.outstanding) <= 0 || left <= TimeSpan.Zero) return;
+                    Monitor.Wait(instance.posted, left);
+                }
+                next = instance.posted.Dequeue();
+            }
+            try { next.callback(next.state); }
+            catch (Exception e) { Engine.Report(e); }
+        }
     }
 }

@@ -533,7 +533,7 @@ namespace TemporalStormWeather.TemporalStormManagers.Helpers
 
                 foreach (VolumeComponent volumeComponent in volume.profile.components)
                 {
-                    if (!volumeComponent.active || volumeComponent is not Fog)
+                    if (volumeComponent.active == enabled || volumeComponent is not Fog)
                     {
                         continue;
                     }
