@@ -67,6 +67,7 @@ namespace Bundles
             storm.Set("itemEffects", new TemporalStorm.ItemEffectSettings { OpaqueMaterial = Material("ItemEffectOpaque"), TransparentMaterial = Material("ItemEffectTransparent"), StatusClip = Clip("ItemStatus", 1f) });
             storm.Set("screenWarp", new TemporalStorm.ScreenWarpSettings { Shader = new Shader { name = "TemporalStorm/ScreenWarp" } });
             Thunderlord.Build(root, storm);
+            Sky.Build(root, storm);
             return root;
         }
 
