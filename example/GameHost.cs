@@ -7,6 +7,7 @@ using BepInEx;
 using BepInEx.Bootstrap;
 using GameNetcodeStuff;
 using TemporalStormWeather;
+using TMPro;
 using Unity.Netcode;
 using UnityEngine;
 using Object = UnityEngine.Object;
@@ -26,6 +27,8 @@ namespace Example
         public SelectableLevel Moon;
         /// <summary>The Temporal Storm's effect object in the level, inactive until the weather runs.</summary>
         public GameObject Weather;
+        /// <summary>The ship's own hum, a looping sound on the ship.</summary>
+        public AudioSource ShipAmbience;
         /// <summary>Where the facility's interior lies (the player is inside the factory there).</summary>
         public Vector3 FacilityPosition = new Vector3(0f, -200f, 0f);
     }
@@ -49,6 +52,9 @@ namespace Example
             Chainloader.PluginInfos[MyPluginInfo.PLUGIN_GUID] = Plugin.Info;
             return Plugin;
         }
+
+        /// <summary>A blank clip of that many seconds (the game's sounds are not needed to hear nothing).</summary>
+        static AudioClip Clip(string name, float seconds) => AudioClip.Create(name, (int)(seconds * 44100), 1, 44100, false);
 
         static T System<T>(GameObject parent) where T : Component
         {
@@ -79,6 +85,11 @@ namespace Example
             round.SoundManager.ambienceAudio = System<AudioSource>(round.SoundManager.gameObject);
             round.SoundManager.localAmbienceAudio = System<AudioSource>(round.SoundManager.gameObject);
             round.TimeOfDay.TimeOfDayMusic = System<AudioSource>(round.TimeOfDay.gameObject);
+            round.SoundManager.ambientClips = new[] { Clip("LevelAmbience", 4f) };
+            round.SoundManager.outsideMusicClips = new[] { Clip("OutsideMusic", 60f) };
+            round.TimeOfDay.timeOfDayCues = new[] { Clip("NoonCue", 8f), Clip("SundownCue", 8f), Clip("NightCue", 8f) };
+            round.HUDManager.tipsPanelHeader = System<TextMeshProUGUI>(round.HUDManager.gameObject);
+            round.HUDManager.tipsPanelBody = System<TextMeshProUGUI>(round.HUDManager.gameObject);
 
             // The ship: its room bounds and landing spot.
             var ship = new GameObject("HangarShip");
@@ -89,6 +100,10 @@ namespace Example
             round.StartOfRound.shipBounds = bounds;
             round.StartOfRound.shipLandingPosition = ship.transform;
             round.StartOfRound.elevatorTransform = ship.transform;
+            round.ShipAmbience = System<AudioSource>(ship);
+            round.ShipAmbience.clip = Clip("ShipHum", 10f);
+            round.ShipAmbience.loop = true;
+            round.ShipAmbience.Play();
             round.RoundManager.mapPropsContainer = new GameObject("Environment");
 
             // The local player, with its camera.
@@ -150,6 +165,7 @@ namespace Example
             round.Weather = Object.Instantiate(Bundles.Assets.TemporalStorm.EffectObject, round.RoundManager.mapPropsContainer.transform);
             round.StartOfRound.ShipHasLanded();
             round.Weather.SetActive(true);
+            round.RoundManager.SyncScrapValuesClientRpc(new NetworkObjectReference[0], new int[0]);
             Time.Step(FrameSeconds);
         }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Reflection;
 using BepInEx;
 using BepInEx.Bootstrap;
 using BepInEx.Logging;
@@ -60,6 +61,7 @@ namespace TemporalStormWeather
                          .Where(t => t.Namespace == typeof(StartOfRoundEvents).Namespace && t.IsDefined(typeof(HarmonyPatch), false)))
             {
                 harmony.CreateClassProcessor(type).Patch();
+                PatchStackedTargets(type);
             }
             if (hasCullFactory) harmony.CreateClassProcessor(typeof(CullFactoryCompat)).Patch();
             if (Chainloader.PluginInfos.ContainsKey(ModelReplacementApiGuid)) harmony.CreateClassProcessor(typeof(ModelReplacementAPICompat)).Patch();
@@ -68,6 +70,27 @@ namespace TemporalStormWeather
             DawnSaveManager.InitItemEffectSave();
             TemporalStormAssets.Load();
             mls.LogInfo($"{MyPluginInfo.PLUGIN_NAME} {MyPluginInfo.PLUGIN_VERSION} loaded");
+        }
+
+        /// <summary>BepInEx's HarmonyX patches every method that stacked [HarmonyPatch] attributes on one patch method
+        /// name; Lib.Harmony merges them into one target, so the others are patched here.</summary>
+        private void PatchStackedTargets(Type patchType)
+        {
+            var targetType = patchType.GetCustomAttribute<HarmonyPatch>().info.declaringType;
+            foreach (var method in AccessTools.GetDeclaredMethods(patchType))
+            {
+                var targets = method.GetCustomAttributes<HarmonyPatch>().ToList();
+                if (targets.Count < 2) continue;
+                foreach (var target in targets)
+                {
+                    var original = AccessTools.Method(targetType, target.info.methodName, target.info.argumentTypes);
+                    var patches = Harmony.GetPatchInfo(original);
+                    if (patches != null && patches.Prefixes.Concat(patches.Postfixes).Any(patch => patch.PatchMethod == method)) continue;
+                    harmony.Patch(original,
+                        prefix: method.IsDefined(typeof(HarmonyPrefix)) ? new HarmonyMethod(method) : null,
+                        postfix: method.IsDefined(typeof(HarmonyPostfix)) ? new HarmonyMethod(method) : null);
+                }
+            }
         }
     }
 }

@@ -25,7 +25,6 @@ namespace Bundles
             storm.Set("landingStingerSource", Source(root, "LandingStinger", Clip("TemporalStormStinger", 6f)));
             foreach (var (field, name) in new[] { ("lowInstability", "Low"), ("mediumInstability", "Medium"), ("highInstability", "High"), ("extremeInstability", "Extreme") })
                 storm.Set(field, new TemporalStorm.AudioLoopSettings { AudioSource = Source(root, name + "InstabilityLoop", null), AudioClip = Clip(name + "InstabilityLoop", 30f) });
-            storm.Set("pitchBlacklist", new TemporalStorm.PitchBlacklist());
             storm.Set("visuals", new TemporalStorm.VisualSettings
             {
                 PositionConstraint = Constraint(root, "StormVisuals"),
@@ -66,6 +65,7 @@ namespace Bundles
             storm.Set("skyGear", new TemporalStorm.SkyGearSettings { PositionConstraint = sky, Transforms = gears });
             storm.Set("itemEffects", new TemporalStorm.ItemEffectSettings { OpaqueMaterial = Material("ItemEffectOpaque"), TransparentMaterial = Material("ItemEffectTransparent"), StatusClip = Clip("ItemStatus", 1f) });
             storm.Set("screenWarp", new TemporalStorm.ScreenWarpSettings { Shader = new Shader { name = "TemporalStorm/ScreenWarp" } });
+            storm.Set("pitchBlacklist", Sound.PitchBlacklist(root));
             return root;
         }
 

@@ -1,5 +1,6 @@
 // Stand-in for the game's SoundManager: ambience, outside music and player voice pitches. Nothing is heard; the
-// sources keep what they play.
+// sources keep what they play. While a round is on, Update keeps the outside music going and the server plays an
+// ambient sound every so often.
 public class SoundManager : NetworkBehaviour
 {
     public static SoundManager Instance;
@@ -14,7 +15,21 @@ public class SoundManager : NetworkBehaviour
     public PlayerControllerB localPlayer;
     public string[] pitchFilterNames = { "PlayerVoicePitch0", "PlayerVoicePitch1", "PlayerVoicePitch2", "PlayerVoicePitch3" };
 
+    public float ambientSoundInterval = 40f;
+    float timeSinceAmbientSound;
+
     void Awake() => Instance = this;
+
+    void Update()
+    {
+        if (StartOfRound.Instance == null || StartOfRound.Instance.inShipPhase) return;
+        SetOutsideMusicValues();
+        if (!IsServer) return;
+        timeSinceAmbientSound += Time.deltaTime;
+        if (timeSinceAmbientSound < ambientSoundInterval) return;
+        timeSinceAmbientSound = 0f;
+        PlayAmbientSound(syncedForAllPlayers: true);
+    }
 
     /// <summary>Plays one of the level's ambient sounds on the ambience source.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -1,5 +1,6 @@
 // Stand-in for the game's TimeOfDay: the day's clock. Update moves global time at the moon's speed, works out the
-// planet time and the normalized time of day, and raises the hour events.
+// planet time and the normalized time of day, and raises the hour events; each quarter of the day opens with its
+// time-of-day music cue.
 public class TimeOfDay : NetworkBehaviour
 {
     public static TimeOfDay Instance;
@@ -16,6 +17,7 @@ public class TimeOfDay : NetworkBehaviour
     public int hour;
     public float totalTime;
     public SelectableLevel currentLevel;
+    public AudioClip[] timeOfDayCues = new AudioClip[0];
 
     void Awake()
     {
@@ -41,7 +43,13 @@ public class TimeOfDay : NetworkBehaviour
     public void TimeOfDayEvents()
     {
         int now = Mathf.FloorToInt(normalizedTimeOfDay * numberOfHours);
-        if (now > hour) OnHourChanged(now - hour);
+        if (now <= hour) return;
+        int quarter = hour * 4 / numberOfHours;
+        OnHourChanged(now - hour);
+        if (hour * 4 / numberOfHours == quarter || timeOfDayCues.Length == 0) return;
+        // A cue that a prefix skipped gives no routine to run.
+        var cue = PlayTimeMusicDelayed(timeOfDayCues[Mathf.Min(hour * 4 / numberOfHours, timeOfDayCues.Length) - 1], 0.5f, true);
+        if (cue != null) StartCoroutine(cue);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
