@@ -1,13 +1,19 @@
 // The example: BepInEx loads the plug-in, then the game plays one Temporal Storm day as host, with the player
-// inside the facility for part of it, and leaves. The plug-in's log lines print as they come, and the server
-// and client instability once every in-game hour.
+// inside the facility for part of it, and leaves. The plug-in's log lines print as they come, the storm's warnings
+// as they sound, and once every in-game hour the server and client instability, the storm loop playing and the
+// ship hum's pitch.
 using System;
+using System.Linq;
 using Example;
 using TemporalStormWeather.API;
 
 var round = GameHost.StartShip(daysSpent: 3);
 Console.WriteLine($"Landing on {round.Moon.PlanetName} (day {round.StartOfRound.gameStats.daysSpent}) under a Temporal Storm");
 GameHost.Land(round);
+UnityEngine.AudioSource Sound(string path) => round.Weather.transform.Find(path).GetComponent<UnityEngine.AudioSource>();
+if (Sound("LandingStinger").isPlaying) Console.WriteLine("-- The landing stinger plays");
+var warning = Sound("Warnings/WarningSource");
+UnityEngine.AudioClip lastWarning = null;
 int lastHour = -1;
 float dayLength = round.TimeOfDay.totalTime / round.Moon.DaySpeedMultiplier;
 GameHost.Run(dayLength, t =>
@@ -19,14 +25,21 @@ GameHost.Run(dayLength, t =>
         GameHost.SetPlayerInside(round, inside);
         Console.WriteLine(inside ? "-- The player enters the facility" : "-- The player leaves the facility");
     }
+    if (warning.isPlaying && warning.clip != lastWarning)
+        Console.WriteLine($"-- Warning {(lastWarning = warning.clip).name} sounds at volume {warning.volume:0.00}");
     if (round.TimeOfDay.hour == lastHour) return;
     lastHour = round.TimeOfDay.hour;
     TemporalInstabilityAPI.GetServerInstabilityLevel(out var server);
     TemporalInstabilityAPI.GetClientInstabilityLevel(out var client);
-    Console.WriteLine($"{6 + lastHour,2}:00  server instability {server,6:0.0}  client instability {client,6:0.0}");
+    var loop = new[] { "Low", "Medium", "High", "Extreme" }.Select(n => Sound(n + "InstabilityLoop")).FirstOrDefault(l => l.isPlaying);
+    Console.WriteLine($"{6 + lastHour,2}:00  server instability {server,6:0.0}  client instability {client,6:0.0}" +
+                      $"  loop {loop?.name ?? "-",-22} {loop?.volume ?? 0f:0.00}  ship hum pitch {round.ShipAmbience.pitch:0.00}");
 });
+var sound = round.SoundManager;
+Console.WriteLine($"Storm ambience played {sound.localAmbienceAudio.oneShots.Count} times, the game's own {sound.ambienceAudio.oneShots.Count}; " +
+                  $"outside music playing: {sound.musicSource.isPlaying}, time-of-day music playing: {round.TimeOfDay.TimeOfDayMusic.isPlaying}");
 GameHost.Leave(round);
 TemporalInstabilityAPI.GetServerInstabilityLevel(out var endServer);
 TemporalInstabilityAPI.GetClientInstabilityLevel(out var endClient);
-Console.WriteLine($"The ship has left: server instability {endServer:0.0}, client instability {endClient:0.0}");
+Console.WriteLine($"The ship has left: server instability {endServer:0.0}, client instability {endClient:0.0}, ship hum pitch {round.ShipAmbience.pitch:0.00}");
 GameHost.Quit(round);
