@@ -85,7 +85,7 @@ public class WarningTests : RoundTest
         try { GameHost.Land(round); }
         finally { warnings.Sources.BellSource = bell; }
         Level(95f, 12f);
-        Assert.False(Source("WarningSource").isPlaying);
+        Assert.Null(Source("WarningSource").clip);
         Assert.Empty(Source("BellSource").oneShots);
     }
 
