@@ -33,6 +33,8 @@ namespace Example
         public GameObject Weather;
         /// <summary>The root of the moon's own scene (its sun and its sky and fog volume), loaded while landed.</summary>
         public GameObject Level;
+        /// <summary>The ship's own hum, a looping sound on the ship.</summary>
+        public AudioSource ShipAmbience;
         /// <summary>Where the facility's interior lies (the player is inside the factory there).</summary>
         public Vector3 FacilityPosition = new Vector3(0f, -200f, 0f);
     }
@@ -56,6 +58,9 @@ namespace Example
             Chainloader.PluginInfos[MyPluginInfo.PLUGIN_GUID] = Plugin.Info;
             return Plugin;
         }
+
+        /// <summary>A blank clip of that many seconds (the game's sounds are not needed to hear nothing).</summary>
+        static AudioClip Clip(string name, float seconds) => AudioClip.Create(name, (int)(seconds * 44100), 1, 44100, false);
 
         static T System<T>(GameObject parent) where T : Component
         {
@@ -88,6 +93,11 @@ namespace Example
             round.TimeOfDay.TimeOfDayMusic = System<AudioSource>(round.TimeOfDay.gameObject);
             round.HUDManager.controlTipLines = Enumerable.Range(0, 4).Select(i => System<TextMeshProUGUI>(round.HUDManager.gameObject)).ToArray();
             round.StartOfRound.unlockablesList = Bundles.Furniture.ShipUnlockables;
+            round.SoundManager.ambientClips = new[] { Clip("LevelAmbience", 4f) };
+            round.SoundManager.outsideMusicClips = new[] { Clip("OutsideMusic", 60f) };
+            round.TimeOfDay.timeOfDayCues = new[] { Clip("NoonCue", 8f), Clip("SundownCue", 8f), Clip("NightCue", 8f) };
+            round.HUDManager.tipsPanelHeader = System<TextMeshProUGUI>(round.HUDManager.gameObject);
+            round.HUDManager.tipsPanelBody = System<TextMeshProUGUI>(round.HUDManager.gameObject);
 
             // The ship: its room bounds and landing spot.
             var ship = new GameObject("HangarShip");
@@ -98,6 +108,10 @@ namespace Example
             round.StartOfRound.shipBounds = bounds;
             round.StartOfRound.shipLandingPosition = ship.transform;
             round.StartOfRound.elevatorTransform = ship.transform;
+            round.ShipAmbience = System<AudioSource>(ship);
+            round.ShipAmbience.clip = Clip("ShipHum", 10f);
+            round.ShipAmbience.loop = true;
+            round.ShipAmbience.Play();
             round.RoundManager.mapPropsContainer = new GameObject("Environment");
 
             // The ship's lights, its map screen with the Lost Signal screen, and the stormy weather's targeted
@@ -191,6 +205,7 @@ namespace Example
             round.Weather = Object.Instantiate(Bundles.Assets.TemporalStorm.EffectObject, round.RoundManager.mapPropsContainer.transform);
             round.StartOfRound.ShipHasLanded();
             round.Weather.SetActive(true);
+            round.RoundManager.SyncScrapValuesClientRpc(new NetworkObjectReference[0], new int[0]);
             Time.Step(FrameSeconds);
         }
 
