@@ -24,7 +24,7 @@ namespace Example
         public HUDManager HUDManager;
         public PlayerControllerB LocalPlayer;
         public SelectableLevel Moon;
-        /// <summary>The Temporal Storm's effect object in the level, inactive until the weather runs.</summary>
+        /// <summary>The Temporal Storm's effect object in the ship scene, inactive until the weather runs.</summary>
         public GameObject Weather;
         /// <summary>Where the facility's interior lies (the player is inside the factory there).</summary>
         public Vector3 FacilityPosition = new Vector3(0f, -200f, 0f);
@@ -34,6 +34,8 @@ namespace Example
     {
         public static Plugin Plugin { get; private set; }
         public const float FrameSeconds = 0.1f;
+        /// <summary>The game's item list asset (an item's place in it is its id in the save file).</summary>
+        public static readonly AllItemsList AllItems = ScriptableObject.CreateInstance<AllItemsList>();
 
         /// <summary>BepInEx's part: the config folder, the bundle files beside the plug-in, the plug-in list (with any
         /// optional mods named) and the plug-in's GameObject, whose Awake runs as the component is added.</summary>
@@ -65,6 +67,11 @@ namespace Example
             round.NetworkManager = new GameObject("NetworkManager").AddComponent<NetworkManager>();
             round.NetworkManager.StartHost();
             new GameObject("GameNetworkManager").AddComponent<GameNetworkManager>();
+            // The weather's effect object is put in the ship scene as it loads (its Awake runs, no round yet) and
+            // stays there, inactive, until a moon with the storm.
+            round.Weather = Object.Instantiate(Bundles.Assets.TemporalStorm.EffectObject);
+            round.Weather.SetActive(true);
+            round.Weather.SetActive(false);
 
             var systems = new GameObject("Systems");
             systems.AddComponent<NetworkObject>();
@@ -75,6 +82,7 @@ namespace Example
             round.HUDManager = System<HUDManager>(systems);
             systems.GetComponent<NetworkObject>().Spawn();
             round.StartOfRound.gameStats.daysSpent = daysSpent;
+            round.StartOfRound.allItemsList = AllItems;
             round.SoundManager.musicSource = System<AudioSource>(round.SoundManager.gameObject);
             round.SoundManager.ambienceAudio = System<AudioSource>(round.SoundManager.gameObject);
             round.SoundManager.localAmbienceAudio = System<AudioSource>(round.SoundManager.gameObject);
@@ -147,7 +155,6 @@ namespace Example
         {
             round.StartOfRound.StartGame();
             LoadLevel(round);
-            round.Weather = Object.Instantiate(Bundles.Assets.TemporalStorm.EffectObject, round.RoundManager.mapPropsContainer.transform);
             round.StartOfRound.ShipHasLanded();
             round.Weather.SetActive(true);
             Time.Step(FrameSeconds);
@@ -178,7 +185,6 @@ namespace Example
             if (round.Weather != null) round.Weather.SetActive(false);
             round.StartOfRound.ShipHasLeft();
             foreach (Transform child in round.RoundManager.mapPropsContainer.transform) Object.Destroy(child.gameObject);
-            round.Weather = null;
             Time.Step(FrameSeconds);
         }
 

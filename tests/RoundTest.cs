@@ -22,6 +22,9 @@ public abstract class RoundTest : IDisposable
         entry.Value = value;
     }
 
+    /// <summary>Runs once the session has ended (before config values are put back).</summary>
+    protected void AfterTest(Action action) => restore.Insert(0, action);
+
     protected static float Server() { TemporalInstabilityAPI.GetServerInstabilityLevel(out var v); return v; }
     protected static float Client() { TemporalInstabilityAPI.GetClientInstabilityLevel(out var v); return v; }
 
@@ -29,7 +32,7 @@ public abstract class RoundTest : IDisposable
     {
         if (round != null)
         {
-            if (round.Weather != null) GameHost.Leave(round);
+            if (round.Weather.activeSelf) GameHost.Leave(round);
             GameHost.Quit(round);
         }
         foreach (var undo in restore) undo();

@@ -7,5 +7,14 @@ public class FlashlightItem : GrabbableObject
     public int flashlightTypeID;
     public Light flashlightBulb;
     public static int globalFlashlightInterferenceLevel;
-    [MethodImpl(MethodImplOptions.NoInlining)] public void SwitchFlashlight(bool on) { }
+    /// <summary>Turns the bulb on or off; a pocketed flashlight lights its holder's helmet light instead.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SwitchFlashlight(bool on)
+    {
+        isBeingUsed = on;
+        if (flashlightBulb != null) flashlightBulb.enabled = on && !isPocketed;
+        if (playerHeldBy == null || !isPocketed) return;
+        if (on) playerHeldBy.pocketedFlashlight = this;
+        playerHeldBy.ChangeHelmetLight(flashlightTypeID, on);
+    }
 }

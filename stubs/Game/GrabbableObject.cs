@@ -19,9 +19,27 @@ public class GrabbableObject : NetworkBehaviour
     public virtual void GrabItem() { }
     public virtual void ItemActivate(bool used, bool buttonDown = true) { }
     public virtual void PocketItem() { }
-    public virtual void SetControlTipsForItem() { }
-    [MethodImpl(MethodImplOptions.NoInlining)] public virtual void SetScrapValue(int setValueTo) { }
-    [MethodImpl(MethodImplOptions.NoInlining)] public virtual void Start() { }
+    public virtual void SetControlTipsForItem() => HUDManager.Instance.ChangeControlTipMultiple(itemProperties.toolTips, holdingItem: true, itemProperties);
+
+    /// <summary>The value, also shown on the item's scan node.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public virtual void SetScrapValue(int setValueTo)
+    {
+        scrapValue = setValueTo;
+        var scanNode = GetComponentInChildren<ScanNodeProperties>();
+        if (scanNode != null) scanNode.subText = $"Value: ${setValueTo}";
+    }
+
+    /// <summary>Scrap gets its icon on the ship's radar map.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public virtual void Start()
+    {
+        if (itemProperties != null && itemProperties.isScrap && RoundManager.Instance != null && RoundManager.Instance.mapPropsContainer != null)
+        {
+            radarIcon = new GameObject("ItemRadarIcon").transform;
+            radarIcon.SetParent(RoundManager.Instance.mapPropsContainer.transform, false);
+        }
+    }
     public virtual void Update() { }
     public void PlayDropSFX() { }
 }

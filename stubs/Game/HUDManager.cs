@@ -14,14 +14,23 @@ public class HUDManager : NetworkBehaviour
 
     void Awake() => Instance = this;
 
+    /// <summary>Scrap queued as collected is shown in the boxes, one a frame.</summary>
+    void Update()
+    {
+        if (itemsToBeDisplayed.Count > 0) DisplayNewScrapFound();
+    }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void AddTextToChatOnServer(string chatMessage, int playerId = -1) => ChatMessageHistory.Add(chatMessage);
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ChangeControlTipMultiple(string[] allLines, bool holdingItem = false, Item itemProperties = null)
     {
-        for (int i = 0; i < controlTipLines.Length; i++)
-            controlTipLines[i].text = allLines != null && i < allLines.Length ? allLines[i] : "";
+        // A held item's first line is how to drop it.
+        int first = holdingItem && itemProperties != null && controlTipLines.Length > 0 ? 1 : 0;
+        if (first == 1) controlTipLines[0].text = "Drop " + itemProperties.itemName + " : [G]";
+        for (int i = first; i < controlTipLines.Length; i++)
+            controlTipLines[i].text = allLines != null && i - first < allLines.Length ? allLines[i - first] : "";
     }
 
     /// <summary>Shows the next queued item in the next scrap box.</summary>

@@ -3,6 +3,7 @@ public class Item : ScriptableObject
 {
     public bool canBeGrabbedBeforeGameStart;
     public bool isConductiveMetal;
+    public bool isScrap;
     public float verticalOffset;
     public float weight;
     public string itemName;

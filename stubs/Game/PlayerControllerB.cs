@@ -37,7 +37,14 @@ public class PlayerControllerB : NetworkBehaviour
     public Transform playerGlobalHead;
     public ulong playerClientId;
     public Vector3 externalForceAutoFade;
-    [MethodImpl(MethodImplOptions.NoInlining)] public void ChangeHelmetLight(int lightNumber, bool enable = true) { }
+    /// <summary>Lights the helmet light of that flashlight type (the others go off).</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void ChangeHelmetLight(int lightNumber, bool enable = true)
+    {
+        foreach (var light in allHelmetLights) light.enabled = false;
+        helmetLight = allHelmetLights[lightNumber];
+        helmetLight.enabled = enable;
+    }
     public int health = 100;
     public CauseOfDeath causeOfDeath;
 
@@ -59,6 +66,15 @@ public class PlayerControllerB : NetworkBehaviour
         if (round != null && (!onlyGoUp || targetFearLevel > round.fearLevel)) round.fearLevel = targetFearLevel;
     }
     [MethodImpl(MethodImplOptions.NoInlining)] public void SetHoverTipAndCurrentInteractTrigger() { }
-    [MethodImpl(MethodImplOptions.NoInlining)] public void SetItemInElevator(bool droppedInShipRoom, bool droppedInElevator, GrabbableObject gObject) { }
+    /// <summary>An item dropped in or carried out of the ship room: scrap brought in is shown as collected.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SetItemInElevator(bool droppedInShipRoom, bool droppedInElevator, GrabbableObject gObject)
+    {
+        if (gObject.isInShipRoom == droppedInShipRoom) return;
+        gObject.isInShipRoom = droppedInShipRoom;
+        if (!droppedInShipRoom) return;
+        gObject.OnBroughtToShip();
+        if (gObject.itemProperties.isScrap && HUDManager.Instance != null) HUDManager.Instance.itemsToBeDisplayed.Add(gObject);
+    }
     [MethodImpl(MethodImplOptions.NoInlining)] public void SetSpectatedPlayerEffects(bool allowDeath = false) { }
 }

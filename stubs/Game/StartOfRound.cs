@@ -1,5 +1,11 @@
 // Stand-in for the game's StartOfRound: the ship scene's round object. The host drives a round through the
-// game's own method names: StartGame (the lever), landing, ShipLeave and ShipHasLeft.
+// game's own method names: StartGame (the lever), landing, ShipLeave and ShipHasLeft. On start the host loads
+// the ship's items from the save file (GameNetworkManager writes it).
+using System.IO;
+using System.Linq;
+using Dawn.Internal;
+using HatLib.Tools;
+
 public class StartOfRound : NetworkBehaviour
 {
     public static StartOfRound Instance;
@@ -22,10 +28,16 @@ public class StartOfRound : NetworkBehaviour
     public UnityEvent CameraSwitchEvent = new UnityEvent();
     public UnityEvent<PlayerControllerB> playerTeleportedEvent = new UnityEvent<PlayerControllerB>();
     public UnlockablesList unlockablesList;
+    public AllItemsList allItemsList;
     public SelectableLevel currentLevel;
     public float fearLevel;
 
     void Awake() => Instance = this;
+
+    void Start()
+    {
+        if (IsServer) LoadShipGrabbableItems();
+    }
 
     /// <summary>The lever: a new round on the current moon (its map seed is drawn).</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -44,8 +56,30 @@ public class StartOfRound : NetworkBehaviour
         if (TimeOfDay.Instance != null) TimeOfDay.Instance.timeHasStarted = true;
     }
 
+    /// <summary>Spawns each saved ship item where it lay, in the ship, with its scrap value, and hands DawnLib's extra data
+    /// for it back; then HatLib's saved strings.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void LoadShipGrabbableItems() { }
+    public void LoadShipGrabbableItems()
+    {
+        var path = GameNetworkManager.Instance != null ? GameNetworkManager.Instance.SaveFilePath : null;
+        if (path == null || !File.Exists(path)) return;
+        var save = JObject.Parse(File.ReadAllText(path));
+        foreach (var entry in save["shipItems"]?.OfType<JObject>() ?? Enumerable.Empty<JObject>())
+        {
+            int id = (int)entry["id"];
+            if (allItemsList == null || id < 0 || id >= allItemsList.itemsList.Count || allItemsList.itemsList[id].spawnPrefab == null) continue;
+            var itemProperties = allItemsList.itemsList[id];
+            var p = (JArray)entry["position"];
+            var position = new Vector3((float)p[0], (float)p[1], (float)p[2]);
+            var item = Instantiate(itemProperties.spawnPrefab, position, Quaternion.identity, elevatorTransform).GetComponent<GrabbableObject>();
+            item.isInShipRoom = true;
+            item.NetworkObject.Spawn();
+            if (itemProperties.isScrap) item.SetScrapValue((int)entry["scrapValue"]);
+            DawnItemSaveEvents.LoadExtraSaveData(item, entry["extraData"] as JObject ?? new JObject());
+        }
+        if (save["savedStrings"] is JObject strings)
+            DawnSaveSync.Restore(strings.Properties().ToDictionary(s => s.Name, s => (string)s.Value));
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ShipLeave() { shipIsLeaving = true; }

@@ -30,6 +30,13 @@ public class AssetBundle : Object
     public void Unload(bool unloadAllLoadedObjects) { }
 }
 
+/// <summary>The game's persistent data folder, where its save files lie (the stand-in's: one in the temp folder per process).</summary>
+public static class Application
+{
+    public static string persistentDataPath { get; } =
+        System.IO.Path.Combine(System.IO.Path.GetTempPath(), "UnityPersistentData-" + System.Diagnostics.Process.GetCurrentProcess().Id);
+}
+
 public static class JsonUtility
 {
     class UnityFields : DefaultContractResolver
