@@ -24,7 +24,8 @@ public class SaveRestoreTests : RoundTest
     {
         StartShip();
         Configure(ConfigManager.MoonTimeInstabilityEnabled, false);
-        AfterTest(() => File.Delete(Path.Combine(Application.persistentDataPath, "LCSaveFile1")));
+        var savePath = SavePath;
+        AfterTest(() => File.Delete(savePath));
         Vector3 Outside(int i) => new Vector3(30f + 10f * i, 0.5f, 0f);
         var items = new GrabbableObject[scrap.Length];
         for (int i = 0; i < scrap.Length; i++)

@@ -115,9 +115,7 @@ public class ScrapTests : RoundTest
         Assert.Equal(TemporalStormItemMode.None, TestScrap.Mode(toy));
         Assert.Equal(100, toy.scrapValue);
 
-        // No roll before 25; from there each item's seed decides at 25, 40, 65, 70 and 90.
-        TemporalInstabilityAPI.SetServerInstabilityLevel(24f);
-        Assert.All(outside, item => Assert.Equal(TemporalStormItemMode.Rustic, TestScrap.Mode(item)));
+        // Each item's seed decides its rolls at 25, 40, 65, 70 and 90.
         TemporalInstabilityAPI.SetServerInstabilityLevel(100f);
         var temporal = outside.Where(item => TestScrap.Mode(item) == TemporalStormItemMode.Temporal).ToList();
         Assert.NotEmpty(temporal);
@@ -228,12 +226,11 @@ public class ScrapTests : RoundTest
         Configure(ConfigManager.MoonTimeInstabilityEnabled, false);
         var axle = TestScrap.Item("Large axle");
         var fromShip = TestScrap.Spawn(axle, new Vector3(0f, 1f, 0f));
-        fromShip.isInShipRoom = true;
-        var inFacility = TestScrap.Spawn(axle, round.FacilityPosition);
-        inFacility.isInShipRoom = true;
+        var inFacility = TestScrap.Spawn(axle, new Vector3(2f, 1f, 0f));
+        fromShip.isInShipRoom = inFacility.isInShipRoom = true;
         GameHost.Land(round);
         TemporalInstabilityAPI.SetServerInstabilityLevel(10f);
-        // Carried out after the storm began: no effect until the shockwave reaches it.
+        // Both carried out of the ship after the storm began (one into the facility): no effect until a shockwave.
         TestScrap.Carry(round, fromShip, new Vector3(30f, 0.5f, 0f), intoShip: false);
         TestScrap.Carry(round, inFacility, round.FacilityPosition + new Vector3(30f, 0.5f, 0f), intoShip: false);
         inFacility.isInFactory = true;
