@@ -8,10 +8,15 @@ public class FlashlightItem : GrabbableObject
     public Light flashlightBulb;
     public static int globalFlashlightInterferenceLevel;
     float initialIntensity = -1f;
-    [MethodImpl(MethodImplOptions.NoInlining)] public void SwitchFlashlight(bool on)
+    /// <summary>Turns the bulb on or off; a pocketed flashlight lights its holder's helmet light instead.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SwitchFlashlight(bool on)
     {
         isBeingUsed = on;
-        if (flashlightBulb != null) flashlightBulb.enabled = on;
+        if (flashlightBulb != null) flashlightBulb.enabled = on && !isPocketed;
+        if (playerHeldBy == null || !isPocketed) return;
+        if (on) playerHeldBy.pocketedFlashlight = this;
+        playerHeldBy.ChangeHelmetLight(flashlightTypeID, on);
     }
 
     /// <summary>Interference (its own or the global level) makes the bulb flicker at 1 and go dark from 2.</summary>

@@ -37,8 +37,9 @@ public class PlayerControllerB : NetworkBehaviour
     public Transform playerGlobalHead;
     public ulong playerClientId;
     public Vector3 externalForceAutoFade;
-    /// <summary>Switches to that helmet light (the others go off).</summary>
-    [MethodImpl(MethodImplOptions.NoInlining)] public void ChangeHelmetLight(int lightNumber, bool enable = true)
+    /// <summary>Lights the helmet light of that flashlight type (the others go off).</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void ChangeHelmetLight(int lightNumber, bool enable = true)
     {
         foreach (var light in allHelmetLights) light.enabled = false;
         helmetLight = allHelmetLights[lightNumber];
@@ -131,6 +132,15 @@ public class PlayerControllerB : NetworkBehaviour
             hoveringOverTrigger = hit.collider.GetComponent<InteractTrigger>();
         if (cursorTip != null) cursorTip.text = hoveringOverTrigger == null ? "" : hoveringOverTrigger.interactable ? hoveringOverTrigger.hoverTip : hoveringOverTrigger.disabledHoverTip;
     }
-    [MethodImpl(MethodImplOptions.NoInlining)] public void SetItemInElevator(bool droppedInShipRoom, bool droppedInElevator, GrabbableObject gObject) { }
+    /// <summary>An item dropped in or carried out of the ship room: scrap brought in is shown as collected.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SetItemInElevator(bool droppedInShipRoom, bool droppedInElevator, GrabbableObject gObject)
+    {
+        if (gObject.isInShipRoom == droppedInShipRoom) return;
+        gObject.isInShipRoom = droppedInShipRoom;
+        if (!droppedInShipRoom) return;
+        gObject.OnBroughtToShip();
+        if (gObject.itemProperties.isScrap && HUDManager.Instance != null) HUDManager.Instance.itemsToBeDisplayed.Add(gObject);
+    }
     [MethodImpl(MethodImplOptions.NoInlining)] public void SetSpectatedPlayerEffects(bool allowDeath = false) { }
 }
