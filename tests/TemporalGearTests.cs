@@ -33,10 +33,10 @@ public class TemporalGearTests : RoundTest
         LandAt(50f);
         var gear = HeldGear();
         var tips = round.HUDManager.controlTipLines;
-        Assert.Equal("Stabilise : [LMB]", tips[0].text);
+        Assert.Equal("Stabilise : [LMB]", tips[1].text);
 
         gear.ItemActivate(true, true);
-        Assert.Equal("Stabilising : [LMB]", tips[0].text);
+        Assert.Equal("Stabilising : [LMB]", tips[1].text);
         // Spinning up (full spin after about 1.57 s): nothing drained yet.
         GameHost.Run(1.5f);
         Assert.Equal(50f, Server(), 3);

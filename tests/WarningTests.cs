@@ -76,14 +76,14 @@ public class WarningTests : RoundTest
     [Fact]
     public void AMissingWarningSourceLeavesTheStormWithoutWarnings()
     {
-        StartShip();
         Configure(ConfigManager.MoonTimeInstabilityEnabled, false);
         var asset = Bundles.Assets.TemporalStorm.EffectObject.GetComponent<TemporalStorm>();
         var warnings = (TemporalStorm.WarningSettings)typeof(TemporalStorm).GetField("warnings", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(asset);
         var bell = warnings.Sources.BellSource;
         warnings.Sources.BellSource = null;
-        try { GameHost.Land(round); }
+        try { StartShip(); }
         finally { warnings.Sources.BellSource = bell; }
+        GameHost.Land(round);
         Level(95f, 12f);
         Assert.Null(Source("WarningSource").clip);
         Assert.Empty(Source("BellSource").oneShots);
