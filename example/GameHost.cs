@@ -5,10 +5,15 @@ using System.IO;
 using System.Linq;
 using BepInEx;
 using BepInEx.Bootstrap;
+using DigitalRuby.ThunderAndLightning;
 using GameNetcodeStuff;
 using TemporalStormWeather;
+using TMPro;
 using Unity.Netcode;
 using UnityEngine;
+using UnityEngine.Rendering;
+using UnityEngine.Rendering.HighDefinition;
+using UnityEngine.SceneManagement;
 using Object = UnityEngine.Object;
 
 namespace Example
@@ -24,8 +29,12 @@ namespace Example
         public HUDManager HUDManager;
         public PlayerControllerB LocalPlayer;
         public SelectableLevel Moon;
-        /// <summary>The Temporal Storm's effect object in the level, inactive until the weather runs.</summary>
+        /// <summary>The Temporal Storm's effect object in the ship scene, inactive until the weather runs.</summary>
         public GameObject Weather;
+        /// <summary>The root of the moon's own scene (its sun and its sky and fog volume), loaded while landed.</summary>
+        public GameObject Level;
+        /// <summary>The ship's own hum, a looping sound on the ship.</summary>
+        public AudioSource ShipAmbience;
         /// <summary>Where the facility's interior lies (the player is inside the factory there).</summary>
         public Vector3 FacilityPosition = new Vector3(0f, -200f, 0f);
     }
@@ -34,6 +43,8 @@ namespace Example
     {
         public static Plugin Plugin { get; private set; }
         public const float FrameSeconds = 0.1f;
+        /// <summary>The game's item list asset (an item's place in it is its id in the save file).</summary>
+        public static readonly AllItemsList AllItems = ScriptableObject.CreateInstance<AllItemsList>();
 
         /// <summary>BepInEx's part: the config folder, the bundle files beside the plug-in, the plug-in list (with any
         /// optional mods named) and the plug-in's GameObject, whose Awake runs as the component is added.</summary>
@@ -50,6 +61,9 @@ namespace Example
             return Plugin;
         }
 
+        /// <summary>A blank clip of that many seconds (the game's sounds are not needed to hear nothing).</summary>
+        static AudioClip Clip(string name, float seconds) => AudioClip.Create(name, (int)(seconds * 44100), 1, 44100, false);
+
         static T System<T>(GameObject parent) where T : Component
         {
             var go = new GameObject(typeof(T).Name);
@@ -65,6 +79,11 @@ namespace Example
             round.NetworkManager = new GameObject("NetworkManager").AddComponent<NetworkManager>();
             round.NetworkManager.StartHost();
             new GameObject("GameNetworkManager").AddComponent<GameNetworkManager>();
+            // The weather's effect object is put in the ship scene as it loads (its Awake runs, no round yet) and
+            // stays there, inactive, until a moon with the storm.
+            round.Weather = Object.Instantiate(Bundles.Assets.TemporalStorm.EffectObject);
+            round.Weather.SetActive(true);
+            round.Weather.SetActive(false);
 
             var systems = new GameObject("Systems");
             systems.AddComponent<NetworkObject>();
@@ -75,10 +94,18 @@ namespace Example
             round.HUDManager = System<HUDManager>(systems);
             systems.GetComponent<NetworkObject>().Spawn();
             round.StartOfRound.gameStats.daysSpent = daysSpent;
+            round.StartOfRound.allItemsList = AllItems;
             round.SoundManager.musicSource = System<AudioSource>(round.SoundManager.gameObject);
             round.SoundManager.ambienceAudio = System<AudioSource>(round.SoundManager.gameObject);
             round.SoundManager.localAmbienceAudio = System<AudioSource>(round.SoundManager.gameObject);
             round.TimeOfDay.TimeOfDayMusic = System<AudioSource>(round.TimeOfDay.gameObject);
+            round.HUDManager.controlTipLines = Enumerable.Range(0, 4).Select(i => System<TextMeshProUGUI>(round.HUDManager.gameObject)).ToArray();
+            round.StartOfRound.unlockablesList = Bundles.Furniture.ShipUnlockables;
+            round.SoundManager.ambientClips = new[] { Clip("LevelAmbience", 4f) };
+            round.SoundManager.outsideMusicClips = new[] { Clip("OutsideMusic", 60f) };
+            round.TimeOfDay.timeOfDayCues = new[] { Clip("NoonCue", 8f), Clip("SundownCue", 8f), Clip("NightCue", 8f) };
+            round.HUDManager.tipsPanelHeader = System<TextMeshProUGUI>(round.HUDManager.gameObject);
+            round.HUDManager.tipsPanelBody = System<TextMeshProUGUI>(round.HUDManager.gameObject);
 
             // The ship: its room bounds and landing spot.
             var ship = new GameObject("HangarShip");
@@ -89,7 +116,28 @@ namespace Example
             round.StartOfRound.shipBounds = bounds;
             round.StartOfRound.shipLandingPosition = ship.transform;
             round.StartOfRound.elevatorTransform = ship.transform;
+            round.ShipAmbience = System<AudioSource>(ship);
+            round.ShipAmbience.clip = Clip("ShipHum", 10f);
+            round.ShipAmbience.loop = true;
+            round.ShipAmbience.Play();
             round.RoundManager.mapPropsContainer = new GameObject("Environment");
+
+            // The ship's lights, its map screen with the Lost Signal screen, and the stormy weather's targeted
+            // lightning (inactive until a moon is stormy).
+            round.StartOfRound.shipRoomLights = System<ShipLights>(ship);
+            round.StartOfRound.mapScreen = System<ManualCameraRenderer>(ship);
+            round.StartOfRound.mapScreen.LostSignalUI = new GameObject("LostSignalUI");
+            round.StartOfRound.mapScreen.LostSignalUI.transform.SetParent(round.StartOfRound.mapScreen.transform, false);
+            round.StartOfRound.mapScreen.LostSignalUI.SetActive(false);
+            var stormy = System<StormyWeather>(round.TimeOfDay.gameObject);
+            var thunder = stormy.targetedThunder = System<LightningBoltPrefabScript>(stormy.gameObject);
+            thunder.Source = new GameObject("Source");
+            thunder.Source.transform.SetParent(thunder.transform, false);
+            thunder.Destination = new GameObject("Destination");
+            thunder.Destination.transform.SetParent(thunder.transform, false);
+            stormy.targetedStrikeAudio = System<AudioSource>(stormy.gameObject);
+            stormy.explosionEffectParticle = System<ParticleSystem>(stormy.gameObject);
+            stormy.gameObject.SetActive(false);
 
             // The local player, with its camera.
             var playerObject = new GameObject("Player") { layer = LayerMask.NameToLayer("Player"), tag = "Player" };
@@ -100,6 +148,8 @@ namespace Example
             var camera = System<Camera>(playerObject);
             camera.transform.localPosition = new Vector3(0f, 1.6f, 0f);
             player.gameplayCamera = camera;
+            player.cursorTip = System<TextMeshProUGUI>(round.HUDManager.gameObject);
+            player.cursorIcon = System<UnityEngine.UI.Image>(round.HUDManager.gameObject);
             player.isPlayerControlled = true;
             player.ItemSlots = new GrabbableObject[4];
             playerObject.GetComponent<NetworkObject>().Spawn();
@@ -140,6 +190,19 @@ namespace Example
                 .Select(i => Node("OutsideAINode" + i, Quaternion.Euler(0f, i * 15f, 0f) * new Vector3(0f, 0f, 40f + 8f * (i % 6)))).ToArray();
             round.RoundManager.insideAINodes = Enumerable.Range(0, 16)
                 .Select(i => Node("InsideAINode" + i, round.FacilityPosition + new Vector3(-60f + 8f * i, 0f, 10f * (i % 4)))).ToArray();
+
+            // The moon's scene: the game's sun (its texture and eclipse parts) and the level's sky and fog volume.
+            round.Level = new GameObject(round.Moon.sceneName);
+            SceneManager.MoveGameObjectToScene(round.Level, SceneManager.CreateScene(round.Moon.sceneName));
+            var sun = new GameObject("SunAnimContainer");
+            sun.transform.SetParent(round.Level.transform, false);
+            sun.AddComponent<animatedSun>();
+            foreach (var part in new[] { "SunTexture", "EclipseObject" }) new GameObject(part).transform.SetParent(sun.transform, false);
+            var fog = new GameObject("Sky and Fog Global Volume");
+            fog.transform.SetParent(round.Level.transform, false);
+            var profile = ScriptableObject.CreateInstance<VolumeProfile>();
+            profile.components.Add(ScriptableObject.CreateInstance<Fog>());
+            fog.AddComponent<Volume>().profile = profile;
         }
 
         /// <summary>The lever is pulled, the level loads and the ship lands: the weather's effect object is enabled.</summary>
@@ -147,9 +210,9 @@ namespace Example
         {
             round.StartOfRound.StartGame();
             LoadLevel(round);
-            round.Weather = Object.Instantiate(Bundles.Assets.TemporalStorm.EffectObject, round.RoundManager.mapPropsContainer.transform);
             round.StartOfRound.ShipHasLanded();
             round.Weather.SetActive(true);
+            round.RoundManager.SyncScrapValuesClientRpc(new NetworkObjectReference[0], new int[0]);
             Time.Step(FrameSeconds);
         }
 
@@ -178,7 +241,7 @@ namespace Example
             if (round.Weather != null) round.Weather.SetActive(false);
             round.StartOfRound.ShipHasLeft();
             foreach (Transform child in round.RoundManager.mapPropsContainer.transform) Object.Destroy(child.gameObject);
-            round.Weather = null;
+            if (round.Level != null) Object.Destroy(round.Level);
             Time.Step(FrameSeconds);
         }
 

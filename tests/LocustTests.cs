@@ -81,7 +81,6 @@ public class LocustTests : RoundTest
     [Fact]
     public void LocustsSettleAtTheirDenToSleepAndTheStormsWarningsWakeThem()
     {
-        Configure(ConfigManager.EntityGlitchEnabled, false);
         Land();
         var den = Facility(0f, 0f);
         var locusts = new[] { den, Facility(8f, 4f), Facility(-8f, -4f) }.Select(p => Spawn<LocustEnemyAI>(Keys.LocustEnemyInfo, p)).ToArray();

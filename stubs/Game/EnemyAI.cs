@@ -73,13 +73,15 @@ public class EnemyAI : NetworkBehaviour
         serverPosition = transform.position;
     }
     public virtual void HitEnemy(int force = 1, PlayerControllerB playerWhoHit = null, bool playHitSFX = false, int hitID = -1) { }
-    /// <summary>The enemy dies and its agent stops; told to destroy it, the server despawns it instead.</summary>
+    /// <summary>The enemy dies and its agent stops; told to destroy it, the server despawns it (or it is destroyed)
+    /// instead.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual void KillEnemy(bool destroy = false)
     {
         if (destroy)
         {
             if (IsServer && NetworkObject != null && NetworkObject.IsSpawned) NetworkObject.Despawn();
+            else Object.Destroy(gameObject);
             return;
         }
         isEnemyDead = true;

@@ -2,7 +2,8 @@
 public class LungProp : GrabbableObject
 {
     public bool isLungDocked;
-    public IEnumerator DisconnectFromMachinery() { yield break; }
+    /// <summary>The apparatus is pulled out of the machinery: it is no longer docked.</summary>
+    public IEnumerator DisconnectFromMachinery() { isLungDocked = false; yield break; }
     /// <summary>Taken by a player: a docked apparatus is pulled from the machinery.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override void EquipItem()
