@@ -4,7 +4,8 @@ namespace Coroner;
 
 public struct AdvancedCauseOfDeath
 {
-    internal static readonly Dictionary<string, AdvancedCauseOfDeath> Registry = new Dictionary<string, AdvancedCauseOfDeath>();
+    /// <summary>The registered causes by key (public for the stand-in only: tests clear what they registered).</summary>
+    public static readonly Dictionary<string, AdvancedCauseOfDeath> Registry = new Dictionary<string, AdvancedCauseOfDeath>();
     public string LanguageKey { get; private set; }
     internal AdvancedCauseOfDeath(string key) { LanguageKey = key; }
 

@@ -7,8 +7,17 @@ public class BodyReplacementBase : MonoBehaviour
     public GameObject replacementModel;
     public PlayerControllerB controller;
 
+    /// <summary>The model a replacement mod supplies (its subclass loads it from its assets).</summary>
+    protected virtual GameObject LoadAssetsAndReturnModel() => null;
+
+    /// <summary>Puts a copy of the supplied model on the player this component sits on.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Awake() { if (controller == null) controller = GetComponent<PlayerControllerB>(); }
+    public void Awake()
+    {
+        if (controller == null) controller = GetComponent<PlayerControllerB>();
+        var model = LoadAssetsAndReturnModel();
+        if (model != null && controller != null) replacementModel = Instantiate(model, controller.transform);
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnDestroy() { if (replacementModel != null) Destroy(replacementModel); }
