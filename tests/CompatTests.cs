@@ -64,8 +64,13 @@ public class CompatTests : RoundTest
     /// <summary>The local player in a fresh landed round (the previous one ended), at that health.</summary>
     PlayerControllerB LandedPlayer(int health)
     {
-        if (round != null) GameHost.Quit(round);
-        LandedShip();
+        if (round == null) LandedShip();
+        else
+        {
+            GameHost.Quit(round);
+            StartShip();
+            GameHost.Land(round);
+        }
         round.LocalPlayer.health = health;
         return round.LocalPlayer;
     }
