@@ -112,6 +112,7 @@ namespace Example
             round.Moon = ScriptableObject.CreateInstance<SelectableLevel>();
             round.Moon.PlanetName = "41 Experimentation";
             round.Moon.sceneName = "Level1Experimentation";
+            Moon.Stock(round.Moon);
             round.StartOfRound.currentLevel = round.Moon;
             Time.Step(FrameSeconds);
             return round;

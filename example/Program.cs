@@ -19,6 +19,7 @@ GameHost.Run(dayLength, t =>
         GameHost.SetPlayerInside(round, inside);
         Console.WriteLine(inside ? "-- The player enters the facility" : "-- The player leaves the facility");
     }
+    HazardLog.Frame(round);
     if (round.TimeOfDay.hour == lastHour) return;
     lastHour = round.TimeOfDay.hour;
     TemporalInstabilityAPI.GetServerInstabilityLevel(out var server);

@@ -119,7 +119,7 @@ namespace HatLib.Tools
 
     public static class PrefabSpawns
     {
-        /// <summary>Spawns the item's prefab on the server.</summary>
+        /// <summary>Makes the item's prefab on the server, not yet network-spawned: the caller places it, then spawns it.</summary>
         public static bool Grabbable(Item item, Vector3 position, Quaternion rotation, out GrabbableObject grabbable, out NetworkObject networkObject)
         {
             grabbable = null; networkObject = null;
@@ -128,7 +128,6 @@ namespace HatLib.Tools
             grabbable = go.GetComponent<GrabbableObject>();
             networkObject = go.GetComponent<NetworkObject>();
             if (grabbable == null || networkObject == null) { Object.Destroy(go); grabbable = null; networkObject = null; return false; }
-            networkObject.Spawn();
             return true;
         }
 

@@ -20,7 +20,13 @@ public class Object
 
     public Object() { Live.Add(this); }
 
-    public string name { get; set; } = "";
+    string objectName = "";
+    /// <summary>A component's name is its GameObject's, as in Unity.</summary>
+    public string name
+    {
+        get => this is Component c && c.gameObjectRef != null ? c.gameObjectRef.objectName : objectName;
+        set { if (this is Component c && c.gameObjectRef != null) c.gameObjectRef.objectName = value; else objectName = value; }
+    }
     public HideFlags hideFlags { get; set; }
     public int GetInstanceID() => instanceId;
 

@@ -273,11 +273,11 @@ public static class Physics
     // Trigger colliders against every other collider, by overlapping bounds.
     internal static void UpdateTriggers()
     {
-        var all = Object.Live.ToArray().OfType<Collider>().Where(c => c.Active).ToList();
+        var all = Object.Live.ToArray().OfType<Collider>().Where(c => c.Active).Select(c => (collider: c, bounds: c.bounds)).ToList();
         var now = new HashSet<(Collider, Collider)>();
-        foreach (var t in all.Where(c => c.isTrigger))
+        foreach (var t in all.Where(c => c.collider.isTrigger))
             foreach (var o in all)
-                if (o != t && !o.transform.IsChildOf(t.transform) && t.bounds.Intersects(o.bounds)) now.Add((t, o));
+                if (o.collider != t.collider && t.bounds.Intersects(o.bounds) && !o.collider.transform.IsChildOf(t.collider.transform)) now.Add((t.collider, o.collider));
         foreach (var pair in now.Where(p => !touching.Contains(p)).ToList()) Notify(pair, "OnTriggerEnter");
         foreach (var pair in touching.Where(p => !now.Contains(p)).ToList()) Notify(pair, "OnTriggerExit");
         touching.Clear();

@@ -1,0 +1,111 @@
+using System.Linq;
+using Dawn;
+using Example;
+using TemporalStormWeather.API;
+using TemporalStormWeather.Hazards;
+using UnityEngine;
+using Xunit;
+
+namespace TemporalStormWeather.Tests;
+
+// Job 12: temporal rifts and their enemy waves.
+public class RiftTests : RoundTest
+{
+    void Land(float level)
+    {
+        StartShip();
+        Configure(ConfigManager.MoonTimeInstabilityEnabled, false);
+        GameHost.Land(round);
+        TemporalInstabilityAPI.SetServerInstabilityLevel(level);
+    }
+
+    static TemporalRift[] Rifts() => Object.FindObjectsByType<TemporalRift>(FindObjectsSortMode.None);
+
+    static TemporalRift WaitForRift(float seconds)
+    {
+        for (float t = 0f; t < seconds && Rifts().Length == 0; t += GameHost.FrameSeconds) GameHost.Run(GameHost.FrameSeconds);
+        return Rifts().FirstOrDefault();
+    }
+
+    static string[] Spawned(Round round) => round.RoundManager.SpawnedEnemies.Select(e => e.enemyType.enemyName).ToArray();
+
+    [Fact]
+    public void RiftsOpenFromThirtyFiveSendLocustWavesAndCloseWhenTheirPowerIsSpent()
+    {
+        Land(30f);
+        Configure(ConfigManager.TemporalRiftLocustSwarmChance, 1f);
+        Configure(ConfigManager.TemporalRiftMinimumLocustWaveSize, 3);
+        Configure(ConfigManager.TemporalRiftMaximumLocustWaveSize, 3);
+        // The director starts once the rift and tear placements are built (at most about 110 s).
+        GameHost.Run(150f);
+        Assert.Empty(Rifts());
+
+        TemporalInstabilityAPI.SetServerInstabilityLevel(60f);
+        var rift = WaitForRift(30f);
+        Assert.NotNull(rift);
+        var scan = rift.GetComponentInChildren<ScanNodeProperties>();
+        var budget = float.Parse(scan.subText.Split('/')[1]);
+        Assert.InRange(budget, 2f, 4f);
+        Assert.Equal($"Power: {budget:0.##} / {budget:0.##}", scan.subText);
+
+        // It closes and despawns once what is left of its budget fits no locust (each costs 1 or more).
+        string last = scan.subText;
+        GameHost.Run(60f, _ => { if (rift != null) last = scan.subText; });
+        Assert.True(rift == null);
+        Assert.InRange(float.Parse(last.Split(' ')[1]), 0f, 0.999f);
+        // Locusts only, those whose level is reached (the Sawblade Locust's 80 is not).
+        Assert.NotEmpty(Spawned(round));
+        Assert.All(Spawned(round), name => Assert.Contains(name, new[] { "Locust", "Corrupt Locust" }));
+    }
+
+    [Fact]
+    public void RegularWavesComeOnlyFromTheMoonListWithoutBlacklistedOrDisabledEnemies()
+    {
+        Land(80f);
+        Configure(ConfigManager.TemporalRiftLocustSwarmChance, 0f);
+        // An enemy the moon does not list, and one of the moon's enemies whose spawning is disabled.
+        var offMoon = ScriptableObject.CreateInstance<EnemyType>();
+        offMoon.enemyName = "Nutcracker";
+        offMoon.PowerLevel = 1f;
+        offMoon.enemyPrefab = round.Moon.Enemies[0].enemyType.enemyPrefab;
+        var nutcracker = NamespacedKey<DawnEnemyInfo>.From("lethal_company", "nutcracker");
+        LethalContent.Enemies.Register(new DawnEnemyInfo(nutcracker, offMoon, inside: new DawnEnemyLocationInfo(1)));
+        var flowerman = round.Moon.Enemies.Single(e => e.enemyType.enemyName == "Flowerman").enemyType;
+        flowerman.spawningDisabled = true;
+        try
+        {
+            GameHost.Run(200f);
+        }
+        finally
+        {
+            LethalContent.Enemies.Remove(nutcracker);
+            flowerman.spawningDisabled = false;
+        }
+        // Girl is on the inside blacklist and Manticoil on the outside one by default.
+        Assert.NotEmpty(Spawned(round));
+        Assert.All(Spawned(round), name => Assert.Contains(name, new[] { "Hoarding bug", "MouthDog" }));
+    }
+
+    [Fact]
+    public void StandingInARiftRaisesTheClientLevelAndShakesTheCamera()
+    {
+        Land(60f);
+        var rift = WaitForRift(150f);
+        GameHost.Run(1f);
+        var camera = round.LocalPlayer.gameplayCamera.transform;
+        var rest = camera.localPosition;
+        GameHost.Run(1f, _ => Assert.Equal(rest, camera.localPosition));
+        round.LocalPlayer.isInHangarShipRoom = false;
+        round.LocalPlayer.transform.position = rift.transform.position;
+        float shake = 0f;
+        GameHost.Run(5f, _ => shake = Mathf.Max(shake, (camera.localPosition - rest).magnitude));
+        Assert.Equal(100f, Client(), 1);
+        Assert.Equal(60f, Server(), 1);
+        Assert.InRange(shake, 0.001f, 0.085f * 1.415f);
+
+        round.LocalPlayer.transform.position = Vector3.zero;
+        GameHost.Run(3f);
+        Assert.Equal(60f, Client(), 1);
+        Assert.Equal(rest, camera.localPosition);
+    }
+}
