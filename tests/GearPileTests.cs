@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Reflection;
 using Dawn;
 using Example;
 using TemporalStormWeather.API;
@@ -50,6 +51,25 @@ public class GearPileTests : RoundTest
         GameHost.Run(2f);
         Assert.Equal(30, Gears().Count(g => g.gameObject.activeSelf));
         Assert.Equal(30, Gears().Length);
+    }
+
+    [Fact]
+    public void TheMadnessChanceDecidesTheGearKind()
+    {
+        var pile = Bundles.Hazards.Library().GearsPilePrefab.GetComponent<GearPileHazard>();
+        var chance = typeof(GearPileHazard).GetField("madnessGearChance", BindingFlags.Instance | BindingFlags.NonPublic);
+        var before = chance.GetValue(pile);
+        chance.SetValue(pile, 1f);
+        try
+        {
+            Land();
+        }
+        finally
+        {
+            chance.SetValue(pile, before);
+        }
+        Assert.NotEmpty(Gears());
+        Assert.All(Gears(), g => Assert.Equal("Madness Gear", g.itemProperties.itemName));
     }
 
     [Fact]

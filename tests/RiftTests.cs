@@ -36,6 +36,8 @@ public class RiftTests : RoundTest
         Configure(ConfigManager.TemporalRiftLocustSwarmChance, 1f);
         Configure(ConfigManager.TemporalRiftMinimumLocustWaveSize, 3);
         Configure(ConfigManager.TemporalRiftMaximumLocustWaveSize, 3);
+        Configure(ConfigManager.TemporalRiftMinimumEnemyPowerBudget, 3f);
+        Configure(ConfigManager.TemporalRiftMaximumEnemyPowerBudget, 3f);
         // The director starts once the rift and tear placements are built (at most about 110 s).
         GameHost.Run(150f);
         Assert.Empty(Rifts());
@@ -44,22 +46,20 @@ public class RiftTests : RoundTest
         var rift = WaitForRift(30f);
         Assert.NotNull(rift);
         var scan = rift.GetComponentInChildren<ScanNodeProperties>();
-        var budget = float.Parse(scan.subText.Split('/')[1]);
-        Assert.InRange(budget, 2f, 4f);
-        Assert.Equal($"Power: {budget:0.##} / {budget:0.##}", scan.subText);
+        Assert.Equal("Power: 3 / 3", scan.subText);
 
-        // It closes and despawns once what is left of its budget fits no locust (each costs 1 or more).
+        // One wave of three locusts (1 power each) spends the budget: the rift closes and despawns.
         string last = scan.subText;
         GameHost.Run(60f, _ => { if (rift != null) last = scan.subText; });
         Assert.True(rift == null);
-        Assert.InRange(float.Parse(last.Split(' ')[1]), 0f, 0.999f);
+        Assert.Equal("Power: 0 / 3", last);
         // Locusts only, those whose level is reached (the Sawblade Locust's 80 is not).
         Assert.NotEmpty(Spawned(round));
         Assert.All(Spawned(round), name => Assert.Contains(name, new[] { "Locust", "Corrupt Locust" }));
     }
 
     [Fact]
-    public void RegularWavesComeOnlyFromTheMoonListWithoutBlacklistedOrDisabledEnemies()
+    public void RegularWavesComeOnlyFromTheMoonListWithoutBlacklistedDisabledOrMaxedEnemies()
     {
         Land(80f);
         Configure(ConfigManager.TemporalRiftLocustSwarmChance, 0f);
@@ -72,6 +72,11 @@ public class RiftTests : RoundTest
         LethalContent.Enemies.Register(new DawnEnemyInfo(nutcracker, offMoon, inside: new DawnEnemyLocationInfo(1)));
         var flowerman = round.Moon.Enemies.Single(e => e.enemyType.enemyName == "Flowerman").enemyType;
         flowerman.spawningDisabled = true;
+        // And one at its max count, with the option to respect it.
+        Configure(ConfigManager.TemporalRiftRespectEnemyMaxCount, true);
+        var mouthDog = round.Moon.OutsideEnemies.Single().enemyType;
+        int spawnedBefore = mouthDog.numberSpawned;
+        mouthDog.numberSpawned = mouthDog.MaxCount;
         try
         {
             GameHost.Run(200f);
@@ -80,10 +85,11 @@ public class RiftTests : RoundTest
         {
             LethalContent.Enemies.Remove(nutcracker);
             flowerman.spawningDisabled = false;
+            mouthDog.numberSpawned = spawnedBefore;
         }
         // Girl is on the inside blacklist and Manticoil on the outside one by default.
         Assert.NotEmpty(Spawned(round));
-        Assert.All(Spawned(round), name => Assert.Contains(name, new[] { "Hoarding bug", "MouthDog" }));
+        Assert.All(Spawned(round), name => Assert.Equal("Hoarding bug", name));
     }
 
     [Fact]
