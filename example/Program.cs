@@ -34,6 +34,7 @@ GameHost.Run(dayLength, t =>
     }
     if (warning.isPlaying && warning.clip != lastWarning)
         Console.WriteLine($"-- Warning {(lastWarning = warning.clip).name} sounds at volume {warning.volume:0.00}");
+    HazardLog.Frame(round);
     if (round.TimeOfDay.hour == lastHour) return;
     lastHour = round.TimeOfDay.hour;
     TemporalInstabilityAPI.GetServerInstabilityLevel(out var server);

@@ -10,7 +10,8 @@ internal static class ShipHands
 {
     public static T Spawn<T>(Item item, Vector3 position) where T : GrabbableObject
     {
-        PrefabSpawns.Grabbable(item, position, Quaternion.identity, out var grabbable, out _);
+        PrefabSpawns.Grabbable(item, position, Quaternion.identity, out var grabbable, out var networkObject);
+        networkObject.Spawn();
         return (T)grabbable;
     }
 
