@@ -15,7 +15,7 @@ if (Sound("LandingStinger").isPlaying) Console.WriteLine("-- The landing stinger
 var warning = Sound("Warnings/WarningSource");
 UnityEngine.AudioClip lastWarning = null;
 int lastHour = -1;
-bool roared = false;
+bool roared = false, playerDead = false;
 float dayLength = round.TimeOfDay.totalTime / round.Moon.DaySpeedMultiplier;
 GameHost.Run(dayLength, t =>
 {
@@ -25,6 +25,22 @@ GameHost.Run(dayLength, t =>
     {
         GameHost.SetPlayerInside(round, inside);
         Console.WriteLine(inside ? "-- The player enters the facility" : "-- The player leaves the facility");
+        if (inside)
+        {
+            // The facility's apparatus, docked in its machinery: the player takes it.
+            var apparatus = new UnityEngine.GameObject("LungApparatus").AddComponent<LungProp>();
+            apparatus.transform.SetParent(round.RoundManager.mapPropsContainer.transform, false);
+            apparatus.itemProperties = UnityEngine.ScriptableObject.CreateInstance<Item>();
+            apparatus.itemProperties.itemName = "Apparatus";
+            apparatus.isLungDocked = true;
+            apparatus.EquipItem();
+            Console.WriteLine("-- The player pulls the apparatus");
+        }
+    }
+    if (!playerDead && round.LocalPlayer.isPlayerDead)
+    {
+        playerDead = true;
+        Console.WriteLine($"-- The player dies ({round.LocalPlayer.causeOfDeath})");
     }
     // The Thunderlord's roar puts the player's fear to full.
     if (!roared && round.StartOfRound.fearLevel >= 1f)
