@@ -8,6 +8,7 @@ using BasedItemSaving.API;
 using BepInEx;
 using BepInEx.Configuration;
 using Coroner;
+using Dawn;
 using CullFactory.Extenders;
 using Example;
 using FacilityMeltdown.API;
@@ -18,6 +19,7 @@ using ScandalLib.Scripts;
 using TemporalStormWeather.API;
 using TemporalStormWeather.Compat;
 using TemporalStormWeather.Enemies;
+using TemporalStormWeather.Hazards;
 using TemporalStormWeather.Items;
 using TemporalStormWeather.TemporalStormManagers;
 using TemporalStormWeather.TemporalStormManagers.Helpers;
@@ -120,7 +122,7 @@ public class CompatTests : RoundTest
     static string Cause(PlayerControllerB player) => Coroner.API.GetCauseOfDeath(player)?.LanguageKey;
 
     [Fact]
-    public void CoronerGetsTheProjectsCausesOfDeathRegisteredAndSetWhenLocustsOrABreakingGearKill()
+    public void CoronerGetsTheProjectsCausesOfDeathRegisteredAndSetWhenLocustsTheRustFieldOrABreakingGearKill()
     {
         Listed(on => Plugin.hasCoroner = on);
         CoronerCompat.Register();
@@ -134,6 +136,15 @@ public class CompatTests : RoundTest
         GameHost.Run(4f);
         Assert.True(player.isPlayerDead);
         Assert.Equal("DeathEnemyLocust", Cause(player));
+
+        player = LandedPlayer(5);
+        TemporalInstabilityAPI.SetServerInstabilityLevel(60f);
+        GameHost.Run(2f);
+        player.isInHangarShipRoom = false;
+        player.transform.position = Object.FindObjectsByType<RustHazard>(FindObjectsSortMode.None)[0].transform.position;
+        GameHost.Run(0.5f);
+        Assert.True(player.isPlayerDead);
+        Assert.Equal("DeathHazardRustHazard", Cause(player));
 
         player = LandedPlayer(30);
         TemporalInstabilityAPI.SetServerInstabilityLevel(50f);
@@ -288,6 +299,25 @@ public class CompatTests : RoundTest
         ShipHands.Grab(round, gear);
         GameHost.Run(0.5f);
         Assert.False(PlaceableObjectsSurfaceRegistry.IsIgnored(gear));
+    }
+
+    [Fact]
+    public void WithStarlancerAIFixListedAndSpawnsUnrestrictedRiftsIgnoreInsideAndOutsideLimits()
+    {
+        Listed(on => Plugin.hasStarlancerAIFix = on);
+        Configure(ConfigManager.TemporalRiftUnrestrictEnemySpawns, true);
+        Configure(ConfigManager.TemporalRiftLocustSwarmChance, 0f);
+        UnityEngine.Random.InitState(11);
+        LandedShip();
+        // The moon's enemies keep their spawn counts (used against their max count) after this test.
+        var counts = LethalContent.Enemies.Select(e => e.Value.EnemyType).Where(t => t != null).Distinct().ToDictionary(t => t, t => t.numberSpawned);
+        AfterTest(() => { foreach (var (type, count) in counts) type.numberSpawned = count; });
+        TemporalInstabilityAPI.SetServerInstabilityLevel(80f);
+        GameHost.Run(200f);
+        // The moon's outside dog comes out of rifts in the facility, its inside enemies out of those on the surface.
+        var spawned = round.RoundManager.SpawnedEnemies;
+        Assert.Contains(spawned, e => e.enemyType.enemyName == "MouthDog" && e.transform.position.y < -100f);
+        Assert.Contains(spawned, e => e.enemyType.enemyName != "MouthDog" && e.transform.position.y > -100f);
     }
 
     static readonly List<string> compatCalls = new();
