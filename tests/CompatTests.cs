@@ -77,9 +77,10 @@ public class CompatTests : RoundTest
         return round.LocalPlayer;
     }
 
-    void Roar(float fromLevel = 95f)
+    /// <summary>The level falls back below 100 (rearming the roar) and climbs to it: the Thunderlord roars.</summary>
+    void Roar()
     {
-        TemporalInstabilityAPI.SetServerInstabilityLevel(fromLevel);
+        TemporalInstabilityAPI.SetServerInstabilityLevel(95f);
         GameHost.Run(1f);
         TemporalInstabilityAPI.SetServerInstabilityLevel(100f);
         GameHost.Run(4f);
