@@ -297,9 +297,7 @@ internal class EntityGlitchState
         // All entities share one seed taken from the map seed, so every client with the same map
         // seed shows the same pattern. For example, randomMapSeed 123456 gives 3456 + 69 = 3525.
         float entitySeed = StartOfRound.Instance.randomMapSeed % 10000 + 69f;
-        bool queued = QueueGlitchBuild(TrackedEntityKind.Enemy, enemy, null, null, enemy.GetComponentsInChildren<Renderer>(true), entitySeed, false);
-        if (queued) pendingEnemies.Add(enemy);
-        return queued;
+        return QueueGlitchBuild(TrackedEntityKind.Enemy, enemy, null, null, enemy.GetComponentsInChildren<Renderer>(true), entitySeed, false);
     }
     /// <summary>
     /// When the model changed, the previous glitch is restored and any pending build for another
@@ -321,12 +319,7 @@ internal class EntityGlitchState
             pendingPlayerModels.Remove(player);
         }
         float entitySeed = StartOfRound.Instance.randomMapSeed % 10000 + 69f;
-        bool queued = QueueGlitchBuild(TrackedEntityKind.Player, null, player, playerModel, renderers, entitySeed, true);
-        if (queued)
-        {
-            pendingPlayers.Add(player);
-            pendingPlayerModels[player] = playerModel;
-        }
+        QueueGlitchBuild(TrackedEntityKind.Player, null, player, playerModel, renderers, entitySeed, true);
     }
     private bool QueueGlitchBuild(TrackedEntityKind kind, EnemyAI enemy, PlayerControllerB player, GameObject playerModel, Renderer[] renderers, float entitySeed, bool isPlayer)
     {
@@ -342,6 +335,9 @@ internal class EntityGlitchState
             Renderers = renderersToBuild,
             EntitySeed = entitySeed
         };
+        // Marked pending before the build starts: a build that finishes at once is applied before this returns.
+        if (isPlayer) { pendingPlayers.Add(player); pendingPlayerModels[player] = playerModel; }
+        else pendingEnemies.Add(enemy);
         BuildGlitchAsync(request);
         return true;
     }
