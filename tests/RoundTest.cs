@@ -16,7 +16,12 @@ public abstract class RoundTest : IDisposable
     // The plug-in is loaded first, so config entries exist for Configure before StartShip.
     protected RoundTest() => GameHost.LoadPlugin();
 
-    protected Round StartShip(int daysSpent = 0) => round = GameHost.StartShip(daysSpent);
+    // Each round draws from the same random state, so a test sees the same map seed whatever ran before it.
+    protected Round StartShip(int daysSpent = 0)
+    {
+        UnityEngine.Random.InitState(1234);
+        return round = GameHost.StartShip(daysSpent);
+    }
 
     protected void Configure<T>(ConfigEntry<T> entry, T value)
     {
