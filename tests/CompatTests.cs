@@ -131,7 +131,6 @@ public class CompatTests : RoundTest
         foreach (var key in new[] { "DeathEnemyLocust", "DeathEnemyCorruptLocust", "DeathEnemySawbladeLocust", "DeathHazardRustHazard", "DeathPlayerTemporalGear" })
             Assert.NotNull(AdvancedCauseOfDeath.Fetch(key));
 
-        UnityEngine.Random.InitState(11);
         var player = LandedPlayer(7);
         LocustTests.Spawn<LocustEnemyAI>(Keys.LocustEnemyInfo, new Vector3(0f, 0f, 10f), 180f);
         GameHost.Run(4f);
@@ -308,17 +307,19 @@ public class CompatTests : RoundTest
         Listed(on => Plugin.hasStarlancerAIFix = on);
         Configure(ConfigManager.TemporalRiftUnrestrictEnemySpawns, true);
         Configure(ConfigManager.TemporalRiftLocustSwarmChance, 0f);
-        UnityEngine.Random.InitState(11);
+        // Each rift's own side of the moon's enemies blacklisted: only the other side's can come out of it.
+        Configure(ConfigManager.TemporalRiftInsideEnemyBlacklist, "lethal_company:hoarding_bug,lethal_company:flowerman,lethal_company:girl");
+        Configure(ConfigManager.TemporalRiftOutsideEnemyBlacklist, "lethal_company:mouthdog,lethal_company:manticoil");
         LandedShip();
         // The moon's enemies keep their spawn counts (used against their max count) after this test.
         var counts = LethalContent.Enemies.Select(e => e.Value.EnemyType).Where(t => t != null).Distinct().ToDictionary(t => t, t => t.numberSpawned);
         AfterTest(() => { foreach (var (type, count) in counts) type.numberSpawned = count; });
         TemporalInstabilityAPI.SetServerInstabilityLevel(80f);
         GameHost.Run(200f);
-        // The moon's outside dog comes out of rifts in the facility, its inside enemies out of those on the surface.
+        // Outside enemies come out of rifts in the facility, inside ones out of those on the surface.
         var spawned = round.RoundManager.SpawnedEnemies;
-        Assert.Contains(spawned, e => e.enemyType.enemyName == "MouthDog" && e.transform.position.y < -100f);
-        Assert.Contains(spawned, e => e.enemyType.enemyName != "MouthDog" && e.transform.position.y > -100f);
+        Assert.NotEmpty(spawned);
+        Assert.All(spawned, e => Assert.Equal(e.enemyType.enemyName is "MouthDog" or "Manticoil", e.transform.position.y < -100f));
     }
 
     static readonly List<string> compatCalls = new();
