@@ -57,11 +57,9 @@ public class Object
     public static T FindFirstObjectByType<T>() => SceneObjects<T>(false).FirstOrDefault();
     public static T FindFirstObjectByType<T>(FindObjectsInactive findObjectsInactive) =>
         SceneObjects<T>(findObjectsInactive == FindObjectsInactive.Include).FirstOrDefault();
-    public static T FindObjectOfType<T>() => FindFirstObjectByType<T>();
     public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) => SceneObjects<T>(false).ToArray();
     public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) =>
         SceneObjects<T>(findObjectsInactive == FindObjectsInactive.Include).ToArray();
-    public static T[] FindObjectsOfType<T>() => SceneObjects<T>(false).ToArray();
     internal static T[] AllOfType<T>() => Live.Where(o => !o.destroyed).OfType<T>().ToArray();
 
     public static T Instantiate<T>(T original) where T : Object => Cloner.Clone(original, null, null, null);
@@ -72,7 +70,6 @@ public class Object
         Cloner.Clone(original, parent, position, rotation);
     public static Object Instantiate(Object original) => Cloner.Clone(original, null, null, null);
 
-    public static void DontDestroyOnLoad(Object target) { }
 
     internal Object ShallowCopy() => (Object)MemberwiseClone();
 }
@@ -207,13 +204,6 @@ public class Component : Object
         return default;
     }
     public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
-    public T[] GetComponentsInParent<T>()
-    {
-        var list = new List<T>();
-        for (var t = transform; t != null; t = t.parent)
-            foreach (var c in t.gameObject.components) if (Matches<T>(c, true)) list.Add((T)(object)c);
-        return list.ToArray();
-    }
 }
 
 public class Transform : Component, IEnumerable
@@ -286,7 +276,6 @@ public class Transform : Component, IEnumerable
     public void GetPositionAndRotation(out Vector3 p, out Quaternion r) { p = position; r = rotation; }
     public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
     public void SetLocalPositionAndRotation(Vector3 p, Quaternion r) { localPos = p; localRot = r; }
-    public void Rotate(Vector3 axis, float angle) => localRot = localRot * Quaternion.AngleAxis(angle, axis);
     public void LookAt(Vector3 worldPosition) => rotation = Quaternion.LookRotation(worldPosition - position, Vector3.up);
     public void LookAt(Transform target) => LookAt(target.position);
 
@@ -382,13 +371,6 @@ public class MonoBehaviour : Behaviour
     }
     public void StopCoroutine(Coroutine routine) { if (routine != null) { routine.done = true; coroutines.Remove(routine); } }
     public void StopAllCoroutines() { foreach (var c in coroutines) c.done = true; coroutines.Clear(); }
-    public void Invoke(string methodName, float time) =>
-        StartCoroutine(InvokeLater(methodName, time));
-    IEnumerator InvokeLater(string methodName, float time)
-    {
-        yield return new WaitForSeconds(time);
-        Engine.Send(this, methodName);
-    }
 }
 
 public static class Time
