@@ -53,6 +53,8 @@ namespace Example
             if (Plugin != null) return Plugin;
             Paths.BepInExRootPath = Path.Combine(Path.GetTempPath(), "TemporalStormWeather-" + Environment.ProcessId, "BepInEx");
             Bundles.Assets.Install();
+            // The content library adds the items it registered to the game's item list.
+            AllItems.itemsList.AddRange(Dawn.LethalContent.Items.Values.Select(info => info.Item));
             foreach (var guid in otherPluginGuids)
                 Chainloader.PluginInfos[guid] = new PluginInfo { Metadata = new BepInPlugin(guid, guid, "1.0.0") };
             var manager = new GameObject("BepInEx_Manager");

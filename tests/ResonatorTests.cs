@@ -1,8 +1,6 @@
-using System.Collections.Generic;
-using Dawn.Internal;
+using System.IO;
+using System.Linq;
 using Example;
-using HatLib.Tools;
-using Newtonsoft.Json.Linq;
 using TemporalStormWeather.API;
 using TemporalStormWeather.Items;
 using TemporalStormWeather.Unlockables;
@@ -67,6 +65,14 @@ public class ResonatorTests : RoundTest
         Assert.False(song.isPlaying);
         Assert.False(Model.GetBool("isPlaying"));
         Assert.Equal("[Temporal Instability too high]", ShipHands.Hover(round, StartButton));
+
+        // Once the level falls below 80 the button starts the Resonator again.
+        TemporalInstabilityAPI.SetServerInstabilityLevel(62f);
+        GameHost.Run(0.2f);
+        Assert.Equal("Start Resonator : [E]", ShipHands.Hover(round, StartButton));
+        ShipHands.Interact(round);
+        GameHost.Run(3f);
+        Assert.True(cylinder.SongAudioSource.isPlaying);
     }
 
     [Fact]
@@ -90,20 +96,20 @@ public class ResonatorTests : RoundTest
     public void TheInsertedCylinderSurvivesASaveAndLoad()
     {
         Setup(10f);
+        GameHost.SetPlayerInside(round, false);
         Insert();
-        Dictionary<string, string> saved = DawnSaveSync.Collect();
-        var itemData = new JObject();
-        DawnItemSaveEvents.CollectExtraSaveData(cylinder, itemData);
-        var position = cylinder.transform.position;
+        var savePath = GameNetworkManager.Instance.SaveFilePath;
+        AfterTest(() => File.Delete(savePath));
+        GameHost.Leave(round);
+        GameNetworkManager.Instance.SaveGame();
         GameHost.Quit(round);
 
-        // The save loads: the ship's furniture and items come back, then their saved data.
+        // The next session loads the save: the ship's furniture, then its items with their saved data.
         StartShip();
-        resonator = ShipHands.Furniture<ResonatorSurface>(round, "Resonator", ResonatorPosition);
-        cylinder = ShipHands.Spawn<TuningCylinderItem>(Bundles.Items.TuningCylinder, position);
-        DawnItemSaveEvents.LoadExtraSaveData(cylinder, itemData);
-        DawnSaveSync.Restore(saved);
+        resonator = Object.FindObjectsByType<ResonatorSurface>(FindObjectsSortMode.None).Single();
+        cylinder = Object.FindObjectsByType<TuningCylinderItem>(FindObjectsSortMode.None).Single();
         GameHost.Run(0.2f);
+        Assert.Equal(ResonatorPosition, resonator.transform.position);
         Assert.Equal(Placement.position, cylinder.transform.position);
         Assert.Equal("Start Resonator : [E]", ShipHands.Hover(round, StartButton));
     }

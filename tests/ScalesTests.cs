@@ -1,9 +1,6 @@
-using System.Collections.Generic;
+using System.IO;
 using System.Linq;
-using Dawn.Internal;
 using Example;
-using HatLib.Tools;
-using Newtonsoft.Json.Linq;
 using TemporalStormWeather.Unlockables;
 using UnityEngine;
 using Xunit;
@@ -20,6 +17,9 @@ public class ScalesTests : RoundTest
     InteractTrigger Trigger(string side) => scales.transform.Find($"BalanceBeam/Pivot{side}Suspension/{side}PlacementTrigger").GetComponent<InteractTrigger>();
     float Beam => ShipHands.Roll(scales.transform.Find("BalanceBeam"));
     string LastSound => scales.transform.Find("WeightAudio").GetComponent<AudioSource>().oneShots.Last().clip.name;
+
+    static GrabbableObject Loaded(Item item) =>
+        Object.FindObjectsByType<GrabbableObject>(FindObjectsSortMode.None).Single(loaded => loaded.itemProperties == item);
 
     void ShipWithScales()
     {
@@ -79,19 +79,21 @@ public class ScalesTests : RoundTest
     public void PlacedItemsSurviveASaveAndLoad()
     {
         ShipWithScales();
-        var gear = Place(Bundles.Items.TemporalGear, "Left");
-        Dictionary<string, string> saved = DawnSaveSync.Collect();
-        var itemData = new JObject();
-        DawnItemSaveEvents.CollectExtraSaveData(gear, itemData);
-        var position = gear.transform.position;
+        GameHost.SetPlayerInside(round, false);
+        Place(Bundles.Items.TemporalGear, "Left");
+        Place(Bundles.Items.EdisonLightbulb, "Right");
+        var savePath = GameNetworkManager.Instance.SaveFilePath;
+        AfterTest(() => File.Delete(savePath));
+        GameNetworkManager.Instance.SaveGame();
         GameHost.Quit(round);
 
-        ShipWithScales();
-        gear = ShipHands.Spawn<GrabbableObject>(Bundles.Items.TemporalGear, position);
-        DawnItemSaveEvents.LoadExtraSaveData(gear, itemData);
-        DawnSaveSync.Restore(saved);
+        // The next session loads the save: the ship's furniture, then its items with their saved data.
+        StartShip();
+        scales = Object.FindObjectsByType<ScalesOfJustice>(FindObjectsSortMode.None).Single();
         GameHost.Run(0.5f);
-        Assert.Equal(Pan("Left").position, gear.transform.position);
-        Assert.Equal(-10f, Beam, 1);
+        Assert.Equal(ScalesPosition, scales.transform.position);
+        Assert.Equal(Pan("Left").position, Loaded(Bundles.Items.TemporalGear).transform.position);
+        Assert.Equal(Pan("Right").position, Loaded(Bundles.Items.EdisonLightbulb).transform.position);
+        Assert.Equal(-7.5f, Beam, 1);
     }
 }

@@ -301,6 +301,9 @@ namespace TemporalStormWeather.Unlockables
                 }
             }
 
+            // The start button follows the instability level, which can fall while nothing else changes.
+            RefreshStartInteractTrigger();
+
             if (!resonatorPlaying || songStartPending)
             {
                 return;

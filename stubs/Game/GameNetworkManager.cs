@@ -23,10 +23,17 @@ public class GameNetworkManager : MonoBehaviour
         SaveItemsInShip();
     }
 
-    /// <summary>Writes each item in the ship room that the game's item list holds: its id, position and scrap value,
-    /// with DawnLib's extra data for it; and HatLib's saved strings.</summary>
+    /// <summary>Writes each placed ship unlockable (its index in the unlockables list and its position); each item in the
+    /// ship room that the game's item list holds: its id, position and scrap value, with DawnLib's extra data for it;
+    /// and HatLib's saved strings.</summary>
     public void SaveItemsInShip()
     {
+        var unlockables = new JArray();
+        foreach (var pair in StartOfRound.Instance.SpawnedShipUnlockables.Where(pair => pair.Value != null))
+        {
+            var p = pair.Value.transform.position;
+            unlockables.Add(new JObject { ["id"] = pair.Key, ["position"] = new JArray(p.x, p.y, p.z) });
+        }
         var allItems = StartOfRound.Instance.allItemsList.itemsList;
         var items = new JArray();
         foreach (var item in FindObjectsByType<GrabbableObject>(FindObjectsInactive.Exclude, FindObjectsSortMode.None))
@@ -41,7 +48,7 @@ public class GameNetworkManager : MonoBehaviour
         var strings = new JObject();
         foreach (var pair in DawnSaveSync.Collect()) strings[pair.Key] = pair.Value;
         Directory.CreateDirectory(Path.GetDirectoryName(SaveFilePath));
-        File.WriteAllText(SaveFilePath, new JObject { ["shipItems"] = items, ["savedStrings"] = strings }.ToString());
+        File.WriteAllText(SaveFilePath, new JObject { ["shipUnlockables"] = unlockables, ["shipItems"] = items, ["savedStrings"] = strings }.ToString());
     }
 
     void Awake() => Instance = this;

@@ -76,7 +76,8 @@ public class PlayerControllerB : NetworkBehaviour
         SetObjectAsNoLongerHeld(item);
         item.NetworkObject.Despawn();
     }
-    /// <summary>Drops the held item at the player's feet, or places it under a parent at a local position.</summary>
+    /// <summary>Drops the held item at the player's feet, or places it under a parent at a local position; it is in the
+    /// ship room where the player is.</summary>
     public void DiscardHeldObject(bool placeObject = false, NetworkObject parentObjectTo = null, Vector3 placePosition = default(Vector3), bool matchRotationOfParent = true)
     {
         var item = currentlyHeldObjectServer;
@@ -90,6 +91,7 @@ public class PlayerControllerB : NetworkBehaviour
             if (matchRotationOfParent) item.transform.localRotation = Quaternion.identity;
         }
         else item.transform.position = transform.position;
+        SetItemInElevator(isInHangarShipRoom, isInHangarShipRoom, item);
     }
     void SetObjectAsNoLongerHeld(GrabbableObject item)
     {

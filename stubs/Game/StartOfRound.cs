@@ -1,6 +1,6 @@
 // Stand-in for the game's StartOfRound: the ship scene's round object. The host drives a round through the
 // game's own method names: StartGame (the lever), landing, ShipLeave and ShipHasLeft. On start the host loads
-// the ship's items from the save file (GameNetworkManager writes it).
+// the ship's placed furniture and items from the save file (GameNetworkManager writes it).
 using System.IO;
 using System.Linq;
 using Dawn.Internal;
@@ -56,7 +56,7 @@ public class StartOfRound : NetworkBehaviour
         if (TimeOfDay.Instance != null) TimeOfDay.Instance.timeHasStarted = true;
     }
 
-    /// <summary>Spawns each saved ship item where it lay, in the ship, with its scrap value, and hands DawnLib's extra data
+    /// <summary>Spawns each saved ship unlockable where it stood; then each saved ship item where it lay, in the ship, with its scrap value, and hands DawnLib's extra data
     /// for it back; then HatLib's saved strings.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void LoadShipGrabbableItems()
@@ -64,6 +64,14 @@ public class StartOfRound : NetworkBehaviour
         var path = GameNetworkManager.Instance != null ? GameNetworkManager.Instance.SaveFilePath : null;
         if (path == null || !File.Exists(path)) return;
         var save = JObject.Parse(File.ReadAllText(path));
+        foreach (var entry in save["shipUnlockables"]?.OfType<JObject>() ?? Enumerable.Empty<JObject>())
+        {
+            int id = (int)entry["id"];
+            if (unlockablesList == null || id < 0 || id >= unlockablesList.unlockables.Count) continue;
+            var p = (JArray)entry["position"];
+            SpawnUnlockable(id);
+            SpawnedShipUnlockables[id].transform.position = new Vector3((float)p[0], (float)p[1], (float)p[2]);
+        }
         foreach (var entry in save["shipItems"]?.OfType<JObject>() ?? Enumerable.Empty<JObject>())
         {
             int id = (int)entry["id"];
