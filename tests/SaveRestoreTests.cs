@@ -6,6 +6,7 @@ using Newtonsoft.Json.Linq;
 using TemporalStormWeather.API;
 using TemporalStormWeather.Items;
 using TemporalStormWeather.TemporalStormManagers;
+using TemporalStormWeather.TemporalStormManagers.Helpers;
 using TemporalStormWeather.Utils;
 using UnityEngine;
 using Xunit;
@@ -63,6 +64,15 @@ public class SaveRestoreTests : RoundTest
         // The next session loads the save.
         StartShip();
         foreach (var (name, look) in looks) Assert.Equal(look, Look(Loaded(name)));
+
+        // The restored Rustic axle (base 80) carried out and turned Temporal is worth its base x the Temporal multiplier.
+        GameHost.Land(round);
+        TestScrap.Carry(round, Loaded("Large axle"), new Vector3(30f, 0.5f, 0f), intoShip: false);
+        TemporalInstabilityManager.SetForcedItemMode(TemporalStormItemMode.Temporal);
+        GameHost.Run(0.2f);
+        TemporalInstabilityManager.SetForcedItemMode(TemporalStormItemMode.None);
+        Assert.Equal(TemporalStormItemMode.Temporal, TestScrap.Mode(Loaded("Large axle")));
+        Assert.Equal(Mathf.RoundToInt(80 * ItemEffectHelpers.Settings.TemporalScrapValueMultiplier), Loaded("Large axle").scrapValue);
     }
 
     static (TemporalStormItemMode, int, string) Short(object look)

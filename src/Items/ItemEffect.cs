@@ -260,9 +260,16 @@ namespace TemporalStormWeather.Items
                 : savedItem.TemporalRollsConsumed;
             this.itemVisualProgress = Mathf.Clamp01(savedItem.VisualAmount);
             this.visuals.SetSeed(this.itemSeed);
-            // A None item keeps its live base value; a saved value would already include a
-            // multiplier.
-            this.ApplyScrapValue(Mathf.Max(0, this.itemMode == TemporalStormItemMode.None ? this.originalScrapValue : savedItem.ScrapValue));
+            // A None item keeps its live base value; a Rustic or Temporal item takes its saved
+            // value, which includes the mode multiplier, and recovers its base from it.
+            if (this.itemMode == TemporalStormItemMode.None)
+            {
+                this.ApplyScrapValue(Mathf.Max(0, this.originalScrapValue));
+            }
+            else
+            {
+                this.SetAuthoritativeScrapValue(savedItem.ScrapValue);
+            }
             this.ShowMode();
         }
 
