@@ -311,9 +311,6 @@ public class CompatTests : RoundTest
         Configure(ConfigManager.TemporalRiftInsideEnemyBlacklist, "lethal_company:hoarding_bug,lethal_company:flowerman,lethal_company:girl");
         Configure(ConfigManager.TemporalRiftOutsideEnemyBlacklist, "lethal_company:mouthdog,lethal_company:manticoil");
         LandedShip();
-        // The moon's enemies keep their spawn counts (used against their max count) after this test.
-        var counts = LethalContent.Enemies.Select(e => e.Value.EnemyType).Where(t => t != null).Distinct().ToDictionary(t => t, t => t.numberSpawned);
-        AfterTest(() => { foreach (var (type, count) in counts) type.numberSpawned = count; });
         TemporalInstabilityAPI.SetServerInstabilityLevel(80f);
         GameHost.Run(200f);
         // Outside enemies come out of rifts in the facility, inside ones out of those on the surface.

@@ -21,9 +21,14 @@ public class RiftTests : RoundTest
 
     static TemporalRift[] Rifts() => Object.FindObjectsByType<TemporalRift>(FindObjectsSortMode.None);
 
+    static void RunUntil(float seconds, System.Func<bool> done)
+    {
+        for (float t = 0f; t < seconds && !done(); t += GameHost.FrameSeconds) GameHost.Run(GameHost.FrameSeconds);
+    }
+
     static TemporalRift WaitForRift(float seconds)
     {
-        for (float t = 0f; t < seconds && Rifts().Length == 0; t += GameHost.FrameSeconds) GameHost.Run(GameHost.FrameSeconds);
+        RunUntil(seconds, () => Rifts().Length > 0);
         return Rifts().FirstOrDefault();
     }
 
@@ -58,7 +63,7 @@ public class RiftTests : RoundTest
         Assert.All(Spawned(round), name => Assert.Contains(name, new[] { "Locust", "Corrupt Locust" }));
     }
 
-    [Fact(Skip = "Fails about one full run in five for a reason not yet found; see the issue note")]
+    [Fact]
     public void RegularWavesComeOnlyFromTheMoonListWithoutBlacklistedDisabledOrMaxedEnemies()
     {
         Land(80f);
@@ -79,7 +84,8 @@ public class RiftTests : RoundTest
         mouthDog.numberSpawned = mouthDog.MaxCount;
         try
         {
-            GameHost.Run(200f);
+            // Outside rifts have nothing to send: run until an inside rift has sent its first wave.
+            RunUntil(1000f, () => Spawned(round).Length > 0);
         }
         finally
         {

@@ -39,12 +39,13 @@ public class StartOfRound : NetworkBehaviour
         if (IsServer) LoadShipGrabbableItems();
     }
 
-    /// <summary>The lever: a new round on the current moon (its map seed is drawn).</summary>
+    /// <summary>The lever: a new round on the current moon (its map seed is drawn, its enemies' spawn counts start at 0).</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void StartGame()
     {
         inShipPhase = false;
         randomMapSeed = Random.Range(1, 100000000);
+        foreach (var enemy in currentLevel.Enemies.Concat(currentLevel.OutsideEnemies).Concat(currentLevel.DaytimeEnemies)) enemy.enemyType.numberSpawned = 0;
         if (RoundManager.Instance != null) RoundManager.Instance.currentLevel = currentLevel;
         if (TimeOfDay.Instance != null) TimeOfDay.Instance.currentLevel = currentLevel;
     }
