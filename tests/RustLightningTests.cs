@@ -1,4 +1,6 @@
+using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using Example;
 using TemporalStormWeather.API;
 using TemporalStormWeather.TemporalStormManagers;
@@ -21,6 +23,11 @@ public class RustLightningTests : RoundTest
         bolt.meshRenderer.GetPropertyBlock(block);
         return block.GetColor(baseColorId);
     }
+
+    /// <summary>A bolt's path and branch points in the world.</summary>
+    static IEnumerable<Vector3> Points(RustLightningBolt bolt) => new[] { "lightningPoints", "branchPoints" }
+        .SelectMany(field => (List<RustLightningBolt.LightningPointData>)typeof(RustLightningBolt).GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(bolt))
+        .Select(point => bolt.transform.position + point.Position);
 
     static Vector2[] Layout(RustLightningManager manager) =>
         manager.bolts.Select(b => new Vector2(b.transform.position.x, b.transform.position.z)).ToArray();
@@ -52,6 +59,17 @@ public class RustLightningTests : RoundTest
         Assert.All(bolts, b => Assert.False(b.meshRenderer.enabled));
         sky.enabled = true;
         Assert.All(bolts, b => Assert.True(b.meshRenderer.enabled));
+
+        // The sky gears' boxes, grown to a gear's size (the blank art's are a unit), keep the regenerated bolts out:
+        // no bolt point lies in a gear's box where the raised gear stands.
+        var skyGears = round.Weather.transform.Find("SkyGears");
+        foreach (var box in skyGears.GetComponentsInChildren<BoxCollider>()) box.size = Vector3.one * 1000f;
+        Manager().BuildLightning(force: true);
+        GameHost.Run(0.1f);
+        var gearBoxes = skyGears.GetComponentsInChildren<BoxCollider>(true).Where(c => c.name.Contains("RustLightningExclusion"))
+            .Select(RustLightningExclusionBox.FromCollider).ToArray();
+        Assert.Equal(7, gearBoxes.Length);
+        Assert.DoesNotContain(bolts.SelectMany(Points), p => gearBoxes.Any(box => box.IntersectsSegment(p, p, 0f)));
     }
 
     [Fact]

@@ -60,6 +60,7 @@ namespace Bundles
             {
                 var gear = Child(sky.gameObject, "SkyGear" + i);
                 gear.AddComponent<MeshRenderer>().sharedMaterial = Material("SkyGear");
+                gear.AddComponent<BoxCollider>().isTrigger = true;
                 gears[i] = gear.transform;
             }
             storm.Set("skyGear", new TemporalStorm.SkyGearSettings { PositionConstraint = sky, Transforms = gears });

@@ -86,7 +86,6 @@ namespace HatLib.Tools
         {
             if (source == null) return;
             source.Stop();
-            source.loop = source.loop && !gentleStop ? source.loop : source.loop;
         }
         public static void StopMany(params AudioSource[] sources) { foreach (var s in sources) Stop(s); }
         public static void SwapClip(this AudioSource source, AudioClip audioClip, bool play = true)
