@@ -8,7 +8,6 @@ using BasedItemSaving.API;
 using BepInEx;
 using BepInEx.Configuration;
 using Coroner;
-using Dawn;
 using CullFactory.Extenders;
 using Example;
 using FacilityMeltdown.API;
