@@ -57,8 +57,8 @@ public class StartOfRound : NetworkBehaviour
         if (TimeOfDay.Instance != null) TimeOfDay.Instance.timeHasStarted = true;
     }
 
-    /// <summary>Spawns each saved ship unlockable where it stood; then each saved ship item where it lay, in the ship, with its scrap value, and hands DawnLib's extra data
-    /// for it back; then HatLib's saved strings.</summary>
+    /// <summary>Spawns each saved ship unlockable where it stood; then each saved ship item where it lay, in the ship,
+    /// with its scrap value, and hands DawnLib's extra data for it back; then HatLib's saved strings.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void LoadShipGrabbableItems()
     {
