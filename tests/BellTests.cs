@@ -33,6 +33,7 @@ public class BellTests : RoundTest
         GameHost.Run(35f);
         Assert.True(Plays(locust, "Base Layer.sleep"));
         var bell = Spawn<BellEnemyAI>(Bundles.Enemies.BellEnemyInfo, locust.transform.position + new Vector3(0f, 0f, 3f));
+        LocalPlayerInSlotTwo(round);
         GameHost.SetPlayerInside(round, true);
         round.LocalPlayer.transform.position = bell.transform.position + new Vector3(0f, 0f, 6f);
         GameHost.Run(5f);
@@ -40,6 +41,11 @@ public class BellTests : RoundTest
         // 0.2 a second while it rings.
         Assert.InRange(Server(), 0.85f, 1.01f);
         Assert.False(Plays(locust, "Base Layer.sleep"));
+
+        // A player who dies in its sight is let go: it stops ringing once its timers run out.
+        round.LocalPlayer.DamagePlayer(100);
+        GameHost.Run(12f);
+        Assert.False(Ringing(bell));
     }
 
     [Fact]

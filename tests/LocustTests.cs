@@ -24,6 +24,14 @@ public class LocustTests : RoundTest
     internal static bool Plays(EnemyAI enemy, string state) =>
         enemy.creatureAnimator.currentState.TryGetValue(0, out var hash) && hash == Animator.StringToHash(state);
 
+    /// <summary>The local player in slot 2: the one in slot 1 has left, one other player is still connected.</summary>
+    internal static void LocalPlayerInSlotTwo(Round round)
+    {
+        round.StartOfRound.allPlayerScripts = new[] { new GameObject("Host").AddComponent<GameNetcodeStuff.PlayerControllerB>(),
+            new GameObject("Left").AddComponent<GameNetcodeStuff.PlayerControllerB>(), round.LocalPlayer };
+        round.StartOfRound.connectedPlayersAmount = 1;
+    }
+
     static bool Sleeps(LocustEnemyBase locust) => Plays(locust, "Base Layer.sleep");
 
     Vector3 Facility(float x, float z) => round.FacilityPosition + new Vector3(x, 0f, z);
@@ -103,6 +111,7 @@ public class LocustTests : RoundTest
     {
         Land();
         var player = round.LocalPlayer;
+        LocalPlayerInSlotTwo(round);
         GameHost.SetPlayerInside(round, true);
         var locust = Spawn<LocustEnemyAI>(Keys.LocustEnemyInfo, Facility(0f, 4f), 180f);
         // In sight but outside the facility as far as the game knows, or dead: no target.

@@ -641,13 +641,13 @@ public class BellEnemyAI : EnemyAI, ISmartAI
         {
             Vector3 cachedCenter = GetPlayerCenter(cachedTarget);
             float cachedRangeSqr = range * range;
-            // The cached target is kept only while it is inside the vision range or in
-            // close-awareness range. The full visibility check is repeated only when the
+            // The cached target is kept only while it is targetable and inside the vision range or
+            // in close-awareness range. The full visibility check is repeated only when the
             // perception timer expires.
             bool visionValid = (cachedCenter - eye.position).sqrMagnitude <= cachedRangeSqr
                 || (!cachedTarget.isCrouching
                     && (cachedTarget.transform.position - transform.position).sqrMagnitude <= closeAwarenessRange * closeAwarenessRange);
-            if (!visionValid)
+            if (!visionValid || !PlayerIsTargetable(cachedTarget, false, false, true))
             {
                 cachedTarget = null;
             }
@@ -706,9 +706,8 @@ public class BellEnemyAI : EnemyAI, ISmartAI
         // win ties.
         float closestDistance = range * range;
         PlayerControllerB[] scripts = StartOfRound.Instance.allPlayerScripts;
-        // Only the first connected-player-count + 1 slots are scanned, capped at the array length,
-        // and the rest of allPlayerScripts is skipped.
-        int checkCount = Mathf.Min(scripts.Length, StartOfRound.Instance.connectedPlayersAmount + 1);
+        // Every slot is scanned: a player who left a lower slot leaves the ones above it in place.
+        int checkCount = scripts.Length;
         for (int index = 0; index < checkCount; index++)
         {
             PlayerControllerB player = scripts[index];

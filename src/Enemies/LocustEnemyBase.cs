@@ -1884,9 +1884,8 @@ public abstract class LocustEnemyBase : EnemyAI, ISmartAI
         PlayerControllerB closestTarget = null;
         float bestDistance = float.MaxValue;
         var players = startOfRound.allPlayerScripts;
-        // Only the first connectedPlayersAmount + 1 player slots are scanned. The extra one counts
-        // the host.
-        int playerCount = Mathf.Min(players.Length, startOfRound.connectedPlayersAmount + 1);
+        // Every slot is scanned: a player who left a lower slot leaves the ones above it in place.
+        int playerCount = players.Length;
         for (int i = 0; i < playerCount; i++)
         {
             PlayerControllerB player = players[i];
