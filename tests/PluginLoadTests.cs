@@ -5,6 +5,7 @@ using BepInEx.Configuration;
 using Example;
 using TemporalStormWeather;
 using TemporalStormWeather.TemporalStormManagers.Helpers;
+using TemporalStormWeather.Utils;
 using UnityEngine;
 using Xunit;
 
@@ -58,6 +59,22 @@ public class PluginLoadTests
         finally
         {
             ConfigManager.MaxBackgroundAudioVolume.Value = (float)maxVolume.DefaultValue;
+        }
+
+        // Without the bundle beside the plug-in, the assets load as missing and are logged, with no exception.
+        var assetFields = typeof(TemporalStormAssets).GetFields(BindingFlags.Static | BindingFlags.NonPublic);
+        var loaded = assetFields.Select(f => f.GetValue(null)).ToArray();
+        AssetBundle.Files.Remove(Keys.AssetBundleName, out var bundle);
+        try
+        {
+            foreach (var f in assetFields) f.SetValue(null, null);
+            TemporalStormAssets.Load();
+            Assert.Null(TemporalStormAssets.AirborneRustParticles);
+        }
+        finally
+        {
+            AssetBundle.Files[Keys.AssetBundleName] = bundle;
+            for (int i = 0; i < assetFields.Length; i++) assetFields[i].SetValue(null, loaded[i]);
         }
     }
 

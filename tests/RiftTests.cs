@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using Dawn;
 using Example;
@@ -96,6 +97,14 @@ public class RiftTests : RoundTest
         // Girl is on the inside blacklist and Manticoil on the outside one by default.
         Assert.NotEmpty(Spawned(round));
         Assert.All(Spawned(round), name => Assert.Equal("Hoarding bug", name));
+        // Each rift rolls its own budget.
+        var budgets = new HashSet<string>();
+        RunUntil(600f, () =>
+        {
+            foreach (var rift in Rifts()) budgets.Add(rift.GetComponentInChildren<ScanNodeProperties>().subText.Split('/')[1]);
+            return budgets.Count > 1;
+        });
+        Assert.True(budgets.Count > 1);
     }
 
     [Fact]

@@ -59,6 +59,10 @@ public class RustLightningTests : RoundTest
         Assert.All(bolts, b => Assert.False(b.meshRenderer.enabled));
         sky.enabled = true;
         Assert.All(bolts, b => Assert.True(b.meshRenderer.enabled));
+        // A bolt that shrinks to nothing and grows again shows again.
+        bolts[0].SetControlledProgress(0f);
+        bolts[0].SetControlledProgress(1f);
+        Assert.True(bolts[0].meshRenderer.enabled);
 
         // The sky gears' boxes, grown to a gear's size (the blank art's are a unit), keep the regenerated bolts out:
         // no bolt point lies in a gear's box where the raised gear stands.

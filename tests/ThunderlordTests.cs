@@ -228,7 +228,8 @@ public class ThunderlordTests : RoundTest
         float start = clock.globalTime, startOfDay = clock.normalizedTimeOfDay, earliest = startOfDay;
         TemporalInstabilityAPI.SetServerInstabilityLevel(100f);
         GameHost.Run(12f, _ => earliest = Mathf.Min(earliest, clock.normalizedTimeOfDay));
-        Assert.True(earliest < startOfDay - 0.05f);
+        // Over the last two in-game hours.
+        Assert.InRange(earliest, startOfDay - 2f / clock.numberOfHours, startOfDay - 0.05f);
         Assert.False(ThunderlordRoarHelpers.timeRushActive);
         Assert.InRange(clock.globalTime, start + 12f - 0.11f, start + 12f + 0.01f);
     }

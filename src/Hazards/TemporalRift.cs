@@ -221,9 +221,9 @@ internal class TemporalRift : NetworkBehaviour, ITemporalInstability
       return;
     }
 
-    // Seeding from the map seed plus a fixed offset makes every rift in the same round roll the
-    // same sequence of budgets, themes and positions.
-    int seed = StartOfRound.Instance.randomMapSeed + RiftRandomSeedOffset;
+    // Seeding from the map seed plus a fixed offset and the rift's number in the round gives each
+    // rift its own sequence of budgets, themes and positions, the same again for the same map seed.
+    int seed = StartOfRound.Instance.randomMapSeed + RiftRandomSeedOffset + nextDebugRiftNumber;
     riftRandom = new System.Random(seed);
     usedEnemyPower = 0f;
     serverClosing = false;
@@ -800,10 +800,9 @@ internal class TemporalRift : NetworkBehaviour, ITemporalInstability
       for (int i = 0; i < activeRifts.Count; i++)
         activeRifts[i].PushShaderValues();
 
-      // The counter advances by the frame time a second time here and wraps at 200π, so it stays
-      // bounded.
+      // The counter wraps at 200π, so it stays bounded.
       sharedShaderCounter = Mathf.Repeat(
-          sharedShaderCounter + Time.deltaTime,
+          sharedShaderCounter,
           Mathf.PI * 2f * 100f);
       yield return null;
     }

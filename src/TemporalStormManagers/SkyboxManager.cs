@@ -151,9 +151,9 @@ internal class SkyboxManager : MonoBehaviour
 
     private void LateUpdate()
     {
-        // The outside far clip is re-applied at most once per second to override other code that
-        // changes it.
-        if (Time.time < nextFarClipRefreshTime)
+        // While the storm sky is active, the outside far clip is re-applied at most once per
+        // second to override other code that changes it.
+        if (!skyboxActive || Time.time < nextFarClipRefreshTime)
         {
             return;
         }

@@ -1153,8 +1153,8 @@ namespace TemporalStormWeather.TemporalStormManagers
             }
 
             TimeOfDay timeOfDay = TimeOfDay.Instance;
-            // The time rush moves the clock forward by two in-game hours expressed as a fraction
-            // of the day. Example: 18 hours gives 2 / 18, about 0.111.
+            // The time rush samples the clock over the last two in-game hours, expressed as a
+            // fraction of the day. Example: 18 hours gives 2 / 18, about 0.111.
             float timeRushAmount = 2f / timeOfDay.numberOfHours;
             // Server time is sent so every client can align time-based effects to the same start
             // point.
@@ -1162,7 +1162,7 @@ namespace TemporalStormWeather.TemporalStormManagers
             // The reveal is sent before the client roar effects so tears are marked revealed when
             // those effects start.
             RevealSpatialTearsRpc();
-            RunThunderlordRoarClientEffectsRpc((int)roarEffects, timeOfDay.globalTime, timeOfDay.normalizedTimeOfDay, timeRushAmount, timeOfDay.globalTimeSpeedMultiplier, networkStartTime, apparatusReference);
+            RunThunderlordRoarClientEffectsRpc((int)roarEffects, timeOfDay.globalTime, timeOfDay.normalizedTimeOfDay, timeOfDay.normalizedTimeOfDay - timeRushAmount, timeOfDay.globalTimeSpeedMultiplier, networkStartTime, apparatusReference);
         }
         static ThunderlordRoarEffects ReadThunderlordRoarEffects()
         {

@@ -30,9 +30,9 @@ internal static class TemporalStormAssets
         // 从文件加载 AssetBundle
         assetBundle = AssetBundle.LoadFromFile(bundlePath);
 
-        thunderlordRoarAura = assetBundle.LoadAsset<VisualEffectAsset>(Keys.ThunderlordRoarAuraPath);
-        airborneRustParticles = assetBundle.LoadAsset<VisualEffectAsset>(Keys.AirborneRustParticlesPath);
-        temporalInstabilityNetworkPrefab = assetBundle.LoadAsset<GameObject>(Keys.TemporalInstabilityNetworkPrefabPath);
+        thunderlordRoarAura = assetBundle?.LoadAsset<VisualEffectAsset>(Keys.ThunderlordRoarAuraPath);
+        airborneRustParticles = assetBundle?.LoadAsset<VisualEffectAsset>(Keys.AirborneRustParticlesPath);
+        temporalInstabilityNetworkPrefab = assetBundle?.LoadAsset<GameObject>(Keys.TemporalInstabilityNetworkPrefabPath);
 
         // 检查资源是否成功加载
         if (thunderlordRoarAura == null)

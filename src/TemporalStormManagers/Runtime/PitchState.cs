@@ -1137,6 +1137,7 @@ internal class PitchState
             if (trackedSource.Value.IsAffected)
             {
                 RestoreTrackedSource(trackedSource.Key, trackedSource.Value, clearSources);
+                trackedSource.Value.IsAffected = false;
             }
             else if (clearSources)
             {

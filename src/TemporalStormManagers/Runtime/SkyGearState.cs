@@ -57,6 +57,9 @@ namespace TemporalStormWeather.TemporalStormManagers.Runtime
             public bool NeedsAnimation => gearTransform.gameObject.activeSelf
                 && (raisedAmount > 0.001f || desiredRaisedAmount > 0.001f || !Mathf.Approximately(raisedAmount, desiredRaisedAmount));
 
+            /// <summary>Fully lowered and staying there, so hidden; it never animates.</summary>
+            public bool IsLowered => raisedAmount <= 0.001f && desiredRaisedAmount <= 0f;
+
             public void ReadStartingRotation()
             {
                 if (gearTransform == null)
@@ -91,9 +94,9 @@ namespace TemporalStormWeather.TemporalStormManagers.Runtime
                 raiseTransitionElapsedSeconds = 0f;
                 if (desiredRaisedAmount > 0f)
                 {
-                    // Shown at the start of a rise, but hidden only once the fall finishes in
-                    // MoveGear.
-                    SetGearVisible(true);
+                    // Shown at the start of a rise while the sky is visible, but hidden only once
+                    // the fall finishes in MoveGear.
+                    SetGearVisible(temporarySkyIsVisible);
                 }
             }
 
@@ -299,7 +302,10 @@ namespace TemporalStormWeather.TemporalStormManagers.Runtime
                 // deactivated rather than destroyed.
                 for (int i = activeBlockerCount; i < lightningBlockerObjects.Count; i++)
                 {
-                    lightningBlockerObjects[i].SetActive(false);
+                    if (lightningBlockerObjects[i] != null)
+                    {
+                        lightningBlockerObjects[i].SetActive(false);
+                    }
                 }
             }
 
@@ -312,7 +318,10 @@ namespace TemporalStormWeather.TemporalStormManagers.Runtime
 
                 for (int i = 0; i < lightningBlockerObjects.Count; i++)
                 {
-                    lightningBlockerObjects[i].SetActive(visible);
+                    if (lightningBlockerObjects[i] != null)
+                    {
+                        lightningBlockerObjects[i].SetActive(visible);
+                    }
                 }
             }
 
@@ -453,7 +462,7 @@ namespace TemporalStormWeather.TemporalStormManagers.Runtime
 
                 for (int i = 0; i < skyGearState.gears.Count; i++)
                 {
-                    skyGearState.gears[i].SetGearVisible(visible);
+                    skyGearState.gears[i].SetGearVisible(visible && !skyGearState.gears[i].IsLowered);
                 }
 
                 // Hiding the sky also deactivates the blockers, but showing it does not reactivate

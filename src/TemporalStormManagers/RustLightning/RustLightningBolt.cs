@@ -197,7 +197,9 @@ public class RustLightningBolt : MonoBehaviour
         mesh.Clear();
         if (vertices.Count == 0 || triangles.Count == 0)
         {
-            SetMeshVisible(false);
+            // The empty mesh keeps the renderer off; the requested visibility stands for the next
+            // rebuild.
+            SetMeshVisible(requestedMeshVisibility);
             return;
         }
 
