@@ -348,11 +348,11 @@ internal class TemporalRift : NetworkBehaviour, ITemporalInstability
     // The minimum is clamped to zero and the maximum raised to at least the minimum, so a reversed
     // config yields a fixed budget. Example: min 10, max 30 and a curve output of 0.5 give a
     // budget of 20.
-    float chosenPowerBudget = Mathf.Max(0f, minimumEnemyPowerBudget);
-    float highestPowerBudget = Mathf.Max(chosenPowerBudget, maximumEnemyPowerBudget);
+    float lowestPowerBudget = Mathf.Max(0f, minimumEnemyPowerBudget);
+    float highestPowerBudget = Mathf.Max(lowestPowerBudget, maximumEnemyPowerBudget);
     float powerBudgetRoll = (float)riftRandom.NextDouble();
     float adjustedPowerBudgetRoll = Mathf.Clamp01(enemyPowerBudgetCurve.Evaluate(powerBudgetRoll));
-    enemyPowerBudget = Mathf.Lerp(chosenPowerBudget, highestPowerBudget, adjustedPowerBudgetRoll);
+    enemyPowerBudget = Mathf.Lerp(lowestPowerBudget, highestPowerBudget, adjustedPowerBudgetRoll);
     // Both synced values start equal so clients show a full gauge before the first spawn.
     syncedEnemyPowerBudget.Value = enemyPowerBudget;
     syncedRemainingEnemyPower.Value = enemyPowerBudget;
@@ -622,12 +622,12 @@ internal class TemporalRift : NetworkBehaviour, ITemporalInstability
       // Remaining power is recomputed for every enemy in a swarm, so a wave stops early once
       // nothing left in the pool fits.
       remainingPower = Mathf.Max(0f, enemyPowerBudget - usedEnemyPower);
-      List<RiftEnemy> needlePool = locustSwarmTheme ? locustEnemyPool : regularEnemyPool;
-      for (int i = 0; i < needlePool.Count; i++)
+      List<RiftEnemy> wavePool = locustSwarmTheme ? locustEnemyPool : regularEnemyPool;
+      for (int i = 0; i < wavePool.Count; i++)
       {
-        RiftEnemy weightedEnemy = needlePool[i];
-        if (EnemyFitsWave(weightedEnemy, remainingPower))
-          waveCandidates.Add(weightedEnemy);
+        RiftEnemy riftEnemy = wavePool[i];
+        if (EnemyFitsWave(riftEnemy, remainingPower))
+          waveCandidates.Add(riftEnemy);
       }
 
       // When no enemy fits the remaining power the rift closes even though budget remains, since
@@ -706,14 +706,14 @@ internal class TemporalRift : NetworkBehaviour, ITemporalInstability
     return false;
   }
 
-  private bool EnemyFitsWave(RiftEnemy weightedEnemy, float remainingPower)
+  private bool EnemyFitsWave(RiftEnemy riftEnemy, float remainingPower)
   {
-    EnemyType enemyType = weightedEnemy.EnemyType;
+    EnemyType enemyType = riftEnemy.EnemyType;
     // An enemy fits only with positive power not above what remains, so zero-power enemies are
     // never spawned and cannot stall the budget.
-    return instabilityLevel >= weightedEnemy.MinimumInstability
-        && (weightedEnemy.IgnoreRiftConfigs || !skipDisabledEnemies || !enemyType.spawningDisabled)
-        && (weightedEnemy.IgnoreRiftConfigs || !respectEnemyMaxCount || enemyType.numberSpawned < enemyType.MaxCount)
+    return instabilityLevel >= riftEnemy.MinimumInstability
+        && (riftEnemy.IgnoreRiftConfigs || !skipDisabledEnemies || !enemyType.spawningDisabled)
+        && (riftEnemy.IgnoreRiftConfigs || !respectEnemyMaxCount || enemyType.numberSpawned < enemyType.MaxCount)
         && enemyType.PowerLevel > 0f
         && enemyType.PowerLevel <= remainingPower;
   }
