@@ -148,7 +148,7 @@ internal class TemporalRift : NetworkBehaviour, ITemporalInstability
   private readonly NetworkVariable<float> syncedEnemyPowerBudget = new NetworkVariable<float>();
   private readonly NetworkVariable<float> syncedRemainingEnemyPower = new NetworkVariable<float>();
   internal TemporalRiftSpawnLocation spawnLocation;
-  internal TemporalStormWeather.TemporalStormManagers.Runtime.RiftPlacement placement;
+  internal RiftPlacement placement;
   private bool serverClosing;
   internal bool IsClosing { get; private set; }
   private bool enemyThemeChosen;
@@ -242,7 +242,7 @@ internal class TemporalRift : NetworkBehaviour, ITemporalInstability
     insideEnemyBlacklist = ConfigManager.TemporalRiftInsideEnemyBlacklist.Value;
     outsideEnemyBlacklist = ConfigManager.TemporalRiftOutsideEnemyBlacklist.Value;
     TemporalInstabilityAPI.Register(this, TemporalInstabilityFeed.Server);
-    TemporalStormWeather.TemporalStormManagers.Helpers.HazardHelpers.state.TrackRift(this);
+    HazardHelpers.state.TrackRift(this);
     regularEnemyPool.Clear();
     locustEnemyPool.Clear();
 
@@ -367,7 +367,7 @@ internal class TemporalRift : NetworkBehaviour, ITemporalInstability
 
   public override void OnNetworkDespawn()
   {
-    TemporalStormWeather.TemporalStormManagers.Helpers.HazardHelpers.state.RemoveRift(this);
+    HazardHelpers.state.RemoveRift(this);
     syncedEnemyPowerBudget.OnValueChanged -= OnEnemyPowerBudgetChanged;
     syncedRemainingEnemyPower.OnValueChanged -= OnRemainingEnemyPowerChanged;
     StopEnemyWaves();
