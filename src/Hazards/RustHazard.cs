@@ -256,16 +256,16 @@ namespace TemporalStormWeather.Hazards {
 
             // The lowest multiplier wins: patches at 0.5 and 0.8 leave the player at half speed,
             // not 0.4.
-            var fastestMultiplier = 1f;
+            var lowestMultiplier = 1f;
             foreach (RustHazard hazard in slowingHazards) {
                 if (hazard == null) {
                     continue;
                 }
 
-                fastestMultiplier = Mathf.Min(fastestMultiplier, hazard.movementSlowMultiplier);
+                lowestMultiplier = Mathf.Min(lowestMultiplier, hazard.movementSlowMultiplier);
             }
 
-            targetPlayer.movementSpeed = originalMovementSpeed * fastestMultiplier;
+            targetPlayer.movementSpeed = originalMovementSpeed * lowestMultiplier;
         }
 
         [Serializable]
