@@ -227,11 +227,11 @@ internal class SpatialTear : MonoBehaviour
             var renderer = renderers[i];
             var localBounds = renderer.localBounds;
             var toGearCenter = gearCenterTransform.worldToLocalMatrix * renderer.transform.localToWorldMatrix;
-            for (var x = 0; x < 8; x++)
+            for (var cornerIndex = 0; cornerIndex < 8; cornerIndex++)
             {
                 // Bits 0 to 2 of the index pick the sign on x, y and z, covering all 8 corners of
                 // the bounds.
-                var corner = localBounds.center + Vector3.Scale(localBounds.extents, new Vector3((x & 1) == 0 ? -1f : 1f, (x & 2) == 0 ? -1f : 1f, (x & 4) == 0 ? -1f : 1f));
+                var corner = localBounds.center + Vector3.Scale(localBounds.extents, new Vector3((cornerIndex & 1) == 0 ? -1f : 1f, (cornerIndex & 2) == 0 ? -1f : 1f, (cornerIndex & 4) == 0 ? -1f : 1f));
                 var gearCenterSpace = toGearCenter.MultiplyPoint3x4(corner);
                 minX = Mathf.Min(minX, gearCenterSpace.x);
                 maxX = Mathf.Max(maxX, gearCenterSpace.x);
