@@ -44,7 +44,7 @@ namespace TemporalStormWeather.Hazards {
         private void Start() {
             // Seeded from the shared map seed so every peer rolls the same gear keys and rotations
             // for the same spawn points.
-            var random = new System.Random(unchecked(StartOfRound.Instance.randomMapSeed + (int)0x00001B39));
+            var random = new System.Random(unchecked(StartOfRound.Instance.randomMapSeed + 0x00001B39));
 
             for (var groupIndex = 0; groupIndex < meshGroups.Length; groupIndex++) {
                 MeshGroup group = meshGroups[groupIndex];
