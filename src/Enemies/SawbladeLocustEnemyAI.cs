@@ -1,10 +1,6 @@
-using BepInEx;
 using GameNetcodeStuff;
 using HatLib.Tools;
-using ModelReplacement;
-using System;
 using TemporalStormWeather.ScriptableObjects;
-using TemporalStormWeather.TemporalStormManagers;
 using Unity.Netcode;
 using UnityEngine;
 
