@@ -2274,8 +2274,7 @@ public abstract class LocustEnemyBase : EnemyAI, ISmartAI
 
         if (baseAnimationPlayback == AnimationPlayback.Once)
         {
-            bool finished = baseAnimationElapsedSeconds >= baseAnimationSeconds;
-            if (!finished)
+            if (baseAnimationElapsedSeconds < baseAnimationSeconds)
             {
                 return;
             }
