@@ -704,7 +704,7 @@ public class BellEnemyAI : EnemyAI, ISmartAI
         PlayerControllerB? foundPlayer = null;
         // Starts at range², so a player beyond range never replaces it. Strictly closer players
         // win ties.
-        float closestDistance = range * range;
+        float closestDistanceSqr = range * range;
         PlayerControllerB[] scripts = StartOfRound.Instance.allPlayerScripts;
         // Every slot is scanned: a player who left a lower slot leaves the ones above it in place.
         int checkCount = scripts.Length;
@@ -717,13 +717,13 @@ public class BellEnemyAI : EnemyAI, ISmartAI
             }
 
             Vector3 playerCenter = GetPlayerCenter(player);
-            float distance = (playerCenter - eye.position).sqrMagnitude;
-            if (distance >= closestDistance || !IsTargetVisible(player, range))
+            float distanceSqr = (playerCenter - eye.position).sqrMagnitude;
+            if (distanceSqr >= closestDistanceSqr || !IsTargetVisible(player, range))
             {
                 continue;
             }
 
-            closestDistance = distance;
+            closestDistanceSqr = distanceSqr;
             foundPlayer = player;
         }
 
