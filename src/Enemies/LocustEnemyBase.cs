@@ -1882,7 +1882,7 @@ public abstract class LocustEnemyBase : EnemyAI, ISmartAI
         }
 
         PlayerControllerB closestTarget = null;
-        float bestDistance = float.MaxValue;
+        float bestDistanceSquared = float.MaxValue;
         var players = startOfRound.allPlayerScripts;
         // Every slot is scanned: a player who left a lower slot leaves the ones above it in place.
         int playerCount = players.Length;
@@ -1898,12 +1898,12 @@ public abstract class LocustEnemyBase : EnemyAI, ISmartAI
             float distanceSquared = (playerCenter - eye.position).sqrMagnitude;
             // The cheaper distance test runs first, so the raycast in IsTargetVisible only runs
             // for a player closer than the best one found so far.
-            if (distanceSquared >= bestDistance || !IsTargetVisible(player, range))
+            if (distanceSquared >= bestDistanceSquared || !IsTargetVisible(player, range))
             {
                 continue;
             }
 
-            bestDistance = distanceSquared;
+            bestDistanceSquared = distanceSquared;
             closestTarget = player;
         }
 
