@@ -347,32 +347,32 @@ internal class EntityGlitchState
     /// items (renderers under a GrabbableObject) are skipped, so an item keeps its look once
     /// dropped.
     /// </summary>
-    private static RendererGlitchInput[] ReadGlitchRenderers(Renderer[] renderers, bool player)
+    private static RendererGlitchInput[] ReadGlitchRenderers(Renderer[] renderers, bool isPlayer)
     {
         List<RendererGlitchInput> renderersToBuild = [];
         for (int rendererIndex = 0; rendererIndex < renderers.Length; rendererIndex++)
         {
-            Renderer meshRenderer = renderers[rendererIndex];
-            if (meshRenderer is not MeshRenderer and not SkinnedMeshRenderer) continue;
-            if (!player && meshRenderer.GetComponentInParent<GrabbableObject>(true) != null) continue;
+            Renderer renderer = renderers[rendererIndex];
+            if (renderer is not MeshRenderer and not SkinnedMeshRenderer) continue;
+            if (!isPlayer && renderer.GetComponentInParent<GrabbableObject>(true) != null) continue;
             // sharedMaterials returns a new array, so this snapshot stays the same even after the
             // renderer's materials are later swapped.
-            Material[] originalMaterials = meshRenderer.sharedMaterials;
+            Material[] originalMaterials = renderer.sharedMaterials;
             if (originalMaterials.Length == 0) continue;
-            bool modifyMaterial = false;
+            bool hasLitMaterial = false;
             for (int i = 0; i < originalMaterials.Length; i++)
             {
                 Material material = originalMaterials[i];
                 if (material != null && material.shader != null && material.shader.name == "HDRP/Lit")
                 {
-                    modifyMaterial = true;
+                    hasLitMaterial = true;
                     break;
                 }
             }
-            if (!modifyMaterial) continue;
+            if (!hasLitMaterial) continue;
             renderersToBuild.Add(new RendererGlitchInput
             {
-                Renderer = meshRenderer,
+                Renderer = renderer,
                 OriginalMaterials = originalMaterials
             });
         }
