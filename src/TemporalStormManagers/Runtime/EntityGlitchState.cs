@@ -587,7 +587,7 @@ internal class EntityGlitchState
         float[] originalClipThresholds = new float[build.OriginalMaterials.Length];
         bool[] alphaClipMaterials = new bool[build.OriginalMaterials.Length];
         float glitchStrength = GlitchStrength();
-        bool modifyMaterial = false;
+        bool replacedAnyMaterial = false;
         for (int i = 0; i < build.OriginalMaterials.Length; i++)
         {
             Material originalMaterial = build.OriginalMaterials[i];
@@ -613,9 +613,9 @@ internal class EntityGlitchState
             glitchMaterials[i] = glitchMaterial;
             originalClipThresholds[i] = originalClipThreshold;
             alphaClipMaterials[i] = alphaClipped;
-            modifyMaterial = true;
+            replacedAnyMaterial = true;
         }
-        if (!modifyMaterial) return;
+        if (!replacedAnyMaterial) return;
         build.Renderer.sharedMaterials = glitchMaterials;
         trackedRenderers.Add(new TrackedRenderer
         {
