@@ -689,15 +689,15 @@ internal class EntityGlitchState
         // The _ST vectors are filled by hand from the copied texture's scale and offset, because
         // the shader samples with these named vectors. Layout is (scale.x, scale.y, offset.x,
         // offset.y).
-        Vector2 baseScale = glitchMaterial.GetTextureScale(baseTexturePropertyId);
-        Vector2 baseOffset = glitchMaterial.GetTextureOffset(baseTexturePropertyId);
-        glitchMaterial.SetVector(baseTextureSTPropertyId, new Vector4(baseScale.x, baseScale.y, baseOffset.x, baseOffset.y));
-        baseScale = glitchMaterial.GetTextureScale(maskMapPropertyId);
-        baseOffset = glitchMaterial.GetTextureOffset(maskMapPropertyId);
-        glitchMaterial.SetVector(maskMapSTPropertyId, new Vector4(baseScale.x, baseScale.y, baseOffset.x, baseOffset.y));
-        baseScale = glitchMaterial.GetTextureScale(emissiveColorMapPropertyId);
-        baseOffset = glitchMaterial.GetTextureOffset(emissiveColorMapPropertyId);
-        glitchMaterial.SetVector(emissiveColorMapSTPropertyId, new Vector4(baseScale.x, baseScale.y, baseOffset.x, baseOffset.y));
+        Vector2 textureScale = glitchMaterial.GetTextureScale(baseTexturePropertyId);
+        Vector2 textureOffset = glitchMaterial.GetTextureOffset(baseTexturePropertyId);
+        glitchMaterial.SetVector(baseTextureSTPropertyId, new Vector4(textureScale.x, textureScale.y, textureOffset.x, textureOffset.y));
+        textureScale = glitchMaterial.GetTextureScale(maskMapPropertyId);
+        textureOffset = glitchMaterial.GetTextureOffset(maskMapPropertyId);
+        glitchMaterial.SetVector(maskMapSTPropertyId, new Vector4(textureScale.x, textureScale.y, textureOffset.x, textureOffset.y));
+        textureScale = glitchMaterial.GetTextureScale(emissiveColorMapPropertyId);
+        textureOffset = glitchMaterial.GetTextureOffset(emissiveColorMapPropertyId);
+        glitchMaterial.SetVector(emissiveColorMapSTPropertyId, new Vector4(textureScale.x, textureScale.y, textureOffset.x, textureOffset.y));
         if (transparentSource)
         {
             glitchMaterial.EnableKeyword("_SURFACE_TYPE_TRANSPARENT");
