@@ -801,9 +801,9 @@ internal class EntityGlitchState
     }
     private bool GlitchPulseReady()
     {
-        bool enabled = trackedEnemies.Count > 0 || (ConfigManager.EntityGlitchPlayerModels.Value && trackedPlayers.Count > 0);
+        bool hasTrackedEntities = trackedEnemies.Count > 0 || (ConfigManager.EntityGlitchPlayerModels.Value && trackedPlayers.Count > 0);
         return activeState == this
-               && enabled
+               && hasTrackedEntities
                && GlitchStrength() > 0.001f;
     }
     /// <summary>
@@ -877,8 +877,8 @@ internal class EntityGlitchState
     /// </summary>
     private float AlphaClipThreshold(float originalAlphaClipThreshold, float glitchStrength)
     {
-        float sourceOpaqueThreshold = Mathf.Max(originalAlphaClipThreshold, glitchAlphaClipThreshold);
-        return Mathf.Lerp(originalAlphaClipThreshold, sourceOpaqueThreshold, glitchStrength);
+        float fullStrengthThreshold = Mathf.Max(originalAlphaClipThreshold, glitchAlphaClipThreshold);
+        return Mathf.Lerp(originalAlphaClipThreshold, fullStrengthThreshold, glitchStrength);
     }
 
     /// <summary>
