@@ -111,7 +111,7 @@ namespace TemporalStormWeather.TemporalStormManagers.Runtime
                 raiseTransitionStartAmount = raisedAmount;
                 raiseTransitionElapsedSeconds = 0f;
                 SetGearVisible(raisedAmount > 0.001f);
-                MoveGear(raisedAmount);
+                SetGearHeight(raisedAmount);
             }
 
             /// <summary>
@@ -141,7 +141,7 @@ namespace TemporalStormWeather.TemporalStormManagers.Runtime
                 {
                     raisedAmount = desiredRaisedAmount;
                 }
-                MoveGear(raisedAmount);
+                SetGearHeight(raisedAmount);
                 if (raisedAmount <= 0.001f && desiredRaisedAmount <= 0f)
                 {
                     SetGearVisible(false);
@@ -335,7 +335,7 @@ namespace TemporalStormWeather.TemporalStormManagers.Runtime
                 gearTransform.gameObject.SetActive(visible);
             }
 
-            private void MoveGear(float raisedAmount)
+            private void SetGearHeight(float raisedAmount)
             {
                 if (gearTransform == null)
                 {
