@@ -265,14 +265,14 @@ public class TemporalGearItem : GrabbableObject
         // both.
         if (IsServer)
         {
-            StartServerDrain(active);
+            SetServerDrain(active);
             ShowDrainingRpc(active);
         }
         else
             RequestDrainRpc(active);
     }
 
-    private void StartServerDrain(bool active)
+    private void SetServerDrain(bool active)
     {
         if (active)
         {
@@ -494,7 +494,7 @@ public class TemporalGearItem : GrabbableObject
     [Rpc(SendTo.Server, RequireOwnership = false)]
     private void RequestDrainRpc(bool active)
     {
-        StartServerDrain(active);
+        SetServerDrain(active);
         ShowDrainingRpc(active);
     }
 
