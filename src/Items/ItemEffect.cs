@@ -298,17 +298,17 @@ namespace TemporalStormWeather.Items
 
         internal void SetAuthoritativeScrapValue(int scrapValue)
         {
-            int scannedValue = Mathf.Max(0, scrapValue);
+            int authoritativeValue = Mathf.Max(0, scrapValue);
             this.settingScrapValue = true;
-            SetScrapValue(this.item, scannedValue);
+            SetScrapValue(this.item, authoritativeValue);
             this.settingScrapValue = false;
 
             // The reverse of SyncScrapValue: the given value already includes the mode multiplier,
             // so the base is recovered by dividing. Example: 120 with a 1.5 multiplier gives a
             // base of 80. A zero multiplier would divide by zero.
             this.originalScrapValue = this.itemMode == TemporalStormItemMode.None
-                ? scannedValue
-                : Mathf.Max(0, Mathf.RoundToInt(scannedValue / this.CurrentScrapValueMultiplier));
+                ? authoritativeValue
+                : Mathf.Max(0, Mathf.RoundToInt(authoritativeValue / this.CurrentScrapValueMultiplier));
             if (this.item is LungProp && this.scanNodeProperties != null)
             {
                 this.scanNodeProperties.subText = "Value: ???";
