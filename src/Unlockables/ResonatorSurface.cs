@@ -504,7 +504,7 @@ namespace TemporalStormWeather.Unlockables
         }
 
         [Rpc(SendTo.Server, RequireOwnership = false)]
-        private void RequestPlaceRpc(int playerWhoTriggered, NetworkObjectReference cylinderReference)
+        private void RequestPlaceRpc(int playerId, NetworkObjectReference cylinderReference)
         {
             if (NetworkManager is not { IsListening: true })
             {
@@ -516,11 +516,11 @@ namespace TemporalStormWeather.Unlockables
                 return;
             }
 
-            var scanner = parentTo.gameObject.GetComponentInChildren<PlaceableShipObject>();
+            var placeableShipObject = parentTo.gameObject.GetComponentInChildren<PlaceableShipObject>();
             // Updates the ship object's last-scrap-placed time, on the server only, before
             // confirming the placement.
-            scanner.lastTimeScrapWasPlaced = Time.realtimeSinceStartup;
-            ConfirmPlaceRpc(playerWhoTriggered, cylinderReference);
+            placeableShipObject.lastTimeScrapWasPlaced = Time.realtimeSinceStartup;
+            ConfirmPlaceRpc(playerId, cylinderReference);
         }
 
         [Rpc(SendTo.ClientsAndHost)]
