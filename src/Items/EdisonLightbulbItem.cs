@@ -86,7 +86,7 @@ public class EdisonLightbulbItem : GrabbableObject
         emissiveRenderer.SetPropertyBlock(materialProperties);
         // Temporal and Rustic items show their settings colour on the lights, while the emissive
         // material keeps the instability colour.
-        var displayedColor = base.TryGetComponent<ItemEffect>(out var itemEffect) &&
+        var displayedColor = TryGetComponent<ItemEffect>(out var itemEffect) &&
                              itemEffect.itemMode is TemporalStormItemMode.Temporal or TemporalStormItemMode.Rustic
             ? itemEffect.itemMode == TemporalStormItemMode.Temporal
                 ? itemEffect.settings.TemporalGlowColor
@@ -128,8 +128,8 @@ public class EdisonLightbulbItem : GrabbableObject
         // Example: an average amplitude of 0.05 × 14 = 0.7 gives 0.12 + 0.7 × (1.15 − 0.12) ≈
         // 0.841. Any average of 1/14 or more gives the full 1.15, and silence gives 0.12.
         var averageAmplitude = totalAmplitude / audioSamples.Length;
-        var voiceEnergy = Mathf.Clamp01(averageAmplitude * AudioReactiveStrength);
-        return Mathf.Lerp(MinimumFlickerMultiplier, MaximumFlickerMultiplier, voiceEnergy);
+        var audioEnergy = Mathf.Clamp01(averageAmplitude * AudioReactiveStrength);
+        return Mathf.Lerp(MinimumFlickerMultiplier, MaximumFlickerMultiplier, audioEnergy);
     }
 
     private void SetBulbState(bool visible)
