@@ -10,7 +10,7 @@ namespace TemporalStormWeather.Items {
     /// to zero before stopping.
     /// </summary>
     public class TuningCylinderItem : GrabbableObject {
-        [HeaderAttribute("Music")]
+        [Header("Music")]
         [SerializeField]
         internal AudioSource SongAudioSource;
 
