@@ -415,8 +415,8 @@ namespace TemporalStormWeather.TemporalStormManagers
 
             // The impulse scales with mass, so every car gets the same change in speed: 5000 for a
             // 200 kg car, 10000 at 400 kg.
-            float massRatio = cruiser.mainRigidbody.mass / 200f;
-            cruiser.mainRigidbody.AddForceAtPosition(massRatio * 5000f * direction.normalized, cruiser.mainRigidbody.worldCenterOfMass, ForceMode.Impulse);
+            float massRatio = cruiser.mainRigidbody.mass / TemporalStorm.ThunderlordShockwaveCruiserMass;
+            cruiser.mainRigidbody.AddForceAtPosition(massRatio * TemporalStorm.ThunderlordShockwaveCruiserForce * direction.normalized, cruiser.mainRigidbody.worldCenterOfMass, ForceMode.Impulse);
         }
         [Rpc(SendTo.ClientsAndHost)]
         internal void SpawnSpatialTearsRpc(Vector3[] positions, Quaternion[] rotations, float[] widths)

@@ -90,7 +90,7 @@ public class ThunderlordRoarShockwave : MonoBehaviour
             if (offset.sqrMagnitude <= 0.0001f)
                 return;
 
-            player.externalForceAutoFade += offset.normalized * 24f;
+            player.externalForceAutoFade += offset.normalized * TemporalStorm.ThunderlordShockwaveShoveForce;
             Log.Debug("Thunderlord roar shockwave shoved the local player");
         }
 
@@ -184,9 +184,9 @@ public class ThunderlordRoarShockwave : MonoBehaviour
     private IEnumerator ShakeScreen()
     {
         const float duration = 0.345f;
-        const float attackSeconds = 0.025f;
-        const float decaySeconds = 0.32f;
-        const float maxOffset = 0.32f;
+        const float attackSeconds = TemporalStorm.ThunderlordShockwaveShakeRiseSeconds;
+        const float decaySeconds = TemporalStorm.ThunderlordShockwaveShakeFallSeconds;
+        const float maxOffset = TemporalStorm.ThunderlordShockwaveShakeMagnitude;
         // This local hides the field of the same name, so shaking never touches the shockwave's
         // own timer.
         var elapsedSeconds = 0f;
@@ -203,7 +203,7 @@ public class ThunderlordRoarShockwave : MonoBehaviour
                 ? elapsedSeconds / attackSeconds
                 : 1f - (elapsedSeconds - attackSeconds) / decaySeconds;
             var intensity = maxOffset * Mathf.Clamp01(envelope);
-            var noiseTime = elapsedSeconds * 38f;
+            var noiseTime = elapsedSeconds * TemporalStorm.ThunderlordShockwaveShakeFrequency;
             // Perlin output in the 0 to 1 range is mapped to -1 to 1, and separate seeds keep the
             // two axes uncorrelated.
             var x = (Mathf.PerlinNoise(seedX, noiseTime) * 2f - 1f) * intensity;
