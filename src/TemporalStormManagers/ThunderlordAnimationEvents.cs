@@ -361,12 +361,12 @@ namespace TemporalStormWeather.TemporalStormManagers
                     thunderlordManager.thunderlordRiseEndInstability;
             }
 
-            bool clientInstability = TemporalInstabilityAPI
+            bool hasClientInstability = TemporalInstabilityAPI
                 .GetClientInstabilityLevel(
                     out float instabilityLevel
                 );
 
-            if (!clientInstability)
+            if (!hasClientInstability)
             {
                 return 0f;
             }

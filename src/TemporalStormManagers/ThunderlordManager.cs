@@ -131,12 +131,12 @@ namespace TemporalStormWeather.TemporalStormManagers
                 SetThunderlordGameObjectActive(false);
             }
 
-            bool serverInstability = TemporalInstabilityAPI
+            bool hasServerInstability = TemporalInstabilityAPI
                 .GetServerInstabilityLevel(
                     out float instabilityLevel
                 );
 
-            if (!serverInstability)
+            if (!hasServerInstability)
             {
                 return;
             }
@@ -200,11 +200,11 @@ namespace TemporalStormWeather.TemporalStormManagers
             {
                 // Meshes show only when the global flag allows it, this creature is active, and
                 // the local player is outside the factory.
-                bool localThunderlord = thunderlordMeshesVisible
+                bool showMeshes = thunderlordMeshesVisible
                     && ThunderlordIsActive
                     && !Utility.IsInsideFactory();
 
-                SetThunderlordMeshVisible(localThunderlord);
+                SetThunderlordMeshVisible(showMeshes);
             }
         }
 
