@@ -88,16 +88,14 @@ namespace TemporalStormWeather.TemporalStormManagers
         {
             get
             {
-                AudioClip footstepAudio = anticipationClip;
-                AudioClip[] audioClips = roarClips;
                 AudioClip[] roarThunderAudio = RoarThunderClips;
-                var results = new AudioClip[1 + audioClips.Length + roarThunderAudio.Length];
+                var results = new AudioClip[1 + roarClips.Length + roarThunderAudio.Length];
                 int index = 0;
 
-                results[index++] = footstepAudio;
+                results[index++] = anticipationClip;
 
-                audioClips.AsSpan().CopyTo(results.AsSpan(index, audioClips.Length));
-                index += audioClips.Length;
+                roarClips.AsSpan().CopyTo(results.AsSpan(index, roarClips.Length));
+                index += roarClips.Length;
 
                 roarThunderAudio.AsSpan().CopyTo(results.AsSpan(index, roarThunderAudio.Length));
                 index += roarThunderAudio.Length;

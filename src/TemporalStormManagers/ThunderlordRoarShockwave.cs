@@ -66,8 +66,7 @@ public class ThunderlordRoarShockwave : MonoBehaviour
 
     internal void ShoveLocalPlayer(Collider other)
     {
-        var localNetworkManager = GameNetworkManager.Instance;
-        var player = localNetworkManager.localPlayerController;
+        var player = GameNetworkManager.Instance.localPlayerController;
         if (player == null || !player.isPlayerControlled || player.isPlayerDead || player.isInsideFactory ||
             player.isInHangarShipRoom)
             return;
