@@ -758,7 +758,7 @@ class TemporalStorm : MonoBehaviour {
         
         if (serverInstabilityReceiver != null)
             TemporalInstabilityAPI.Register(serverInstabilityReceiver, TemporalInstabilityFeed.Server);
-        if (TemporalInstabilityManager.Instance is { } directorManager) directorManager.StartWeatherHazards();
+        if (TemporalInstabilityManager.Instance is { } instabilityManager) instabilityManager.StartWeatherHazards();
 
         // The rift debug numbering resets each round. Placement runs only on the server; clients
         // receive tears through the RPC.
@@ -1090,7 +1090,7 @@ class TemporalStorm : MonoBehaviour {
         CoroutineTools.Stop(this, ref riftCoroutine);
         CoroutineTools.Stop(this, ref riftPlacementCoroutine);
         HazardHelpers.state.Reset();
-        if (TemporalInstabilityManager.Instance is { } weatherSyncManager) weatherSyncManager.StopWeatherHazards();
+        if (TemporalInstabilityManager.Instance is { } instabilityManager) instabilityManager.StopWeatherHazards();
         if (TemporalInstabilityManager.Instance != null)
             TemporalInstabilityManager.Instance.ClearSpatialTears();
         if (rustLightningManager != null)
