@@ -324,7 +324,7 @@ class TemporalStorm : MonoBehaviour {
     private const float ThunderlordMaximumStepShakeMagnitude = 0.105f;
     private const float ThunderlordStepShakeDurationSeconds = 0.65f;
     
-    private TemporalStormWeather.TemporalStormManagers.RustLightning.RustLightningManager rustLightningManager;
+    private RustLightningManager rustLightningManager;
     private ThunderlordManager thunderlordManager;
     
     private ClientInstabilityReceiver clientInstabilityReceiver;
@@ -699,8 +699,7 @@ class TemporalStorm : MonoBehaviour {
             Log.Warn("Spatial Tear prefab is not assigned");
         else
         {
-            var spatialTearPrefab = hazardLibrary.SpatialTearPrefab;
-            var spatialTear = spatialTearPrefab.GetComponentInChildren<SpatialTear>(includeInactive: true);
+            var spatialTear = hazardLibrary.SpatialTearPrefab.GetComponentInChildren<SpatialTear>(includeInactive: true);
             if (spatialTear == null)
                 Log.Warn("Spatial Tear prefab component is missing");
             else
