@@ -17,28 +17,28 @@ internal static class AudioSourcePatches
     [HarmonyPatch(nameof(AudioSource.Play), new Type[] { })]
     private static void PlayPostfix(AudioSource __instance)
     {
-        if (TemporalStorm.active) AudioHelpers.PitchStateLoopState.AudioPlaybackStarted(__instance);
+        if (TemporalStorm.active) AudioHelpers.pitchState.AudioPlaybackStarted(__instance);
     }
 
     [HarmonyPostfix]
     [HarmonyPatch(nameof(AudioSource.Play), typeof(ulong))]
     private static void PlayDelayedSamplesPostfix(AudioSource __instance)
     {
-        if (TemporalStorm.active) AudioHelpers.PitchStateLoopState.AudioPlaybackStarted(__instance);
+        if (TemporalStorm.active) AudioHelpers.pitchState.AudioPlaybackStarted(__instance);
     }
 
     [HarmonyPostfix]
     [HarmonyPatch(nameof(AudioSource.PlayDelayed), typeof(float))]
     private static void PlayDelayedPostfix(AudioSource __instance)
     {
-        if (TemporalStorm.active) AudioHelpers.PitchStateLoopState.AudioPlaybackStarted(__instance);
+        if (TemporalStorm.active) AudioHelpers.pitchState.AudioPlaybackStarted(__instance);
     }
 
     [HarmonyPostfix]
     [HarmonyPatch(nameof(AudioSource.PlayScheduled), typeof(double))]
     private static void PlayScheduledPostfix(AudioSource __instance)
     {
-        if (TemporalStorm.active) AudioHelpers.PitchStateLoopState.AudioPlaybackStarted(__instance);
+        if (TemporalStorm.active) AudioHelpers.pitchState.AudioPlaybackStarted(__instance);
     }
 
     /// <summary>
@@ -48,14 +48,14 @@ internal static class AudioSourcePatches
     [HarmonyPatch(nameof(AudioSource.PlayOneShot), typeof(AudioClip))]
     private static void PlayOneShotPostfix(AudioSource __instance, AudioClip clip)
     {
-        if (TemporalStorm.active && clip != null) AudioHelpers.PitchStateLoopState.AudioPlaybackStarted(__instance);
+        if (TemporalStorm.active && clip != null) AudioHelpers.pitchState.AudioPlaybackStarted(__instance);
     }
 
     [HarmonyPostfix]
     [HarmonyPatch(nameof(AudioSource.PlayOneShot), typeof(AudioClip), typeof(float))]
     private static void PlayOneShotWithVolumePostfix(AudioSource __instance, AudioClip clip)
     {
-        if (TemporalStorm.active && clip != null) AudioHelpers.PitchStateLoopState.AudioPlaybackStarted(__instance);
+        if (TemporalStorm.active && clip != null) AudioHelpers.pitchState.AudioPlaybackStarted(__instance);
     }
 
     /// <summary>
@@ -65,6 +65,6 @@ internal static class AudioSourcePatches
     [HarmonyPatch(nameof(AudioSource.Stop), new Type[] { })]
     private static void StopPostfix(AudioSource __instance)
     {
-        if (TemporalStorm.active) AudioHelpers.PitchStateLoopState.AudioPlaybackStopped(__instance);
+        if (TemporalStorm.active) AudioHelpers.pitchState.AudioPlaybackStopped(__instance);
     }
 }

@@ -14,6 +14,6 @@ internal static class AutoParentToShipPatches
     [HarmonyPatch("Awake")]
     private static void AwakePostfix(AutoParentToShip __instance)
     {
-        AudioHelpers.PitchStateLoopState.RegisterShipUnlockable(__instance);
+        AudioHelpers.pitchState.RegisterShipUnlockable(__instance);
     }
 }

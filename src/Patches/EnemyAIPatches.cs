@@ -19,7 +19,7 @@ internal static class EnemyAIPatches
     private static void StartPostfix(EnemyAI __instance)
     {
         EntityGlitchState.EnemySpawned(__instance);
-        AudioHelpers.PitchStateLoopState.TrackEnemyAudioSources(__instance);
+        AudioHelpers.pitchState.TrackEnemyAudioSources(__instance);
     }
 
     [HarmonyPostfix]
@@ -39,7 +39,7 @@ internal static class EnemyAIPatches
     private static void MaskedStartPostfix(MaskedPlayerEnemy __instance)
     {
         EntityGlitchState.EnemySpawned(__instance);
-        AudioHelpers.PitchStateLoopState.TrackEnemyAudioSources(__instance);
+        AudioHelpers.pitchState.TrackEnemyAudioSources(__instance);
     }
 
     /// <summary>
@@ -50,7 +50,7 @@ internal static class EnemyAIPatches
     private static void OnDestroyPrefix(EnemyAI __instance)
     {
         EntityGlitchState.EnemyRemoved(__instance);
-        AudioHelpers.PitchStateLoopState.RemoveEnemyAudioSources(__instance);
+        AudioHelpers.pitchState.RemoveEnemyAudioSources(__instance);
     }
 
     [HarmonyPostfix]

@@ -18,7 +18,7 @@ internal static class GrabbableObjectPatches
     [HarmonyPatch("Start")]
     private static void StartPostfix(GrabbableObject __instance)
     {
-        AudioHelpers.PitchStateLoopState.TrackItemAudioSources(__instance);
+        AudioHelpers.pitchState.TrackItemAudioSources(__instance);
         var forcedItemMode = TemporalInstabilityManager.ForcedItemMode;
         // Without an active storm or a forced mode, items get no effect.
         if (!TemporalStorm.active && forcedItemMode == TemporalStormItemMode.None) return;

@@ -11,6 +11,6 @@ internal static class PlayAudioAnimationEventPatches
     private static void StartPostfix(PlayAudioAnimationEvent __instance)
     {
         // Registers the animation-event audio sources for the pitch loop as soon as they start.
-        AudioHelpers.PitchStateLoopState.TrackAnimationAudioSources(__instance);
+        AudioHelpers.pitchState.TrackAnimationAudioSources(__instance);
     }
 }

@@ -51,7 +51,7 @@ internal static class ShipBuildModeManagerPatches
             return;
         }
 
-        var removed = AudioHelpers.PitchStateLoopState.RemoveAudioSources(__state.parentObject.gameObject);
+        var removed = AudioHelpers.pitchState.RemoveAudioSources(__state.parentObject.gameObject);
         if (removed > 0)
         {
             Log.Debug($"Audio pitching removed {removed} unlockable audio sources");
@@ -97,7 +97,7 @@ internal static class ShipBuildModeManagerPatches
             return;
         }
 
-        var removed = AudioHelpers.PitchStateLoopState.RemoveAudioSources(__state.parentObject.gameObject);
+        var removed = AudioHelpers.pitchState.RemoveAudioSources(__state.parentObject.gameObject);
         if (removed > 0)
         {
             Log.Debug($"Audio pitching removed {removed} unlockable audio sources");

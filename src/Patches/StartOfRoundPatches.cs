@@ -26,7 +26,7 @@ internal static class StartOfRoundPatches
             return;
         }
 
-        AudioHelpers.PitchStateLoopState.AddShipUnlockableAudioSources(unlockableID);
+        AudioHelpers.pitchState.AddShipUnlockableAudioSources(unlockableID);
     }
 
     [HarmonyPatch(nameof(StartOfRound.ReturnUnlockableFromStorageClientRpc))]
@@ -47,6 +47,6 @@ internal static class StartOfRoundPatches
             return;
         }
 
-        AudioHelpers.PitchStateLoopState.AddShipUnlockableAudioSources(unlockableID);
+        AudioHelpers.pitchState.AddShipUnlockableAudioSources(unlockableID);
     }
 }

@@ -13,14 +13,14 @@ internal static class VehicleControllerPatches
     {
         // Tracked in both Awake and Start. Some sources may only exist by Start, so the helper is
         // expected to tolerate being called twice.
-        AudioHelpers.PitchStateLoopState.TrackVehicleAudioSources(__instance);
+        AudioHelpers.pitchState.TrackVehicleAudioSources(__instance);
     }
 
     [HarmonyPatch(nameof(VehicleController.Start))]
     [HarmonyPostfix]
     private static void StartPostfix(VehicleController __instance)
     {
-        AudioHelpers.PitchStateLoopState.TrackVehicleAudioSources(__instance);
+        AudioHelpers.pitchState.TrackVehicleAudioSources(__instance);
     }
 
     [HarmonyPatch(nameof(VehicleController.OnDisable))]
@@ -29,7 +29,7 @@ internal static class VehicleControllerPatches
     {
         // Untracked on disable so the pitch loop drops sources from vehicles that are no longer
         // active.
-        var removed = AudioHelpers.PitchStateLoopState.RemoveAudioSources(__instance.gameObject);
+        var removed = AudioHelpers.pitchState.RemoveAudioSources(__instance.gameObject);
         if (removed > 0)
         {
             Log.Debug($"Audio pitching removed {removed} vehicle audio sources");

@@ -746,7 +746,7 @@ class TemporalStorm : MonoBehaviour {
         Helpers.ScreenEffectsHelpers.StartVisuals(StartOfRound.Instance);
         Helpers.ScreenEffectsHelpers.StartRustDecals(StartOfRound.Instance);
         if (ConfigManager.AudioPitchingEnabled.Value)
-            Helpers.AudioHelpers.PitchStateLoopState.StartAudioPitching(activeItems: outdoorItems);
+            Helpers.AudioHelpers.pitchState.StartAudioPitching(activeItems: outdoorItems);
         Helpers.ScreenEffectsHelpers.StartSkyGears();
         // The sky gears, rust lightning and Thunderlord follow the active camera, so each rebinds
         // on every camera switch. StopWeather removes all three listeners.
@@ -989,7 +989,7 @@ class TemporalStorm : MonoBehaviour {
     private void Update()
     {
         if (RoundManager.Instance == null) return;
-        Helpers.AudioHelpers.PitchStateLoopState.UpdateAudioPitching(Time.deltaTime);
+        Helpers.AudioHelpers.pitchState.UpdateAudioPitching(Time.deltaTime);
         Helpers.ScreenEffectsHelpers.skyGearState.UpdateGearMotion();
         
         Helpers.ScreenEffectsHelpers.UpdateAirborneRustParticles();
@@ -1462,7 +1462,7 @@ class TemporalStorm : MonoBehaviour {
             Helpers.ScreenEffectsHelpers.SetTemporalInstabilityLevel(Helpers.ScreenEffectsHelpers.visualState, value);
             Helpers.ScreenEffectsHelpers.SetTemporalInstabilityLevel(Helpers.ScreenEffectsHelpers.rustDecalState, value);
             if (ConfigManager.AudioPitchingEnabled.Value)
-                Helpers.AudioHelpers.PitchStateLoopState.SetTemporalInstabilityLevel(value);
+                Helpers.AudioHelpers.pitchState.SetTemporalInstabilityLevel(value);
             if (ConfigManager.EntityGlitchEnabled.Value)
                 Helpers.ScreenEffectsHelpers.EntityGlitchState.SetTemporalInstabilityLevel(value);
             Helpers.ScreenEffectsHelpers.skyGearState.SetTemporalInstabilityLevel(value);

@@ -27,7 +27,7 @@ internal static class AudioHelpers
 /// instance unless a manager is passed in.
 /// </summary>
 internal static readonly TemporalStormWeather.TemporalStormManagers.Runtime.AudioState state = new TemporalStormWeather.TemporalStormManagers.Runtime.AudioState();
-internal static readonly TemporalStormWeather.TemporalStormManagers.Runtime.PitchState PitchStateLoopState = new TemporalStormWeather.TemporalStormManagers.Runtime.PitchState();
+internal static readonly TemporalStormWeather.TemporalStormManagers.Runtime.PitchState pitchState = new TemporalStormWeather.TemporalStormManagers.Runtime.PitchState();
 /// <summary>
 /// The crossfade runs for one second of scaled game time, since the loop adds Time.deltaTime each
 /// frame.
@@ -79,7 +79,7 @@ internal static void Initialise(TemporalStorm owner, TemporalStorm.AudioLoopSett
 internal static void ConfigurePitch(TemporalStorm.PitchBlacklist blacklist)
 {
   // Store the pitch blacklist and the source patterns.
-  TemporalStormWeather.TemporalStormManagers.Runtime.PitchState state = PitchStateLoopState;
+  TemporalStormWeather.TemporalStormManagers.Runtime.PitchState state = pitchState;
   state.blacklist = blacklist;
   state.exactSourceNames = TemporalStorm.PitchExactSourceNames;
   state.hierarchyPathContains = TemporalStorm.PitchHierarchyPathContains;
@@ -122,11 +122,11 @@ internal static void ConfigurePitch(TemporalStorm.PitchBlacklist blacklist)
 internal static void ResetPitch()
 {
   // Return tracked sources to their original tuning before the next round or lobby.
-  PitchStateLoopState.RestoreTrackedSources(clearSources: true);
-  PitchStateLoopState.instabilityLevel = 0.0f;
-  PitchStateLoopState.glitchStrength = 0.0f;
+  pitchState.RestoreTrackedSources(clearSources: true);
+  pitchState.instabilityLevel = 0.0f;
+  pitchState.glitchStrength = 0.0f;
   // Clearing this flag makes the next round rescan its audio sources from scratch.
-  PitchStateLoopState.initialSourceScanComplete = false;
+  pitchState.initialSourceScanComplete = false;
 }
 #endregion
 
