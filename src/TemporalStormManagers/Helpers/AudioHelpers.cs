@@ -26,8 +26,8 @@ internal static class AudioHelpers
 /// Single shared state for the ambience loops; every static method reads and writes this one
 /// instance unless a manager is passed in.
 /// </summary>
-internal static readonly TemporalStormWeather.TemporalStormManagers.Runtime.AudioState state = new TemporalStormWeather.TemporalStormManagers.Runtime.AudioState();
-internal static readonly TemporalStormWeather.TemporalStormManagers.Runtime.PitchState pitchState = new TemporalStormWeather.TemporalStormManagers.Runtime.PitchState();
+internal static readonly AudioState state = new AudioState();
+internal static readonly PitchState pitchState = new PitchState();
 /// <summary>
 /// The crossfade runs for one second of scaled game time, since the loop adds Time.deltaTime each
 /// frame.
@@ -79,7 +79,7 @@ internal static void Initialise(TemporalStorm owner, TemporalStorm.AudioLoopSett
 internal static void ConfigurePitch(TemporalStorm.PitchBlacklist blacklist)
 {
   // Store the pitch blacklist and the source patterns.
-  TemporalStormWeather.TemporalStormManagers.Runtime.PitchState state = pitchState;
+  PitchState state = pitchState;
   state.blacklist = blacklist;
   state.exactSourceNames = TemporalStorm.PitchExactSourceNames;
   state.hierarchyPathContains = TemporalStorm.PitchHierarchyPathContains;
@@ -135,7 +135,7 @@ internal static void ResetPitch()
 /// Order matters: StopInactiveLoops and the level selection assume low to extreme. A source that
 /// fails setup marks the whole set not ready.
 /// </summary>
-internal static void Initialise(TemporalStormWeather.TemporalStormManagers.Runtime.AudioState manager)
+internal static void Initialise(AudioState manager)
 {
   // Register the four loops from lowest to highest severity.
   manager.instabilityLoops =
@@ -167,7 +167,7 @@ internal static void Initialise(TemporalStormWeather.TemporalStormManagers.Runti
 #endregion
 
 #region Internal Methods
-internal static void SetTemporalInstabilityLevel(TemporalStormWeather.TemporalStormManagers.Runtime.AudioState manager, float value)
+internal static void SetTemporalInstabilityLevel(AudioState manager, float value)
 {
   // Ignore level changes until source preparation has completed after scene load.
   if (!manager.audioSourcesReady)
@@ -216,7 +216,7 @@ internal static void SetTemporalInstabilityLevel(TemporalStormWeather.TemporalSt
 
 #region Private Methods
 /// <summary>Fades one ambience loop into another without cutting either source.</summary>
-private static IEnumerator CrossfadeToLoop(TemporalStormWeather.TemporalStormManagers.Runtime.AudioState manager, TemporalStorm.AudioLoopSettings nextLoop)
+private static IEnumerator CrossfadeToLoop(AudioState manager, TemporalStorm.AudioLoopSettings nextLoop)
 {
   // Capture the outgoing source and its current volume before changing selection.
   TemporalStorm.AudioLoopSettings previousLoop = manager.currentLoop;
@@ -300,7 +300,7 @@ private static IEnumerator CrossfadeToLoop(TemporalStormWeather.TemporalStormMan
 /// Volume is 0 below the start level, then rises from 0.1 to 1.0 up to the end level. For example,
 /// level 57.5 with 25 to 90 gives progress 0.5 and volume 0.55, before the multipliers.
 /// </summary>
-private static float InstabilityVolume(TemporalStormWeather.TemporalStormManagers.Runtime.AudioState manager)
+private static float InstabilityVolume(AudioState manager)
 {
   // Keep the source at zero volume until instability reaches the configured start point.
   if (manager.temporalInstabilityLevel < manager.volumeIncreaseStartInstability)
@@ -332,7 +332,7 @@ private static float InstabilityVolume(TemporalStormWeather.TemporalStormManager
 /// Gathers every clip the storm can play, with no nulls or duplicates, for preloading and
 /// unloading.
 /// </summary>
-internal static AudioClip[] GetStormAudioClips(TemporalStormWeather.TemporalStormManagers.Runtime.AudioState manager, WarningState warningManager, AudioClip landingStingerClip, AudioClip spatialTearOpenClip)
+internal static AudioClip[] GetStormAudioClips(AudioState manager, WarningState warningManager, AudioClip landingStingerClip, AudioClip spatialTearOpenClip)
 {
   // Read the spawned companion animation events for sounds not held on the level weather prefab.
   ThunderlordAnimationEvents animationEvents = UnityEngine.Object.FindFirstObjectByType<ThunderlordAnimationEvents>(findObjectsInactive: FindObjectsInactive.Include);
@@ -412,7 +412,7 @@ internal static AudioClip[] GetStormAudioClips(TemporalStormWeather.TemporalStor
 /// <summary>
 /// Both kept loops default to null. With no arguments, every loop is stopped.
 /// </summary>
-private static void StopInactiveLoops(TemporalStormWeather.TemporalStormManagers.Runtime.AudioState manager, TemporalStorm.AudioLoopSettings firstKeptLoop = null, TemporalStorm.AudioLoopSettings secondKeptLoop = null)
+private static void StopInactiveLoops(AudioState manager, TemporalStorm.AudioLoopSettings firstKeptLoop = null, TemporalStorm.AudioLoopSettings secondKeptLoop = null)
 {
   // Stop every loop that is not kept
   for (int index = 0; index < manager.instabilityLoops.Length; index++)
