@@ -14,7 +14,7 @@ internal static class TimeOfDayPatches
         // Records the meteor time because a time rush can reset it to a negative value during
         // Update.
         __state = __instance.meteorShowerAtTime;
-        ThunderlordRoarHelpers.StartTimeRush(__instance);
+        ThunderlordRoarHelpers.UpdateTimeRush(__instance);
     }
 
     [HarmonyPatch(nameof(TimeOfDay.Update))]

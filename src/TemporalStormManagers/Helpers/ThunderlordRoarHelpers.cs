@@ -579,7 +579,7 @@ internal static class ThunderlordRoarHelpers
         Log.Debug($"Time rewind started from {startNormalisedTime:0.000} with samples from {timeRushMinimumNormalisedTime:0.000}");
     }
 
-    internal static void StartTimeRush(TimeOfDay timeOfDay)
+    internal static void UpdateTimeRush(TimeOfDay timeOfDay)
     {
         if (!timeRushActive)
             return;
