@@ -31,8 +31,8 @@ internal static class ThunderlordRoarHelpers
     private const int PrewarmedAudioSourceCount = 12;
     private const int PrewarmedImpactParticleCount = 12;
     private static readonly int TimeOfDayHash = Animator.StringToHash("timeOfDay");
-    private static readonly WaitForSeconds _waitForSeconds0_3 = new WaitForSeconds(0.3f);
-    private static readonly WaitForSeconds _waitForSeconds0_05 = new WaitForSeconds(0.05f);
+    private static readonly WaitForSeconds flickerRestoreDelay = new WaitForSeconds(0.3f);
+    private static readonly WaitForSeconds flickerPassGap = new WaitForSeconds(0.05f);
     private static readonly int FlickerHash = Animator.StringToHash("Flicker");
     private static readonly List<LightningBoltPrefabScript> lightningBolts = [];
     private static readonly List<AudioSource> thunderAudioSources = [];
@@ -766,10 +766,10 @@ internal static class ThunderlordRoarHelpers
                 yield return null;
             }
 
-            yield return _waitForSeconds0_05;
+            yield return flickerPassGap;
         }
 
-        yield return _waitForSeconds0_3;
+        yield return flickerRestoreDelay;
 
         StopFlickerPoweredLights();
     }
