@@ -485,7 +485,7 @@ internal static class ThunderlordRoarHelpers
             }
         }
 
-        GameNetcodeStuff.PlayerControllerB? localPlayer = GameNetworkManager.Instance.localPlayerController;
+        PlayerControllerB? localPlayer = GameNetworkManager.Instance.localPlayerController;
 
         if (localPlayer != null)
             localPlayer.JumpToFearLevel(1f, true);
@@ -856,7 +856,7 @@ internal static class ThunderlordRoarHelpers
         AudioHelpers.PlayOneShot(thunderAudioSource, thunderClip);
 
         GameNetworkManager networkManager = GameNetworkManager.Instance;
-        GameNetcodeStuff.PlayerControllerB? player = null;
+        PlayerControllerB? player = null;
 
         if (networkManager != null)
             player = networkManager.localPlayerController;
