@@ -278,7 +278,7 @@ public class RustLightningBolt : MonoBehaviour
                 };
             }
 
-            float uvX = pointIndex / Mathf.Max(visiblePointCount - 1f, 1f);
+            float uvY = pointIndex / Mathf.Max(visiblePointCount - 1f, 1f);
             // Branches collapse their head ring to zero width so they end in a point; the main
             // bolt keeps its full width.
             float currentWidth = taperEnd && pointIndex == visiblePointCount - 1 ? 0f : width;
@@ -290,7 +290,7 @@ public class RustLightningBolt : MonoBehaviour
                 vertices.Add(pointData.Position + radialOffset);
                 // UV x carries the alpha multiplier and UV y runs 0 to 1 along the visible length,
                 // for use by the shader.
-                uvs.Add(new Vector2(alphaMultiplier, uvX));
+                uvs.Add(new Vector2(alphaMultiplier, uvY));
                 colors.Add(tubeColor);
             }
 
@@ -653,14 +653,14 @@ public class RustLightningBolt : MonoBehaviour
             float continuationVisibility = Mathf.Lerp(startVisibility, 1f, parentPointIndex / Mathf.Max(branchScratchPoints.Count - 1f, 1f));
             // One clamped factor shrinks length, width and alpha together, so each generation of
             // continuation is smaller and fainter.
-            float childWidthScale = Mathf.Clamp(settings.BranchContinuationScale, 0.1f, 1f);
+            float continuationScale = Mathf.Clamp(settings.BranchContinuationScale, 0.1f, 1f);
             GenerateBranch(
                 continuationSpawn,
                 continuationSpawn.ForwardAxis,
                 continuationVisibility,
-                lengthScale * childWidthScale,
-                widthMultiplier * childWidthScale,
-                alphaMultiplier * childWidthScale,
+                lengthScale * continuationScale,
+                widthMultiplier * continuationScale,
+                alphaMultiplier * continuationScale,
                 depth + 1,
                 contSeed,
                 branchGenerations,
