@@ -53,8 +53,7 @@ public class RustLightningBolt : MonoBehaviour
         Vector3 worldPosition,
         RustLightningExclusionBox[] exclusionBoxes)
     {
-        RustLightningBoltGenerator generator = new(seed, boltSettings, worldPosition, exclusionBoxes);
-        return generator.Generate();
+        return new RustLightningBoltGenerator(seed, boltSettings, worldPosition, exclusionBoxes).Generate();
     }
 
     internal void ApplyGeneratedData(Vector3 worldPosition, RustLightningBoltSettings boltSettings, RustLightningBoltGeneratedData generatedData)
