@@ -213,8 +213,7 @@ public class RustLightningManager : MonoBehaviour, ITemporalInstability
                 transform);
             bolt.Initialise();
             bolt.gameObject.name =
-                "TemporalStormWeather" +
-                $".OuterOrbitLightning.{bolts.Count}";
+                $"{Plugin.PLUGIN_GUID}.OuterOrbitLightning.{bolts.Count}";
             bolt.gameObject.hideFlags = HideFlags.None;
             bolt.gameObject.SetActive(false);
             bolts.Add(bolt);
