@@ -322,8 +322,7 @@ public class RustLightningManager : MonoBehaviour, ITemporalInstability
                         }
                     }
 
-                    RaycastHit hit = groundHits[closest];
-                    desiredFootPoint = hit.point;
+                    desiredFootPoint = groundHits[closest].point;
                 }
                 else
                 {
@@ -351,7 +350,6 @@ public class RustLightningManager : MonoBehaviour, ITemporalInstability
             // Seeds are drawn in loop order from one seeded generator, so every bolt gets the same
             // seed on every machine whatever the thread scheduling.
             int boltSeed = orbitRng.Next(1, int.MaxValue);
-            Vector3 position = desiredFootPoint;
             RustLightningBoltSettings settings = new()
             {
                 LightningMaterial = lightningMaterial,
@@ -391,7 +389,7 @@ public class RustLightningManager : MonoBehaviour, ITemporalInstability
             generationInputs[i] = new BoltPlacementInput
             {
                 Seed = boltSeed,
-                Position = position,
+                Position = desiredFootPoint,
                 Settings = settings
             };
         }
