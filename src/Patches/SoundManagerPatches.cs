@@ -29,14 +29,12 @@ internal static class SoundManagerPatches
             return true;
         }
 
-        var musicWasPlaying = SoundManager.Instance.musicSource.isPlaying;
-        if (musicWasPlaying)
+        if (SoundManager.Instance.musicSource.isPlaying)
         {
             HatLib.Tools.AudioTools.Stop(SoundManager.Instance.musicSource, false);
         }
 
-        var timeMusicWasPlaying = TimeOfDay.Instance.TimeOfDayMusic.isPlaying;
-        if (timeMusicWasPlaying)
+        if (TimeOfDay.Instance.TimeOfDayMusic.isPlaying)
         {
             HatLib.Tools.AudioTools.Stop(TimeOfDay.Instance.TimeOfDayMusic, false);
         }

@@ -21,10 +21,9 @@ internal static class TimeOfDayPatches
     [HarmonyPostfix]
     private static void UpdatePostfix(TimeOfDay __instance, float __state)
     {
-        var rushActive = ThunderlordRoarHelpers.timeRushActive;
         // If a shower was scheduled (positive) before Update and the rush cleared it (negative),
         // it is put back so the shower is delayed rather than lost.
-        if (rushActive && __state > 0 && __instance.meteorShowerAtTime < 0)
+        if (ThunderlordRoarHelpers.timeRushActive && __state > 0 && __instance.meteorShowerAtTime < 0)
         {
             __instance.meteorShowerAtTime = __state;
         }
@@ -57,14 +56,12 @@ internal static class TimeOfDayPatches
             return true;
         }
 
-        var ambienceWasPlaying = SoundManager.Instance.musicSource.isPlaying;
-        if (ambienceWasPlaying)
+        if (SoundManager.Instance.musicSource.isPlaying)
         {
             HatLib.Tools.AudioTools.Stop(SoundManager.Instance.musicSource, false);
         }
 
-        var timeMusicWasPlaying = TimeOfDay.Instance.TimeOfDayMusic.isPlaying;
-        if (timeMusicWasPlaying)
+        if (TimeOfDay.Instance.TimeOfDayMusic.isPlaying)
         {
             HatLib.Tools.AudioTools.Stop(TimeOfDay.Instance.TimeOfDayMusic, false);
         }
