@@ -48,7 +48,7 @@ namespace TemporalStormWeather
         /// <summary>
         /// The config injector is created once per class and is shared by every Bind call below.
         /// </summary>
-        static readonly DuskConfigInjector DuskConfig = new("LordaVex.TemporalStormWeather");
+        static readonly DuskConfigInjector DuskConfig = new(Utils.Keys.DuskGUID);
 
         /// <summary>
         /// Default palette. All colours are fully opaque (alpha 1). The rust colours are much
