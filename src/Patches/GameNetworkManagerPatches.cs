@@ -13,8 +13,8 @@ internal static class GameNetworkManagerPatches
         // Caches each flashlight type's bulb colour at startup so tinting can restore it later;
         // FindObjectsOfTypeAll includes prefabs and inactive objects.
         PlayerControllerBPatches.originalHelmetLightColours.Clear();
-        foreach (var light in Resources.FindObjectsOfTypeAll<FlashlightItem>())
-            if (light.flashlightBulb != null)
-                PlayerControllerBPatches.originalHelmetLightColours[light.flashlightTypeID] = light.flashlightBulb.color;
+        foreach (var flashlight in Resources.FindObjectsOfTypeAll<FlashlightItem>())
+            if (flashlight.flashlightBulb != null)
+                PlayerControllerBPatches.originalHelmetLightColours[flashlight.flashlightTypeID] = flashlight.flashlightBulb.color;
     }
 }
