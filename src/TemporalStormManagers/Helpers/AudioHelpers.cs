@@ -58,8 +58,8 @@ internal static void Initialise(TemporalStorm owner, TemporalStorm.AudioLoopSett
   state.coroutineOwner = owner;
   // Loops are silent below 25 and reach full volume at 90. The 90 matches the level where the
   // extreme loop takes over.
-  state.volumeIncreaseStartInstability = 25.0f;
-  state.maximumVolumeInstability = 90.0f;
+  state.volumeIncreaseStartInstability = TemporalStorm.AudioVolumeIncreaseStartInstability;
+  state.maximumVolumeInstability = TemporalStorm.AudioMaximumVolumeInstability;
 
   // Store each configured instability loop before preparing its audio source.
   state.lowInstability = lowInstability;
