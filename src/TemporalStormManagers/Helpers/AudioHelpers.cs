@@ -85,36 +85,36 @@ internal static void ConfigurePitch(TemporalStorm.PitchBlacklist blacklist)
   state.hierarchyPathContains = TemporalStorm.PitchHierarchyPathContains;
 
   // Direction, rate retargeting, and effect ranges use the configured values.
-  state.startsAtInstability = 90.0f;
-  state.fullAtInstability = 100.0f;
+  state.startsAtInstability = TemporalStorm.PitchStartsAtInstability;
+  state.fullAtInstability = TemporalStorm.PitchFullAtInstability;
   // A pitch offset of 0.35 around normal pitch 1 gives about 0.65 to 1.35 at full effect. The
   // pitch is then held within 0.1 to 3.0.
-  state.maximumPitchOffset = 0.35f;
-  state.pitchMoveSpeed = 12.0f;
+  state.maximumPitchOffset = TemporalStorm.PitchMaximumOffset;
+  state.pitchMoveSpeed = TemporalStorm.PitchMoveSpeed;
   // The pitch target is re-rolled at a random interval of 0.12 to 0.32 seconds, and pitch moves
   // toward it at pitchMoveSpeed.
-  state.minimumRetargetSeconds = 0.12f;
-  state.maximumRetargetSeconds = 0.32f;
-  state.minimumPitch = 0.1f;
-  state.maximumPitch = 3.0f;
+  state.minimumRetargetSeconds = TemporalStorm.PitchMinimumRetargetSeconds;
+  state.maximumRetargetSeconds = TemporalStorm.PitchMaximumRetargetSeconds;
+  state.minimumPitch = TemporalStorm.PitchMinimum;
+  state.maximumPitch = TemporalStorm.PitchMaximum;
 
   // Extra DSP ranges keep normal playback clean until instability reaches the cap.
-  state.maximumDistortion = 0.035f;
-  state.maximumChorusDepth = 0.08f;
-  state.minimumChorusRate = 0.25f;
-  state.maximumChorusRate = 1.35f;
-  state.chorusDelay = 9.0f;
-  state.maximumChorusWetMix = 0.08f;
+  state.maximumDistortion = TemporalStorm.PitchMaximumDistortion;
+  state.maximumChorusDepth = TemporalStorm.PitchMaximumChorusDepth;
+  state.minimumChorusRate = TemporalStorm.PitchMinimumChorusRate;
+  state.maximumChorusRate = TemporalStorm.PitchMaximumChorusRate;
+  state.chorusDelay = TemporalStorm.PitchChorusDelay;
+  state.maximumChorusWetMix = TemporalStorm.PitchMaximumChorusWetMix;
   // 22000 Hz low-pass and 10 Hz high-pass leave the audible band nearly untouched. At full
   // instability the band narrows to about 45 Hz to 12500 Hz.
-  state.stableLowPassFrequency = 22000f;
-  state.unstableLowPassFrequency = 12500f;
-  state.stableHighPassFrequency = 10f;
-  state.unstableHighPassFrequency = 45f;
+  state.stableLowPassFrequency = TemporalStorm.PitchStableLowPassFrequency;
+  state.unstableLowPassFrequency = TemporalStorm.PitchUnstableLowPassFrequency;
+  state.stableHighPassFrequency = TemporalStorm.PitchStableHighPassFrequency;
+  state.unstableHighPassFrequency = TemporalStorm.PitchUnstableHighPassFrequency;
 
   // Stable speed lets Unity interpolate pitch between scans without large jumps.
-  state.processInterval = 0.03f;
-  state.effectMoveSpeed = 5.0f;
+  state.processInterval = TemporalStorm.PitchProcessInterval;
+  state.effectMoveSpeed = TemporalStorm.PitchEffectMoveSpeed;
 }
 #endregion
 
