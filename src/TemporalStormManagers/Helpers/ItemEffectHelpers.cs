@@ -44,18 +44,18 @@ internal static void Initialise(Material opaqueMaterial, Material transparentMat
   state.OpaqueItemMaterial = opaqueMaterial;
   state.TransparentItemMaterial = transparentMaterial;
   state.TemporalStatusClip = statusClip;
-  state.RustStartInstability = 1f;
+  state.RustStartInstability = TemporalStorm.ItemRustStartInstability;
   // Rust grows from instability 1 to 90.
-  state.FullRustInstability = 90f;
-  state.TemporalGlowStrength = 1f;
-  state.TemporalVibrationSeconds = 0.2f;
-  state.TemporalVibrationDistance = 0.035f;
-  state.TemporalVibrationFrequency = 55f;
+  state.FullRustInstability = TemporalStorm.ItemFullRustInstability;
+  state.TemporalGlowStrength = TemporalStorm.ItemTemporalGlowStrength;
+  state.TemporalVibrationSeconds = TemporalStorm.ItemTemporalVibrationSeconds;
+  state.TemporalVibrationDistance = TemporalStorm.ItemTemporalVibrationDistance;
+  state.TemporalVibrationFrequency = TemporalStorm.ItemTemporalVibrationFrequency;
   // Rustic scrap sells at 70% of its value and temporal scrap at 150%.
-  state.RusticScrapValueMultiplier = 0.7f;
-  state.TemporalScrapValueMultiplier = 1.5f;
-  state.RusticPrefix = "Rustic ";
-  state.TemporalPrefix = "Temporal ";
+  state.RusticScrapValueMultiplier = TemporalStorm.ItemRusticScrapValueMultiplier;
+  state.TemporalScrapValueMultiplier = TemporalStorm.ItemTemporalScrapValueMultiplier;
+  state.RusticPrefix = TemporalStorm.ItemRusticPrefix;
+  state.TemporalPrefix = TemporalStorm.ItemTemporalPrefix;
 }
 #endregion
 
