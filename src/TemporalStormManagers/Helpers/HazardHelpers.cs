@@ -180,22 +180,22 @@ internal static void SetRendererVisibility(Transform root, bool visible)
 internal static void Initialise()
 {
   // Keep hazard settings in one runtime state object for editing clarity.
-  state.spawnStartInstability = 35f;
-  state.fullSpawnInstability = 100f;
+  state.spawnStartInstability = TemporalStorm.RiftSpawnStartInstability;
+  state.fullSpawnInstability = TemporalStorm.RiftFullSpawnInstability;
   // Spawning starts at instability 35 and reaches full rate at 100, with at most 8 rifts at least
   // 20 units apart.
-  state.maximumAliveRifts = 8;
-  state.minimumDistanceBetweenRifts = 20f;
-  state.processIntervalSeconds = 7f;
-  state.minimumSpawnDelaySeconds = 18f;
-  state.maximumSpawnDelaySeconds = 36f;
-  state.despawnDelaySeconds = 7f;
-  state.insideNodeSearchRadius = 12f;
-  state.outsideNodeSearchRadius = 10f;
+  state.maximumAliveRifts = TemporalStorm.RiftMaximumAlive;
+  state.minimumDistanceBetweenRifts = TemporalStorm.RiftMinimumDistance;
+  state.processIntervalSeconds = TemporalStorm.RiftProcessIntervalSeconds;
+  state.minimumSpawnDelaySeconds = TemporalStorm.RiftMinimumSpawnDelaySeconds;
+  state.maximumSpawnDelaySeconds = TemporalStorm.RiftMaximumSpawnDelaySeconds;
+  state.despawnDelaySeconds = TemporalStorm.RiftDespawnDelaySeconds;
+  state.insideNodeSearchRadius = TemporalStorm.RiftInsideNodeSearchRadius;
+  state.outsideNodeSearchRadius = TemporalStorm.RiftOutsideNodeSearchRadius;
 
   // Keep the attempt counts infrequent so failing to find a valid spot does not hitch
-  state.insidePlacementAttempts = 40;
-  state.outsidePlacementAttempts = 40;
+  state.insidePlacementAttempts = TemporalStorm.RiftInsidePlacementAttempts;
+  state.outsidePlacementAttempts = TemporalStorm.RiftOutsidePlacementAttempts;
 }
 #endregion
 }
