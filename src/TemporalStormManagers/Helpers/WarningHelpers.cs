@@ -29,66 +29,66 @@ internal static class WarningHelpers
         state.warningVolume = warningVolume;
         state.envelope = new TemporalStorm.EnvelopeSettings
         {
-            DurationSeconds = 28.0f,
-            FadeSeconds = 10.0f
+            DurationSeconds = TemporalStorm.WarningEnvelopeDurationSeconds,
+            FadeSeconds = TemporalStorm.WarningEnvelopeFadeSeconds
         };
         // Tier thresholds must rise from approaching through imminent to low stability, since tier
         // selection tests the highest first.
         state.approaching = new TemporalStorm.WarningEventSettings
         {
-            EnterLevel = 25.0f,
+            EnterLevel = TemporalStorm.ApproachingWarningEnterLevel,
             WarningClip = approachingWarningClip,
-            WarningVolume = 1f,
-            WarningVolumeWeight = 0.35f,
-            CameraShakeMagnitude = 0.03f,
-            PlayBellTolls = true,
-            BellCount = 1,
-            PlayBassPulses = false,
-            BassPulseCount = 0
+            WarningVolume = TemporalStorm.ApproachingWarningVolume,
+            WarningVolumeWeight = TemporalStorm.ApproachingWarningVolumeWeight,
+            CameraShakeMagnitude = TemporalStorm.ApproachingWarningShakeMagnitude,
+            PlayBellTolls = TemporalStorm.ApproachingWarningBellTolls,
+            BellCount = TemporalStorm.ApproachingWarningBellCount,
+            PlayBassPulses = TemporalStorm.ApproachingWarningBassPulses,
+            BassPulseCount = TemporalStorm.ApproachingWarningBassCount
         };
         state.imminent = new TemporalStorm.WarningEventSettings
         {
-            EnterLevel = 55.0f,
+            EnterLevel = TemporalStorm.ImminentWarningEnterLevel,
             WarningClip = imminentWarningClip,
-            WarningVolume = 0.7f,
-            WarningVolumeWeight = 0.6f,
-            CameraShakeMagnitude = 0.06f,
-            PlayBellTolls = true,
-            BellCount = 2,
-            PlayBassPulses = true,
-            BassPulseCount = 2
+            WarningVolume = TemporalStorm.ImminentWarningVolume,
+            WarningVolumeWeight = TemporalStorm.ImminentWarningVolumeWeight,
+            CameraShakeMagnitude = TemporalStorm.ImminentWarningShakeMagnitude,
+            PlayBellTolls = TemporalStorm.ImminentWarningBellTolls,
+            BellCount = TemporalStorm.ImminentWarningBellCount,
+            PlayBassPulses = TemporalStorm.ImminentWarningBassPulses,
+            BassPulseCount = TemporalStorm.ImminentWarningBassCount
         };
         state.lowStability = new TemporalStorm.WarningEventSettings
         {
-            EnterLevel = 90f,
+            EnterLevel = TemporalStorm.LowStabilityWarningEnterLevel,
             WarningClip = lowStabilityWarningClip,
-            WarningVolume = 0.9f,
-            WarningVolumeWeight = 0.9f,
-            CameraShakeMagnitude = 0.10f,
-            PlayBellTolls = true,
-            BellCount = 3,
-            PlayBassPulses = true,
-            BassPulseCount = 3
+            WarningVolume = TemporalStorm.LowStabilityWarningVolume,
+            WarningVolumeWeight = TemporalStorm.LowStabilityWarningVolumeWeight,
+            CameraShakeMagnitude = TemporalStorm.LowStabilityWarningShakeMagnitude,
+            PlayBellTolls = TemporalStorm.LowStabilityWarningBellTolls,
+            BellCount = TemporalStorm.LowStabilityWarningBellCount,
+            PlayBassPulses = TemporalStorm.LowStabilityWarningBassPulses,
+            BassPulseCount = TemporalStorm.LowStabilityWarningBassCount
         };
         state.waning = new TemporalStorm.WaningEventSettings
         {
             WaningBellClip = waningBellClip,
-            WaningBellVolume = 0.9f
+            WaningBellVolume = TemporalStorm.WaningBellVolume
         };
         state.bells = new()
         {
             BellClip = warningBellClip,
-            BellVolume = 0.9f,
-            StartDelaySeconds = 5.0f,
-            SpacingSeconds = 3.0f
+            BellVolume = TemporalStorm.WarningBellVolume,
+            StartDelaySeconds = TemporalStorm.WarningBellStartDelaySeconds,
+            SpacingSeconds = TemporalStorm.WarningBellSpacingSeconds
         };
         state.bass = new()
         {
             BassClipA = warningBassClipA,
             BassClipB = warningBassClipB,
-            BassVolume = 1f,
-            StartDelaySeconds = 5.0f,
-            SpacingSeconds = 3.0f
+            BassVolume = TemporalStorm.WarningBassVolume,
+            StartDelaySeconds = TemporalStorm.WarningBassStartDelaySeconds,
+            SpacingSeconds = TemporalStorm.WarningBassSpacingSeconds
         };
         Initialise(state);
     }
