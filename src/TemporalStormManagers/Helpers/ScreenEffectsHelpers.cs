@@ -48,17 +48,17 @@ namespace TemporalStormWeather.TemporalStormManagers.Helpers
         internal static void InitialiseSkyGears(PositionConstraint positionConstraint, Transform[] transforms, Vector2 startingXRotationRange, Vector2 startingYRotationRange, Color fogColor)
         {
             skyGearState.positionConstraint = positionConstraint;
-            skyGearState.transitionSeconds = 2.5f;
+            skyGearState.transitionSeconds = TemporalStorm.SkyGearTransitionSeconds;
             skyGearState.randomStartingXRotationRange = startingXRotationRange;
             skyGearState.randomStartingYRotationRange = startingYRotationRange;
             skyGearState.gearMaterialSettings = new TemporalStorm.GearMaterialSettings
             {
-                Alpha = 1f,
-                HiddenFogWeight = 0.95f,
-                RaisedFogWeight = 0.7f,
+                Alpha = TemporalStorm.SkyGearAlpha,
+                HiddenFogWeight = TemporalStorm.SkyGearHiddenFogWeight,
+                RaisedFogWeight = TemporalStorm.SkyGearRaisedFogWeight,
                 FogColor = fogColor,
-                ShadowBrightness = 0.7f,
-                EmissionIntensity = 0f
+                ShadowBrightness = TemporalStorm.SkyGearShadowBrightness,
+                EmissionIntensity = TemporalStorm.SkyGearEmissionIntensity
             };
 
             // The gear count follows the hidden-height table. The other tables are read at the
@@ -135,14 +135,14 @@ namespace TemporalStormWeather.TemporalStormManagers.Helpers
             visualState.cameraOwner = owner;
             visualState.temporalStormVolume = volume;
             visualState.airborneRustParticlesAnchor = airborneRustParticlesAnchor;
-            visualState.disableLevelFog = true;
+            visualState.disableLevelFog = TemporalStorm.DisableLevelFog;
             visualState.volume = new TemporalStorm.VisualVolumeSettings
             {
-                StartLevel = 0f,
-                FullLevel = 90f,
-                StartWeight = 0.15f,
-                FullWeight = 1f,
-                TransitionSeconds = 3f
+                StartLevel = TemporalStorm.VisualVolumeStartLevel,
+                FullLevel = TemporalStorm.VisualVolumeFullLevel,
+                StartWeight = TemporalStorm.VisualVolumeStartWeight,
+                FullWeight = TemporalStorm.VisualVolumeFullWeight,
+                TransitionSeconds = TemporalStorm.VisualVolumeTransitionSeconds
             };
 
             Initialise(visualState);
@@ -226,10 +226,10 @@ namespace TemporalStormWeather.TemporalStormManagers.Helpers
         {
             EntityGlitchState.entityGlitchOpaqueMaterial = opaqueMaterial;
             EntityGlitchState.entityGlitchTransparentMaterial = transparentMaterial;
-            EntityGlitchState.glitchStartInstability = 70f;
-            EntityGlitchState.fullGlitchInstability = 100f;
-            EntityGlitchState.maximumGlitchStrength = 1f;
-            EntityGlitchState.glitchFlicker = 1f;
+            EntityGlitchState.glitchStartInstability = TemporalStorm.EntityGlitchStartInstability;
+            EntityGlitchState.fullGlitchInstability = TemporalStorm.EntityGlitchFullInstability;
+            EntityGlitchState.maximumGlitchStrength = TemporalStorm.EntityGlitchMaximumStrength;
+            EntityGlitchState.glitchFlicker = TemporalStorm.EntityGlitchFlicker;
             // If the material has no alpha clip property, the threshold defaults to 0.
             EntityGlitchState.glitchAlphaClipThreshold = opaqueMaterial.HasProperty(Runtime.EntityGlitchState.alphaClipThresholdPropertyId)
                 ? opaqueMaterial.GetFloat(Runtime.EntityGlitchState.alphaClipThresholdPropertyId)
@@ -248,11 +248,11 @@ namespace TemporalStormWeather.TemporalStormManagers.Helpers
         internal static void InitialiseRustDecals(PositionConstraint positionConstraint)
         {
             rustDecalState.positionConstraint = positionConstraint;
-            rustDecalState.activation = new TemporalStorm.RustDecalActivationSettings { StartInstability = 65f, FullInstability = 90f };
-            rustDecalState.angleFade = new TemporalStorm.RustDecalAngleFadeSettings { StartAngle = 55f, EndAngle = 75f };
-            rustDecalState.maxCoverage = 0.2f;
-            rustDecalState.visibilityPropertyName = "_Visibility";
-            rustDecalState.maxCoveragePropertyName = "_MaxCoverage";
+            rustDecalState.activation = new TemporalStorm.RustDecalActivationSettings { StartInstability = TemporalStorm.RustDecalStartInstability, FullInstability = TemporalStorm.RustDecalFullInstability };
+            rustDecalState.angleFade = new TemporalStorm.RustDecalAngleFadeSettings { StartAngle = TemporalStorm.RustDecalStartAngle, EndAngle = TemporalStorm.RustDecalEndAngle };
+            rustDecalState.maxCoverage = TemporalStorm.RustDecalMaximumCoverage;
+            rustDecalState.visibilityPropertyName = TemporalStorm.RustDecalVisibilityPropertyName;
+            rustDecalState.maxCoveragePropertyName = TemporalStorm.RustDecalMaximumCoveragePropertyName;
             Initialise(rustDecalState);
         }
 
