@@ -246,7 +246,7 @@ internal static class WarningHelpers
             var verticalShake = (Mathf.PerlinNoise(verticalSeed, animationTime) * 2.0f - 1.0f) * settings.CameraShakeMagnitude * envelopeAmount;
             ScreenEffectsHelpers.SetWarning(new Vector3(horizontalShake, verticalShake), settings.CameraShakeMagnitude * envelopeAmount, settings.WarningVolumeWeight * envelopeAmount);
             // Normalises shake to the low-stability magnitude: 0.03 gives 0.3, 0.10 gives 1.
-            ScreenEffectsHelpers.SetWarningAirborneRust(envelopeAmount, settings.CameraShakeMagnitude / 0.1f);
+            ScreenEffectsHelpers.SetWarningAirborneRust(envelopeAmount, settings.CameraShakeMagnitude / TemporalStorm.LowStabilityWarningShakeMagnitude);
             // During the fade-in the weight blends from the starting weight; afterwards it follows
             // the envelope only.
             PushWarningVolume(manager, elapsedSeconds < manager.envelope.FadeSeconds ? Mathf.Lerp(startWeight, settings.WarningVolumeWeight, envelopeAmount) : settings.WarningVolumeWeight * envelopeAmount);
